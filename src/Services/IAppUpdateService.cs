@@ -10,7 +10,10 @@ public interface IAppUpdateService
 {
     string CurrentVersion { get; }
 
-    Task<AppUpdateInfo> CheckAsync(CancellationToken cancellationToken = default);
+    /// <summary>
+    /// Null when the running version is the latest.
+    /// </summary>
+    Task<AppUpdateInfo?> CheckAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Takes the AppUpdateInfo returned by CheckAsync as the update to install.

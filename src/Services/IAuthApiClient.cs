@@ -32,14 +32,15 @@ public interface IAuthApiClient
     Task<QrLoginSessionStatusResult> GetQrLoginSessionAsync(string sessionId, string pollToken, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Exchanges a refresh token for a new login result.
+    /// Exchanges a refresh token, sent with the session cookie when one is stored, for a new login
+    /// result.
     /// </summary>
-    Task<AuthLoginResult> RefreshTokenAsync(string refreshToken, CancellationToken cancellationToken = default);
+    Task<AuthLoginResult> RefreshTokenAsync(string refreshToken, string? cookie, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Needs both the access token and the cookie of the signed-in session.
     /// </summary>
-    Task<PublicUser> GetUserDetailAsync(string userId, string accessToken, string cookie, CancellationToken cancellationToken = default);
+    Task<PublicUser> GetUserDetailAsync(string userId, string accessToken, string? cookie, CancellationToken cancellationToken = default);
 
-    Task LogoutAsync(string accessToken, string cookie, CancellationToken cancellationToken = default);
+    Task LogoutAsync(string accessToken, string? cookie, CancellationToken cancellationToken = default);
 }

@@ -11,13 +11,16 @@ public interface IUserSessionService
 {
     event EventHandler? SessionChanged;
 
+    /// <summary>
+    /// AuthSession.Empty while no user is signed in.
+    /// </summary>
     AuthSession CurrentSession { get; }
 
     bool IsBusy { get; }
 
     /// <summary>
-    /// Restores the signed-in user from the device store; calling it again after it has finished
-    /// does nothing.
+    /// Restores the signed-in user from the device store; expected to run before the other
+    /// members. Calling it again after it has finished does nothing.
     /// </summary>
     Task InitializeAsync(CancellationToken cancellationToken = default);
 
@@ -29,6 +32,9 @@ public interface IUserSessionService
 
     Task<SendPhoneLoginCodeResult> SendPhoneRegisterCodeAsync(string phoneNumber, CancellationToken cancellationToken = default);
 
+    /// <summary>
+    /// The phone number and code are optional, as is the invite code.
+    /// </summary>
     Task<AuthSession> RegisterAsync(
         string email,
         string password,
@@ -38,6 +44,9 @@ public interface IUserSessionService
         string? inviteCode = null,
         CancellationToken cancellationToken = default);
 
+    /// <summary>
+    /// Starts a QR login; the returned data is then polled through GetQrLoginSessionAsync.
+    /// </summary>
     Task<QrLoginSessionCreatedResult> CreateQrLoginSessionAsync(
         string clientType,
         string? deviceName = null,
@@ -45,8 +54,8 @@ public interface IUserSessionService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Polls a QR login; when the status carries a login result, the session is completed and
-    /// stored before returning.
+    /// Polls a QR login with the session id and poll token from the created session; when the
+    /// status carries a login result, the session is completed and stored before returning.
     /// </summary>
     Task<QrLoginSessionStatusResult> GetQrLoginSessionAsync(
         string sessionId,

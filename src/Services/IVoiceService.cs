@@ -15,7 +15,10 @@ public interface IVoiceService
         string channelId,
         CancellationToken cancellationToken = default);
 
-    Task<VoiceChannelDetail> GetCurrentChannelAsync(
+    /// <summary>
+    /// Null while the user is in no channel.
+    /// </summary>
+    Task<VoiceChannelDetail?> GetCurrentChannelAsync(
         CancellationToken cancellationToken = default);
 
     /// <summary>

@@ -64,6 +64,9 @@ public interface IImService
 /// </summary>
 public interface IMediaUrlResolver
 {
-    Uri Resolve(string value);
-    string NormalizeLegacyImSubmissionUrl(string value);
+    /// <summary>
+    /// Null for a blank or unreadable value.
+    /// </summary>
+    Uri? Resolve(string? value);
+    string NormalizeLegacyImSubmissionUrl(string? value);
 }

@@ -1,0 +1,3 @@
+namespace Rennofen.WinUI.Models;
+
+public sealed record ImPanelTabItem(ImPanelTab Tab, string Title);
