@@ -1,0 +1,45 @@
+using System.Security.Claims;
+
+namespace Rennofen.Server;
+
+/// <summary>
+/// Builds the replacement backend: the state seeded from seed.json, bearer/cookie authentication
+/// and every endpoint and hub the client calls. The tests build the same app in-process.
+/// </summary>
+public static class ServerApp
+{
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        if (string.IsNullOrWhiteSpace(builder.Configuration["urls"]))
+        {
+            builder.WebHost.UseUrls("http://127.0.0.1:5080");
+        }
+
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var home = Path.GetDirectoryName(typeof(ServerApp).Assembly.Location)!;
+        builder.Services.AddSingleton(ServerState.Load(home));
+
+        var app = builder.Build();
+        var state = app.Services.GetRequiredService<ServerState>();
+        app.Use(async (context, next) =>
+        {
+            // A valid bearer token (header, or access_token in the query for hubs) or session
+            // cookie signs the request in; anything else leaves it anonymous.
+            var header = context.Request.Headers.Authorization.ToString();
+            var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+                ? header["Bearer ".Length..].Trim()
+                : context.Request.Query["access_token"].ToString();
+            if (state.Authenticate(token, context.Request.Cookies[ServerState.SessionCookieName]) is { } session)
+            {
+                context.User = new ClaimsPrincipal(new ClaimsIdentity(
+                    [new Claim(ClaimTypes.NameIdentifier, session.UserId.ToString()), new Claim("sid", session.Id)], "Bearer"));
+            }
+
+            await next();
+        });
+
+        AuthEndpoints.Map(app, state);
+        return app;
+    }
+}
