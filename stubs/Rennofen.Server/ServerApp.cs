@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using Microsoft.Extensions.FileProviders;
 
 namespace Rennofen.Server;
 
@@ -39,7 +40,16 @@ public static class ServerApp
             await next();
         });
 
+        // Media files are public: images, avatars, videos and the installer load without a token.
+        app.UseStaticFiles(new StaticFileOptions
+        {
+            FileProvider = new PhysicalFileProvider(state.MediaRoot),
+            RequestPath = "/media",
+            ServeUnknownFileTypes = true
+        });
         AuthEndpoints.Map(app, state);
+        ContentEndpoints.Map(app, state);
+        ReleaseEndpoints.Map(app, state);
         return app;
     }
 }

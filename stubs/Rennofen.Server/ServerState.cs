@@ -41,6 +41,11 @@ public sealed partial class ServerState
         var seed = JsonSerializer.Deserialize<Seed>(File.ReadAllText(Path.Combine(home, "seed.json")), Json)!;
         var state = new ServerState { MediaRoot = Path.Combine(home, "media") };
         state.Users.AddRange(seed.Users);
+        state.Contents.AddRange(seed.Contents);
+        state.Comments.AddRange(seed.Comments);
+        state.Favorites.UnionWith(seed.Favorites.Select(item => (item.UserId, item.ContentId)));
+        state.Notifications.AddRange(seed.Notifications);
+        state.Release = seed.Release;
         return state;
     }
 
@@ -79,7 +84,15 @@ public sealed partial class ServerState
 
     public static string NewSecret() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
 
-    private sealed record Seed(List<UserAccount> Users);
+    private sealed record Seed(
+        List<UserAccount> Users,
+        List<ContentItem> Contents,
+        List<ContentComment> Comments,
+        List<FavoriteSeed> Favorites,
+        List<Notification> Notifications,
+        ClientRelease? Release);
+
+    private sealed record FavoriteSeed(Guid UserId, string ContentId);
 }
 
 public sealed class UserAccount

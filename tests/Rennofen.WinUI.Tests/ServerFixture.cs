@@ -89,5 +89,9 @@ public sealed class Client
 
     public UserSessionService Session { get; }
 
+    public ContentFeedService Content => new(Api, Store, Media);
+
+    public NotificationService Notifications => new(Api, Store);
+
     public string UserId => Session.CurrentSession.User!.Id;
 }

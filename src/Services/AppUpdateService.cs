@@ -1,0 +1,82 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using Rennofen.WinUI.Models;
+
+namespace Rennofen.WinUI.Services;
+
+/// <summary>
+/// Compares the running version with the server's latest Windows release, and downloads, checks
+/// and starts its installer.
+/// </summary>
+public sealed class AppUpdateService(IRennofenApiClient apiClient, IMediaUrlResolver mediaUrlResolver) : IAppUpdateService
+{
+    /// <summary>
+    /// The app assembly's version as major.minor.build, e.g. "1.0.0".
+    /// </summary>
+    public string CurrentVersion { get; } = typeof(AppUpdateService).Assembly.GetName().Version is { } version
+        ? $"{version.Major}.{version.Minor}.{Math.Max(version.Build, 0)}"
+        : "1.0.0";
+
+    public async Task<AppUpdateInfo?> CheckAsync(CancellationToken cancellationToken = default)
+    {
+        var envelope = await RennofenHttp.SendAsync(
+            RennofenHttp.Create(HttpMethod.Get, apiClient.Resolve(
+                $"/api/app/client-release/latest?platform=windows&client=winui&currentVersion={Uri.EscapeDataString(CurrentVersion)}")),
+            cancellationToken).ConfigureAwait(false);
+        var data = envelope.Data;
+        var latest = ImJsonReader.ReadString(data, string.Empty, "latestVersion");
+        if (!Version.TryParse(latest, out var latestVersion) || latestVersion <= Version.Parse(CurrentVersion))
+        {
+            return null;
+        }
+
+        return new AppUpdateInfo(
+            latest,
+            ImJsonReader.ReadBool(data, "mandatory"),
+            mediaUrlResolver.Resolve(ImJsonReader.ReadString(data, string.Empty, "downloadUrl"))?.AbsoluteUri ?? string.Empty,
+            ImJsonReader.ReadString(data, string.Empty, "sha256"));
+    }
+
+    /// <summary>
+    /// The installer goes to a temporary folder and is started only when its SHA-256 matches the
+    /// release's; a mismatching download is deleted.
+    /// </summary>
+    public async Task StartInstallAsync(AppUpdateInfo update, CancellationToken cancellationToken = default)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "RennoFen", "updates");
+        var installerPath = Path.Combine(folder, $"RennofenSetup-{update.LatestVersion}.exe");
+        try
+        {
+            Directory.CreateDirectory(folder);
+            using var response = await RennofenHttp.Client.GetAsync(update.DownloadUrl, cancellationToken).ConfigureAwait(false);
+            response.EnsureSuccessStatusCode();
+            await using var file = File.Create(installerPath);
+            await response.Content.CopyToAsync(file, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            throw new RennofenApiException("更新包下载失败，请检查网络后重试。");
+        }
+
+        string hash;
+        await using (var installer = File.OpenRead(installerPath))
+        {
+            hash = Convert.ToHexString(await SHA256.HashDataAsync(installer, cancellationToken).ConfigureAwait(false));
+        }
+
+        if (!string.Equals(hash, update.Sha256, StringComparison.OrdinalIgnoreCase))
+        {
+            File.Delete(installerPath);
+            throw new RennofenApiException("更新包校验失败，已取消安装。");
+        }
+
+        try
+        {
+            Process.Start(new ProcessStartInfo(installerPath) { UseShellExecute = true });
+        }
+        catch (Exception)
+        {
+            throw new RennofenApiException("无法启动安装程序，请稍后重试。");
+        }
+    }
+}
