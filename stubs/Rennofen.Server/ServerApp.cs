@@ -20,6 +20,7 @@ public static class ServerApp
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var home = Path.GetDirectoryName(typeof(ServerApp).Assembly.Location)!;
         builder.Services.AddSingleton(ServerState.Load(home));
+        builder.Services.AddSignalR();
 
         var app = builder.Build();
         var state = app.Services.GetRequiredService<ServerState>();
@@ -36,6 +37,11 @@ public static class ServerApp
                 context.User = new ClaimsPrincipal(new ClaimsIdentity(
                     [new Claim(ClaimTypes.NameIdentifier, session.UserId.ToString()), new Claim("sid", session.Id)], "Bearer"));
             }
+            else if (context.Request.Path.StartsWithSegments("/chat-hub"))
+            {
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                return;
+            }
 
             await next();
         });
@@ -50,6 +56,8 @@ public static class ServerApp
         AuthEndpoints.Map(app, state);
         ContentEndpoints.Map(app, state);
         ReleaseEndpoints.Map(app, state);
+        ImEndpoints.Map(app, state);
+        app.MapHub<ChatHub>("/chat-hub");
         return app;
     }
 }

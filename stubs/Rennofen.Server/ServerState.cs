@@ -46,6 +46,16 @@ public sealed partial class ServerState
         state.Favorites.UnionWith(seed.Favorites.Select(item => (item.UserId, item.ContentId)));
         state.Notifications.AddRange(seed.Notifications);
         state.Release = seed.Release;
+        state.Friendships.AddRange(seed.Friendships);
+        state.Groups.AddRange(seed.Groups);
+        state.Conversations.AddRange(seed.Conversations);
+        state.Messages.AddRange(seed.Messages);
+        state.StickerPacks.AddRange(seed.StickerPacks);
+        foreach (var (userId, stickers) in seed.CustomStickers)
+        {
+            state.CustomStickers[userId] = stickers;
+        }
+
         return state;
     }
 
@@ -90,7 +100,13 @@ public sealed partial class ServerState
         List<ContentComment> Comments,
         List<FavoriteSeed> Favorites,
         List<Notification> Notifications,
-        ClientRelease? Release);
+        ClientRelease? Release,
+        List<Friendship> Friendships,
+        List<ChatGroup> Groups,
+        List<PrivateConversation> Conversations,
+        List<ChatMessage> Messages,
+        List<StickerPack> StickerPacks,
+        Dictionary<Guid, List<Sticker>> CustomStickers);
 
     private sealed record FavoriteSeed(Guid UserId, string ContentId);
 }

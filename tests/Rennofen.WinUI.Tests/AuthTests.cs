@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using Rennofen.WinUI.Services;
 
 namespace Rennofen.WinUI.Tests;
@@ -61,9 +60,9 @@ public class AuthTests(ServerFixture server)
         Assert.Equal("pending", pending.Status);
 
         var phoneLogin = await new AuthApiClient(desktop.Api).LoginAsync(ServerFixture.YimingEmail, ServerFixture.Password);
-        await PhoneAsync(phoneLogin.AccessToken, created.SessionId, "scan");
+        await server.PhoneAsync(phoneLogin.AccessToken, $"api/app/auth/qr-login/sessions/{created.SessionId}/scan");
         Assert.Equal("scanned", (await desktop.Session.GetQrLoginSessionAsync(created.SessionId, created.PollToken)).Status);
-        await PhoneAsync(phoneLogin.AccessToken, created.SessionId, "confirm");
+        await server.PhoneAsync(phoneLogin.AccessToken, $"api/app/auth/qr-login/sessions/{created.SessionId}/confirm");
 
         var confirmed = await desktop.Session.GetQrLoginSessionAsync(created.SessionId, created.PollToken);
 
@@ -114,13 +113,5 @@ public class AuthTests(ServerFixture server)
         Assert.False(restarted.CurrentSession.IsLoggedIn);
         Assert.Null(await client.Store.ReadAccessTokenAsync());
         Assert.Null(await client.Store.ReadCachedUserJsonAsync());
-    }
-
-    private async Task PhoneAsync(string accessToken, string sessionId, string action)
-    {
-        using var request = new HttpRequestMessage(HttpMethod.Post, $"api/app/auth/qr-login/sessions/{sessionId}/{action}");
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-        using var response = await server.Phone.SendAsync(request);
-        Assert.Contains("\"code\":200", await response.Content.ReadAsStringAsync());
     }
 }

@@ -1,3 +1,5 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Rennofen.Server;
@@ -20,6 +22,7 @@ public sealed class ServerFixture : IAsyncLifetime
     public const string Password = "Rennofen2026";
     public const string XiaomanEmail = "xiaoman@rennofen.dev";
     public const string YimingEmail = "yiming@rennofen.dev";
+    public const string AdminEmail = "admin@rennofen.dev";
 
     private WebApplication? _app;
 
@@ -32,6 +35,15 @@ public sealed class ServerFixture : IAsyncLifetime
     /// </summary>
     public HttpClient Phone { get; private set; } = null!;
 
+    /// <summary>
+    /// Two seeded users with IM services. ImService sets its shared HttpClient's timeout when it
+    /// is built, which HttpClient refuses once a request has gone out, so these are the only ones
+    /// and are built before any IM call, as the app's single instance is.
+    /// </summary>
+    public Client Xiaoman { get; private set; } = null!;
+
+    public Client Yiming { get; private set; } = null!;
+
     public async Task InitializeAsync()
     {
         _app = ServerApp.Build(["--urls", "http://127.0.0.1:0"]);
@@ -39,6 +51,10 @@ public sealed class ServerFixture : IAsyncLifetime
         BaseUrl = new Uri(_app.Urls.First() + "/");
         Environment.SetEnvironmentVariable(RennofenClientOptions.BaseUrlVariable, BaseUrl.AbsoluteUri);
         Phone = new HttpClient { BaseAddress = BaseUrl };
+        Xiaoman = new Client(new SecureSessionStore(), withIm: true);
+        Yiming = new Client(new SecureSessionStore(), withIm: true);
+        await Xiaoman.Session.LoginAsync(XiaomanEmail, Password);
+        await Yiming.Session.LoginAsync(YimingEmail, Password);
     }
 
     public async Task DisposeAsync()
@@ -66,18 +82,37 @@ public sealed class ServerFixture : IAsyncLifetime
         await client.Session.LoginAsync(email, Password);
         return client;
     }
+
+    /// <summary>
+    /// A call of the other user's phone, which this client has no code for.
+    /// </summary>
+    public async Task<string> PhoneAsync(string? accessToken, string path, object? body = null)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, path.TrimStart('/'))
+        {
+            Content = body is null ? null : JsonContent.Create(body)
+        };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+        using var response = await Phone.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.Contains("\"code\":200", text);
+        return text;
+    }
 }
 
 public sealed class Client
 {
-    public Client(SecureSessionStore store)
+    public Client(SecureSessionStore store, bool withIm = false)
     {
         Store = store;
         Api = new RennofenApiClient(new RennofenClientOptions());
         Media = new MediaUrlResolver(Api);
         Auth = new AuthApiClient(Api);
         Session = new UserSessionService(Auth, Store);
+        Im = withIm ? new ImService(Api, Store, Media) : null;
     }
+
+    public ImService? Im { get; }
 
     public RennofenApiClient Api { get; }
 
