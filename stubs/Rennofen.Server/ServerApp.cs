@@ -37,7 +37,7 @@ public static class ServerApp
                 context.User = new ClaimsPrincipal(new ClaimsIdentity(
                     [new Claim(ClaimTypes.NameIdentifier, session.UserId.ToString()), new Claim("sid", session.Id)], "Bearer"));
             }
-            else if (context.Request.Path.StartsWithSegments("/chat-hub"))
+            else if (context.Request.Path.StartsWithSegments("/chat-hub") || context.Request.Path.StartsWithSegments("/voice-hub"))
             {
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
@@ -58,6 +58,8 @@ public static class ServerApp
         ReleaseEndpoints.Map(app, state);
         ImEndpoints.Map(app, state);
         app.MapHub<ChatHub>("/chat-hub");
+        VoiceEndpoints.Map(app, state);
+        app.MapHub<VoiceHub>("/voice-hub");
         return app;
     }
 }

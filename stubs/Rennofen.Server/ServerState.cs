@@ -51,6 +51,7 @@ public sealed partial class ServerState
         state.Conversations.AddRange(seed.Conversations);
         state.Messages.AddRange(seed.Messages);
         state.StickerPacks.AddRange(seed.StickerPacks);
+        state.VoiceChannels.AddRange(seed.VoiceChannels);
         foreach (var (userId, stickers) in seed.CustomStickers)
         {
             state.CustomStickers[userId] = stickers;
@@ -106,7 +107,8 @@ public sealed partial class ServerState
         List<PrivateConversation> Conversations,
         List<ChatMessage> Messages,
         List<StickerPack> StickerPacks,
-        Dictionary<Guid, List<Sticker>> CustomStickers);
+        Dictionary<Guid, List<Sticker>> CustomStickers,
+        List<VoiceChannel> VoiceChannels);
 
     private sealed record FavoriteSeed(Guid UserId, string ContentId);
 }

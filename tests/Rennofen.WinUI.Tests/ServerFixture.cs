@@ -128,5 +128,7 @@ public sealed class Client
 
     public NotificationService Notifications => new(Api, Store);
 
+    public VoiceService Voice => new(Api, Store);
+
     public string UserId => Session.CurrentSession.User!.Id;
 }
