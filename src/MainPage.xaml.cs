@@ -101,6 +101,26 @@ public sealed partial class MainPage : Page
             ? viewModel?.DisplayName ?? "已登录"
             : "未登录";
         AppMenuStateText.Text = isLoggedIn ? "账号与应用操作" : "登录后可使用账号操作";
+        LoginMenuItemButton.Visibility = isLoggedIn ? Visibility.Collapsed : Visibility.Visible;
+        LoginMenuItemButton.IsEnabled = viewModel?.OpenLoginCommand.CanExecute(null) == true;
+        ThemeMenuItemIcon.Glyph = viewModel?.ThemeIcon ?? "\uE706";
+        ThemeMenuItemText.Text = viewModel?.ThemeName ?? "日间模式";
+    }
+
+    private void OnLoginMenuItemClick(object sender, RoutedEventArgs e) => RunMenuCommand(ViewModel?.OpenLoginCommand);
+
+    private void OnThemeMenuItemClick(object sender, RoutedEventArgs e) => RunMenuCommand(ViewModel?.ToggleThemeCommand);
+
+    private void OnSettingsMenuItemClick(object sender, RoutedEventArgs e) => RunMenuCommand(ViewModel?.SettingsCommand);
+
+    private void RunMenuCommand(RelayCommand? command)
+    {
+        if (command?.CanExecute(null) == true)
+        {
+            command.Execute(null);
+        }
+
+        AppMenuFlyout.Hide();
     }
 
     private void OnLogoutMenuItemClick(object sender, RoutedEventArgs e)
