@@ -5,7 +5,7 @@ namespace Rennofen.WinUI.Controls
     public sealed partial class NotificationsView : UserControl
     {
         /// <summary>
-        /// The list binds to DataContext, so set it to a NotificationItem collection.
+        /// Lists the inherited MainViewModel's Notifications; an item opens through its command.
         /// </summary>
         public NotificationsView()
         {

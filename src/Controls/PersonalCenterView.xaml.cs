@@ -5,7 +5,8 @@ namespace Rennofen.WinUI.Controls
     public sealed partial class PersonalCenterView : UserControl
     {
         /// <summary>
-        /// Items come from DataContext, which must hold a TimelineItem collection.
+        /// Shows the inherited MainViewModel's browsing history, favourites and local cache; an item
+        /// opens its detail window.
         /// </summary>
         public PersonalCenterView()
         {

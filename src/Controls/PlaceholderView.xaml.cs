@@ -5,7 +5,7 @@ namespace Rennofen.WinUI.Controls
     public sealed partial class PlaceholderView : UserControl
     {
         /// <summary>
-        /// Shows only an empty Grid, with no bindings or content.
+        /// Shows the selected navigation item's title and subtitle, for sections with no view yet.
         /// </summary>
         public PlaceholderView()
         {

@@ -5,7 +5,7 @@ namespace Rennofen.WinUI.Controls
     public sealed partial class PrivateConversationPanel : UserControl
     {
         /// <summary>
-        /// Its markup is an empty Grid, so it shows nothing.
+        /// The open private chat: its messages, composer and voice call.
         /// </summary>
         public PrivateConversationPanel()
         {
