@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
         InitializeComponent();
         _viewModel = viewModel;
         _services = services;
-        AppWindow.SetIcon("Assets/AppIcon.ico");
+        AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.ico"));
         MainPageHost.ViewModel = viewModel;
         Activated += OnActivated;
         Closed += OnClosed;

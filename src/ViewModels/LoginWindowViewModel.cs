@@ -1054,10 +1054,18 @@ public sealed class LoginWindowViewModel : ObservableObject, IDisposable
         // _isQrMode must be cleared before the setter runs. Otherwise the IsPhoneMode getter still
         // reports false during the notifications the setter raises.
         IsPhoneMode = phoneMode;
-        // If _isPhoneMode already equals phoneMode, the setter raises nothing. These two
-        // notifications make sure leaving QR mode still updates the view.
+        // If _isPhoneMode already equals phoneMode, the setter raises nothing. The mode flags and
+        // titles are raised as UseQrLogin raises them, and the commands re-queried, so leaving QR
+        // mode still updates the view.
         RaisePropertyChanged(nameof(IsQrMode));
+        RaisePropertyChanged(nameof(IsPhoneMode));
+        RaisePropertyChanged(nameof(IsPasswordMode));
         RaisePropertyChanged(nameof(ShowLoginSubmitButton));
+        RaisePropertyChanged(nameof(LoginTitle));
+        RaisePropertyChanged(nameof(LoginSubtitle));
+        RaisePropertyChanged(nameof(PanelTitle));
+        RaisePropertyChanged(nameof(PanelSubtitle));
+        RefreshCommands();
     }
 
     private async void UseQrLogin()

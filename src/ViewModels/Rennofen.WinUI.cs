@@ -1084,9 +1084,9 @@ namespace Rennofen.WinUI.ViewModels
         await this._browsingCenterCacheService.SaveFavoriteSnapshotsAsync(this.CurrentBrowsingOwnerId, (IEnumerable<TimelineItem>) list, new CancellationToken());
         // Saving favourites or history reloads the personal centre only when it is showing;
         // otherwise it is marked for reload on the next visit.
+        this._personalCenterLoaded = false;
         if (!this.IsPersonalCenterSelected)
           return;
-        this._personalCenterLoaded = false;
         await this.LoadPersonalCenterAsync(true);
       }
       catch
@@ -1099,9 +1099,9 @@ namespace Rennofen.WinUI.ViewModels
       try
       {
         await this._browsingCenterCacheService.SaveHistoryItemAsync(this.CurrentBrowsingOwnerId, item);
+        this._personalCenterLoaded = false;
         if (!this.IsPersonalCenterSelected)
           return;
-        this._personalCenterLoaded = false;
         await this.LoadPersonalCenterAsync(true);
       }
       catch
