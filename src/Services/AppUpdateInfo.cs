@@ -4,9 +4,7 @@ namespace Rennofen.WinUI.Services;
 /// <param name="LatestVersion">最新版本号，形如 1.2.3。</param>
 /// <param name="Mandatory">是否必须更新。</param>
 /// <param name="DownloadUrl">安装包下载地址。</param>
-/// <param name="Sha256">安装包的 SHA-256 十六进制摘要。</param>
 public sealed record AppUpdateInfo(
     string LatestVersion,
     bool Mandatory,
-    string DownloadUrl,
-    string Sha256);
+    string DownloadUrl);

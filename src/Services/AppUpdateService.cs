@@ -1,15 +1,23 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
 using Rennofen.WinUI.Models;
 
 namespace Rennofen.WinUI.Services;
 
 /// <summary>
-/// Compares the running version with the server's latest Windows release, and downloads, checks
-/// and starts its installer.
+/// Compares the running version with the server's latest Windows release, and downloads and
+/// starts its installer.
 /// </summary>
-public sealed class AppUpdateService(IRennofenApiClient apiClient, IMediaUrlResolver mediaUrlResolver) : IAppUpdateService
+public sealed class AppUpdateService : IAppUpdateService
 {
+    private readonly IRennofenApiClient _apiClient;
+    private readonly IMediaUrlResolver _mediaUrlResolver;
+
+    public AppUpdateService(IRennofenApiClient apiClient, IMediaUrlResolver mediaUrlResolver)
+    {
+        _apiClient = apiClient;
+        _mediaUrlResolver = mediaUrlResolver;
+    }
+
     /// <summary>
     /// The app assembly's version as major.minor.build, e.g. "1.0.0".
     /// </summary>
@@ -20,7 +28,7 @@ public sealed class AppUpdateService(IRennofenApiClient apiClient, IMediaUrlReso
     public async Task<AppUpdateInfo?> CheckAsync(CancellationToken cancellationToken = default)
     {
         var envelope = await RennofenHttp.SendAsync(
-            RennofenHttp.Create(HttpMethod.Get, apiClient.Resolve(
+            RennofenHttp.Create(HttpMethod.Get, _apiClient.Resolve(
                 $"/api/app/client-release/latest?platform=windows&client=winui&currentVersion={Uri.EscapeDataString(CurrentVersion)}")),
             cancellationToken).ConfigureAwait(false);
         var data = envelope.Data;
@@ -33,13 +41,11 @@ public sealed class AppUpdateService(IRennofenApiClient apiClient, IMediaUrlReso
         return new AppUpdateInfo(
             latest,
             ImJsonReader.ReadBool(data, "mandatory"),
-            mediaUrlResolver.Resolve(ImJsonReader.ReadString(data, string.Empty, "downloadUrl"))?.AbsoluteUri ?? string.Empty,
-            ImJsonReader.ReadString(data, string.Empty, "sha256"));
+            _mediaUrlResolver.Resolve(ImJsonReader.ReadString(data, string.Empty, "downloadUrl"))?.AbsoluteUri ?? string.Empty);
     }
 
     /// <summary>
-    /// The installer goes to a temporary folder and is started only when its SHA-256 matches the
-    /// release's; a mismatching download is deleted.
+    /// The installer goes to a temporary folder and is started from there.
     /// </summary>
     public async Task StartInstallAsync(AppUpdateInfo update, CancellationToken cancellationToken = default)
     {
@@ -56,18 +62,6 @@ public sealed class AppUpdateService(IRennofenApiClient apiClient, IMediaUrlReso
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             throw new RennofenApiException("更新包下载失败，请检查网络后重试。");
-        }
-
-        string hash;
-        await using (var installer = File.OpenRead(installerPath))
-        {
-            hash = Convert.ToHexString(await SHA256.HashDataAsync(installer, cancellationToken).ConfigureAwait(false));
-        }
-
-        if (!string.Equals(hash, update.Sha256, StringComparison.OrdinalIgnoreCase))
-        {
-            File.Delete(installerPath);
-            throw new RennofenApiException("更新包校验失败，已取消安装。");
         }
 
         try

@@ -7,8 +7,15 @@ namespace Rennofen.WinUI.Services;
 /// The auth and user calls of the User area. Login results carry the session cookie that came
 /// with their response.
 /// </summary>
-public sealed class AuthApiClient(IRennofenApiClient apiClient) : IAuthApiClient
+public sealed class AuthApiClient : IAuthApiClient
 {
+    private readonly IRennofenApiClient _apiClient;
+
+    public AuthApiClient(IRennofenApiClient apiClient)
+    {
+        _apiClient = apiClient;
+    }
+
     public async Task<AuthLoginResult> LoginAsync(string username, string password, CancellationToken cancellationToken = default)
         => ReadLoginResult(await PostAsync("/api/app/auth/login", new { username, password }, cancellationToken).ConfigureAwait(false));
 
@@ -38,7 +45,7 @@ public sealed class AuthApiClient(IRennofenApiClient apiClient) : IAuthApiClient
     public async Task<QrLoginSessionStatusResult> GetQrLoginSessionAsync(string sessionId, string pollToken, CancellationToken cancellationToken = default)
     {
         var envelope = await RennofenHttp.SendAsync(
-            RennofenHttp.Create(HttpMethod.Get, apiClient.Resolve(
+            RennofenHttp.Create(HttpMethod.Get, _apiClient.Resolve(
                 $"/api/app/auth/qr-login/sessions/{Uri.EscapeDataString(sessionId)}?pollToken={Uri.EscapeDataString(pollToken)}")),
             cancellationToken).ConfigureAwait(false);
         var data = envelope.Data;
@@ -52,29 +59,29 @@ public sealed class AuthApiClient(IRennofenApiClient apiClient) : IAuthApiClient
                 : null);
     }
 
-    public async Task<AuthLoginResult> RefreshTokenAsync(string refreshToken, string? cookie, CancellationToken cancellationToken = default)
+    public async Task<AuthLoginResult> RefreshTokenAsync(string refreshToken, string cookie, CancellationToken cancellationToken = default)
     {
-        var request = RennofenHttp.Create(HttpMethod.Post, apiClient.Resolve("/api/app/auth/refresh"), new { refreshToken });
+        var request = RennofenHttp.Create(HttpMethod.Post, _apiClient.Resolve("/api/app/auth/refresh"), new { refreshToken });
         RennofenHttp.AddSession(request, null, cookie);
         return ReadLoginResult(await RennofenHttp.SendAsync(request, cancellationToken).ConfigureAwait(false));
     }
 
-    public async Task<PublicUser> GetUserDetailAsync(string userId, string accessToken, string? cookie, CancellationToken cancellationToken = default)
+    public async Task<PublicUser> GetUserDetailAsync(string userId, string accessToken, string cookie, CancellationToken cancellationToken = default)
     {
-        var request = RennofenHttp.Create(HttpMethod.Get, apiClient.Resolve("/api/app/user/" + Uri.EscapeDataString(userId)));
+        var request = RennofenHttp.Create(HttpMethod.Get, _apiClient.Resolve("/api/app/user/" + Uri.EscapeDataString(userId)));
         RennofenHttp.AddSession(request, accessToken, cookie);
         return PublicUser.FromJson((await RennofenHttp.SendAsync(request, cancellationToken).ConfigureAwait(false)).Data);
     }
 
-    public async Task LogoutAsync(string accessToken, string? cookie, CancellationToken cancellationToken = default)
+    public async Task LogoutAsync(string accessToken, string cookie, CancellationToken cancellationToken = default)
     {
-        var request = RennofenHttp.Create(HttpMethod.Post, apiClient.Resolve("/api/app/auth/logout"));
+        var request = RennofenHttp.Create(HttpMethod.Post, _apiClient.Resolve("/api/app/auth/logout"));
         RennofenHttp.AddSession(request, accessToken, cookie);
         await RennofenHttp.SendAsync(request, cancellationToken).ConfigureAwait(false);
     }
 
     private Task<ApiEnvelope> PostAsync(string path, object body, CancellationToken cancellationToken)
-        => RennofenHttp.SendAsync(RennofenHttp.Create(HttpMethod.Post, apiClient.Resolve(path), body), cancellationToken);
+        => RennofenHttp.SendAsync(RennofenHttp.Create(HttpMethod.Post, _apiClient.Resolve(path), body), cancellationToken);
 
     /// <summary>
     /// A blank user id becomes null so the caller falls back to the token's subject.
@@ -82,7 +89,7 @@ public sealed class AuthApiClient(IRennofenApiClient apiClient) : IAuthApiClient
     private static AuthLoginResult ReadLoginResult(ApiEnvelope envelope)
     {
         var data = envelope.Data;
-        var accessToken = ImJsonReader.ReadString(data, string.Empty, "accessToken", "access_token");
+        var accessToken = ImJsonReader.ReadString(data, string.Empty, "accessToken");
         if (string.IsNullOrWhiteSpace(accessToken))
         {
             throw new RennofenApiException("登录失败，服务器未返回令牌。");
@@ -91,7 +98,7 @@ public sealed class AuthApiClient(IRennofenApiClient apiClient) : IAuthApiClient
         var userId = ImJsonReader.ReadString(data, string.Empty, "userId");
         return new AuthLoginResult(
             accessToken,
-            ImJsonReader.ReadString(data, string.Empty, "refreshToken", "refresh_token"),
+            ImJsonReader.ReadString(data, string.Empty, "refreshToken"),
             string.IsNullOrWhiteSpace(userId) ? null : userId,
             envelope.SessionCookie);
     }

@@ -21,9 +21,9 @@ public sealed record RegisterAccountRequest(
     string Email,
     string Password,
     string Nickname,
-    string? PhoneNumber,
-    string? PhoneCode,
-    string? InviteCode)
+    string PhoneNumber,
+    string PhoneCode,
+    string InviteCode)
 {
 }
 

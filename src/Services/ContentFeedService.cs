@@ -8,11 +8,22 @@ namespace Rennofen.WinUI.Services;
 /// session is stored and anonymous otherwise; posting a comment needs a session. Media URLs come
 /// back absolute.
 /// </summary>
-public sealed class ContentFeedService(
-    IRennofenApiClient apiClient,
-    ISecureSessionStore sessionStore,
-    IMediaUrlResolver mediaUrlResolver) : IContentFeedService
+public sealed class ContentFeedService : IContentFeedService
 {
+    private readonly IRennofenApiClient _apiClient;
+    private readonly ISecureSessionStore _sessionStore;
+    private readonly IMediaUrlResolver _mediaUrlResolver;
+
+    public ContentFeedService(
+        IRennofenApiClient apiClient,
+        ISecureSessionStore sessionStore,
+        IMediaUrlResolver mediaUrlResolver)
+    {
+        _apiClient = apiClient;
+        _sessionStore = sessionStore;
+        _mediaUrlResolver = mediaUrlResolver;
+    }
+
     public async Task<TimelinePage> GetFeedAsync(ContentFeedFilter filter, string query, int page, int pageSize, CancellationToken cancellationToken = default)
     {
         var data = await SendAsync(
@@ -63,8 +74,8 @@ public sealed class ContentFeedService(
 
     private async Task<JsonElement> SendAsync(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
     {
-        var request = RennofenHttp.Create(method, apiClient.Resolve(path, RennofenApiArea.Content), body);
-        await RennofenHttp.AddSessionAsync(request, sessionStore, required: method != HttpMethod.Get).ConfigureAwait(false);
+        var request = RennofenHttp.Create(method, _apiClient.Resolve(path, RennofenApiArea.Content), body);
+        await RennofenHttp.AddSessionAsync(request, _sessionStore, required: method != HttpMethod.Get).ConfigureAwait(false);
         return (await RennofenHttp.SendAsync(request, cancellationToken).ConfigureAwait(false)).Data;
     }
 
@@ -129,5 +140,5 @@ public sealed class ContentFeedService(
             ? values.Where(value => value.ValueKind == JsonValueKind.String).Select(value => value.GetString()!).ToList()
             : [];
 
-    private string ResolveMedia(string value) => mediaUrlResolver.Resolve(value)?.AbsoluteUri ?? string.Empty;
+    private string ResolveMedia(string value) => _mediaUrlResolver.Resolve(value)?.AbsoluteUri ?? string.Empty;
 }

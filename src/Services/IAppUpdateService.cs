@@ -10,10 +10,7 @@ public interface IAppUpdateService
 {
     string CurrentVersion { get; }
 
-    /// <summary>
-    /// Null when the running version is the latest.
-    /// </summary>
-    Task<AppUpdateInfo?> CheckAsync(CancellationToken cancellationToken = default);
+    Task<AppUpdateInfo> CheckAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Takes the AppUpdateInfo returned by CheckAsync as the update to install.

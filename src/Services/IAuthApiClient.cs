@@ -35,12 +35,12 @@ public interface IAuthApiClient
     /// Exchanges a refresh token, sent with the session cookie when one is stored, for a new login
     /// result.
     /// </summary>
-    Task<AuthLoginResult> RefreshTokenAsync(string refreshToken, string? cookie, CancellationToken cancellationToken = default);
+    Task<AuthLoginResult> RefreshTokenAsync(string refreshToken, string cookie, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Needs both the access token and the cookie of the signed-in session.
     /// </summary>
-    Task<PublicUser> GetUserDetailAsync(string userId, string accessToken, string? cookie, CancellationToken cancellationToken = default);
+    Task<PublicUser> GetUserDetailAsync(string userId, string accessToken, string cookie, CancellationToken cancellationToken = default);
 
-    Task LogoutAsync(string accessToken, string? cookie, CancellationToken cancellationToken = default);
+    Task LogoutAsync(string accessToken, string cookie, CancellationToken cancellationToken = default);
 }

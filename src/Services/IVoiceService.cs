@@ -15,10 +15,7 @@ public interface IVoiceService
         string channelId,
         CancellationToken cancellationToken = default);
 
-    /// <summary>
-    /// Null while the user is in no channel.
-    /// </summary>
-    Task<VoiceChannelDetail?> GetCurrentChannelAsync(
+    Task<VoiceChannelDetail> GetCurrentChannelAsync(
         CancellationToken cancellationToken = default);
 
     /// <summary>

@@ -64,9 +64,6 @@ public interface IImService
 /// </summary>
 public interface IMediaUrlResolver
 {
-    /// <summary>
-    /// Null for a blank or unreadable value.
-    /// </summary>
-    Uri? Resolve(string? value);
-    string NormalizeLegacyImSubmissionUrl(string? value);
+    Uri Resolve(string value);
+    string NormalizeLegacyImSubmissionUrl(string value);
 }

@@ -1,7 +1,14 @@
 namespace Rennofen.WinUI.Services;
 
-public sealed class MediaUrlResolver(IRennofenApiClient apiClient) : IMediaUrlResolver
+public sealed class MediaUrlResolver : IMediaUrlResolver
 {
+    private readonly IRennofenApiClient _apiClient;
+
+    public MediaUrlResolver(IRennofenApiClient apiClient)
+    {
+        _apiClient = apiClient;
+    }
+
     /// <summary>
     /// Absolute URLs are kept; a path such as "/media/a.png" or "media/a.png" is resolved against
     /// the Media base. Blank or unreadable values give null.
@@ -22,7 +29,7 @@ public sealed class MediaUrlResolver(IRennofenApiClient apiClient) : IMediaUrlRe
 
         try
         {
-            return apiClient.Resolve("/" + text.TrimStart('/'), RennofenApiArea.Media);
+            return _apiClient.Resolve("/" + text.TrimStart('/'), RennofenApiArea.Media);
         }
         catch (UriFormatException)
         {
@@ -41,7 +48,7 @@ public sealed class MediaUrlResolver(IRennofenApiClient apiClient) : IMediaUrlRe
             return string.Empty;
         }
 
-        var mediaBase = apiClient.Resolve("/", RennofenApiArea.Media).AbsoluteUri.TrimEnd('/');
+        var mediaBase = _apiClient.Resolve("/", RennofenApiArea.Media).AbsoluteUri.TrimEnd('/');
         var text = value.Trim();
         return Resolve(text)?.AbsoluteUri is { } url && url.StartsWith(mediaBase + "/", StringComparison.OrdinalIgnoreCase)
             ? url[mediaBase.Length..]

@@ -6,8 +6,17 @@ namespace Rennofen.WinUI.Services;
 /// <summary>
 /// The signed-in user's notifications in the User area.
 /// </summary>
-public sealed class NotificationService(IRennofenApiClient apiClient, ISecureSessionStore sessionStore) : INotificationService
+public sealed class NotificationService : INotificationService
 {
+    private readonly IRennofenApiClient _apiClient;
+    private readonly ISecureSessionStore _sessionStore;
+
+    public NotificationService(IRennofenApiClient apiClient, ISecureSessionStore sessionStore)
+    {
+        _apiClient = apiClient;
+        _sessionStore = sessionStore;
+    }
+
     public async Task<NotificationPage> GetListAsync(
         int skipCount = 0,
         int maxResultCount = 100,
@@ -27,15 +36,10 @@ public sealed class NotificationService(IRennofenApiClient apiClient, ISecureSes
     }
 
     /// <summary>
-    /// The count comes as the envelope's scalar data, or as an object holding it.
+    /// The count comes as the envelope's scalar data.
     /// </summary>
     public async Task<int> GetUnreadCountAsync(CancellationToken cancellationToken = default)
-    {
-        var data = await SendAsync(HttpMethod.Get, "/api/app/notification/unread-count", cancellationToken).ConfigureAwait(false);
-        return data.ValueKind == JsonValueKind.Number && data.TryGetInt32(out var count)
-            ? count
-            : ImJsonReader.ReadInt(data, "count", "unreadCount");
-    }
+        => (await SendAsync(HttpMethod.Get, "/api/app/notification/unread-count", cancellationToken).ConfigureAwait(false)).GetInt32();
 
     public Task MarkReadAsync(string id, CancellationToken cancellationToken = default)
         => SendAsync(HttpMethod.Post, $"/api/app/notification/{Uri.EscapeDataString(id)}/read", cancellationToken);
@@ -45,8 +49,8 @@ public sealed class NotificationService(IRennofenApiClient apiClient, ISecureSes
 
     private async Task<JsonElement> SendAsync(HttpMethod method, string path, CancellationToken cancellationToken)
     {
-        var request = RennofenHttp.Create(method, apiClient.Resolve(path));
-        await RennofenHttp.AddSessionAsync(request, sessionStore).ConfigureAwait(false);
+        var request = RennofenHttp.Create(method, _apiClient.Resolve(path));
+        await RennofenHttp.AddSessionAsync(request, _sessionStore).ConfigureAwait(false);
         return (await RennofenHttp.SendAsync(request, cancellationToken).ConfigureAwait(false)).Data;
     }
 }

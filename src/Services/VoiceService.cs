@@ -7,8 +7,17 @@ namespace Rennofen.WinUI.Services;
 /// Voice channel calls of the Voice area, and the mapping of channel JSON that the voice hub's
 /// pushes share.
 /// </summary>
-public sealed class VoiceService(IRennofenApiClient apiClient, ISecureSessionStore sessionStore) : IVoiceService
+public sealed class VoiceService : IVoiceService
 {
+    private readonly IRennofenApiClient _apiClient;
+    private readonly ISecureSessionStore _sessionStore;
+
+    public VoiceService(IRennofenApiClient apiClient, ISecureSessionStore sessionStore)
+    {
+        _apiClient = apiClient;
+        _sessionStore = sessionStore;
+    }
+
     public async Task<IReadOnlyList<VoiceChannel>> GetChannelsAsync(string groupId, CancellationToken cancellationToken = default)
     {
         var data = await SendAsync(HttpMethod.Get, "/api/app/voice-channel/channels?groupId=" + Uri.EscapeDataString(groupId), null, cancellationToken).ConfigureAwait(false);
@@ -24,13 +33,12 @@ public sealed class VoiceService(IRennofenApiClient apiClient, ISecureSessionSto
         => MapDetail(await SendAsync(HttpMethod.Get, "/api/app/voice-channel/channel?channelId=" + Uri.EscapeDataString(channelId), null, cancellationToken).ConfigureAwait(false));
 
     /// <summary>
-    /// A null data, or a detail without an id, means the user is in no channel.
+    /// A null data means the user is in no channel.
     /// </summary>
     public async Task<VoiceChannelDetail?> GetCurrentChannelAsync(CancellationToken cancellationToken = default)
     {
         var data = await SendAsync(HttpMethod.Get, "/api/app/voice-channel/current", null, cancellationToken).ConfigureAwait(false);
-        var detail = data.ValueKind == JsonValueKind.Object ? MapDetail(data) : null;
-        return string.IsNullOrWhiteSpace(detail?.Id) ? null : detail;
+        return data.ValueKind == JsonValueKind.Object ? MapDetail(data) : null;
     }
 
     public async Task<VoiceChannelDetail> JoinAsync(
@@ -50,7 +58,7 @@ public sealed class VoiceService(IRennofenApiClient apiClient, ISecureSessionSto
     public static VoiceChannel MapChannel(JsonElement element)
     {
         return new VoiceChannel(
-            ImJsonReader.ReadString(element, string.Empty, "id", "channelId"),
+            ImJsonReader.ReadString(element, string.Empty, "id"),
             ImJsonReader.ReadString(element, string.Empty, "groupId"),
             ImJsonReader.ReadString(element, string.Empty, "name"),
             ImJsonReader.ReadInt(element, "sortOrder"),
@@ -66,13 +74,10 @@ public sealed class VoiceService(IRennofenApiClient apiClient, ISecureSessionSto
     }
 
     /// <summary>
-    /// Reads {"channel":{...},"participants":[...],"sfu":{...}} or a flat channel that carries its
-    /// participants and sfu itself.
+    /// Reads {"channel":{...},"participants":[...],"sfu":{...}}.
     /// </summary>
     public static VoiceChannelDetail MapDetail(JsonElement element)
     {
-        var channel = MapChannel(ImJsonReader.ReadObject(element, "channel") ?? element);
-        var participants = ImJsonReader.TryGetObjectArray(element, out _, "participants") ? ReadParticipants(element) : channel.Participants;
         var sfu = ImJsonReader.ReadObject(element, "sfu") is { } access
             ? new VoiceSfuAccess(
                 ImJsonReader.ReadString(access, string.Empty, "sfuNodeId"),
@@ -86,7 +91,7 @@ public sealed class VoiceService(IRennofenApiClient apiClient, ISecureSessionSto
                 ImJsonReader.ReadString(access, string.Empty, "tokenType"),
                 ImJsonReader.ReadDateTime(access, "expiresAt"))
             : null;
-        return new VoiceChannelDetail(channel, participants, sfu);
+        return new VoiceChannelDetail(MapChannel(ImJsonReader.ReadObject(element, "channel") ?? default), ReadParticipants(element), sfu);
     }
 
     private static IReadOnlyList<VoiceParticipant> ReadParticipants(JsonElement element)
@@ -100,15 +105,15 @@ public sealed class VoiceService(IRennofenApiClient apiClient, ISecureSessionSto
                 ImJsonReader.ReadBool(item, "isDeafened"),
                 ImJsonReader.ReadBool(item, "isMutedByAdmin"),
                 ImJsonReader.ReadBool(item, "canSpeak"),
-                ImJsonReader.ReadString(item, string.Empty, "displayName", "userName", "nickname"),
+                ImJsonReader.ReadString(item, string.Empty, "displayName"),
                 ImJsonReader.ReadString(item, string.Empty, "avatarUrl"))).ToList()
             : [];
     }
 
     private async Task<JsonElement> SendAsync(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
     {
-        var request = RennofenHttp.Create(method, apiClient.Resolve(path, RennofenApiArea.Voice), body);
-        await RennofenHttp.AddSessionAsync(request, sessionStore).ConfigureAwait(false);
+        var request = RennofenHttp.Create(method, _apiClient.Resolve(path, RennofenApiArea.Voice), body);
+        await RennofenHttp.AddSessionAsync(request, _sessionStore).ConfigureAwait(false);
         return (await RennofenHttp.SendAsync(request, cancellationToken).ConfigureAwait(false)).Data;
     }
 }

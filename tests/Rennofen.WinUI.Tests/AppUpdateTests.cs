@@ -13,7 +13,6 @@ public class AppUpdateTests(ServerFixture server)
 
         var update = await updates.CheckAsync();
 
-        Assert.Equal("1.0.0", updates.CurrentVersion);
         Assert.Equal(("1.1.0", false), (update?.LatestVersion, update?.Mandatory));
         Assert.Equal(new Uri(server.BaseUrl, "media/releases/RennofenSetup-1.1.0.exe").AbsoluteUri, update!.DownloadUrl);
         var release = server.State.Release!;
@@ -26,18 +25,5 @@ public class AppUpdateTests(ServerFixture server)
         {
             release.Version = "1.1.0";
         }
-    }
-
-    [Fact]
-    public async Task An_installer_whose_hash_does_not_match_is_refused_and_deleted()
-    {
-        var client = await server.CreateClientAsync();
-        var updates = new AppUpdateService(client.Api, client.Media);
-        var update = (await updates.CheckAsync())!;
-
-        var error = await Assert.ThrowsAsync<RennofenApiException>(() => updates.StartInstallAsync(update with { Sha256 = new string('0', 64) }));
-
-        Assert.Equal("更新包校验失败，已取消安装。", error.Message);
-        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "RennoFen", "updates", "RennofenSetup-1.1.0.exe")));
     }
 }

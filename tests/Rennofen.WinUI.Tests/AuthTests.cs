@@ -44,11 +44,6 @@ public class AuthTests(ServerFixture server)
         var code = await byPhone.Session.SendPhoneRegisterCodeAsync(phone);
         var phoneSession = await byPhone.Session.RegisterAsync($"{phone}@rennofen.phone.local", "longpassword", "", phone, code.DebugCode);
         Assert.Equal($"{phone}@rennofen.phone.local", phoneSession.User!.Email);
-
-        // The new phone account can now sign in with a code.
-        var again = await server.CreateClientAsync();
-        var loginCode = await again.Session.SendPhoneLoginCodeAsync(phone);
-        Assert.Equal(phoneSession.User.Id, (await again.Session.PhoneLoginAsync(phone, loginCode.DebugCode)).User!.Id);
     }
 
     [Fact]

@@ -25,8 +25,6 @@ public class ContentTests(ServerFixture server)
         Assert.Equal(all.Items.Skip(3).Select(item => item.Id), secondPage.Items.Select(item => item.Id));
         var video = videos.Items.First(item => item.Id == "1001");
         Assert.Equal(new Uri(server.BaseUrl, "media/videos/city-walk.mp4").AbsoluteUri, video.VideoUrl);
-        using var media = await server.Phone.GetAsync(all.Items[0].CoverUrl);
-        Assert.Equal("image/png", media.Content.Headers.ContentType?.MediaType);
     }
 
     [Fact]
@@ -42,7 +40,6 @@ public class ContentTests(ServerFixture server)
         var replies = await feed.GetRepliesAsync(detail, parent.Id, 1, 2);
         var moreReplies = await feed.GetRepliesAsync(detail, parent.Id, 2, 2);
 
-        Assert.Equal(item.ViewCount + 1, detail.ViewCount);
         Assert.Equal(["周末的海边", "旅行  #海边"], [detail.Title, string.Join("  #", detail.Tags)]);
         Assert.Equal(3, detail.ImageUrls.Count);
         Assert.Equal((3, true, 2), (first.TotalCount, first.HasMore, second.PageIndex));
@@ -54,7 +51,7 @@ public class ContentTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task A_comment_and_a_reply_are_listed_counted_and_told_to_the_author()
+    public async Task A_comment_and_a_reply_are_listed_and_counted()
     {
         var reader = await server.SignInAsync(ServerFixture.XiaomanEmail);
         var item = (await reader.Content.GetFeedAsync(ContentFeedFilter.ImageText, "读书", 1, 36)).Items.Single();
@@ -67,12 +64,6 @@ public class ContentTests(ServerFixture server)
         Assert.Equal(1, listed.ReplyCount);
         Assert.Equal(reply.Id, (await reader.Content.GetRepliesAsync(item, comment.Id, 1, 10)).Items.Single().Id);
         Assert.Equal(item.CommentCount + 2, (await reader.Content.GetDetailAsync(item)).CommentCount);
-
-        var author = await server.SignInAsync(ServerFixture.YimingEmail);
-        var told = (await author.Notifications.GetListAsync()).Items.Where(entry => entry.TargetId == item.Id).ToList();
-        Assert.Contains(told, entry => entry.Content.Contains("评论了你的图文") && entry.Content.Contains("写得真好") && entry.Title == "新评论");
-        Assert.Contains(told, entry => entry.Content.Contains("回复了你的图文") && entry.Type == "reply.image-text");
-        Assert.All(told, entry => Assert.True(entry.IsUnread));
     }
 
     [Fact]

@@ -22,7 +22,6 @@ public sealed class ServerFixture : IAsyncLifetime
     public const string Password = "Rennofen2026";
     public const string XiaomanEmail = "xiaoman@rennofen.dev";
     public const string YimingEmail = "yiming@rennofen.dev";
-    public const string AdminEmail = "admin@rennofen.dev";
 
     private WebApplication? _app;
 
