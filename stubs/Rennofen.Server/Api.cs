@@ -1,4 +1,6 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 using System.Security.Claims;
+using Microsoft.AspNetCore.SignalR;
 
 namespace Rennofen.Server;
 
@@ -17,4 +19,18 @@ public static class Api
 
     public static Guid? UserId(HttpContext context) =>
         Guid.TryParse(context.User.FindFirstValue(ClaimTypes.NameIdentifier), out var id) ? id : null;
+
+    /// <summary>
+    /// Lets only a signed-in user through to the endpoints; anyone else gets Unauthorized().
+    /// </summary>
+    public static TBuilder SignedIn<TBuilder>(this TBuilder builder) where TBuilder : IEndpointConventionBuilder =>
+        builder.AddEndpointFilter(async (context, next) => UserId(context.HttpContext) is null ? Unauthorized() : await next(context));
+}
+
+/// <summary>
+/// A hub that only signed-in users reach (ServerApp refuses the others); UserId is the caller's.
+/// </summary>
+public abstract class SignedInHub : Hub
+{
+    protected Guid UserId => Guid.Parse(Context.UserIdentifier!);
 }

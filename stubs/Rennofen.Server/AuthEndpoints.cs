@@ -1,11 +1,12 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
 namespace Rennofen.Server;
 
 /// <summary>
-/// Sign-in: password and phone-code login, registration, QR login (with the scan, confirm and
-/// cancel calls of the phone app), token refresh, user detail and logout.
+/// Sign-in: password and phone-code login, registration, QR login (with the scan and confirm
+/// calls of the phone app), token refresh, user detail and logout.
 /// </summary>
 public static partial class AuthEndpoints
 {
@@ -25,7 +26,7 @@ public static partial class AuthEndpoints
                     (item.Phone is not null && item.Phone == account));
                 if (user is null || user.Password != body.Password)
                 {
-                    return Api.Fail(400, "账号或密码错误", "INVALID_CREDENTIALS");
+                    return Api.Fail(400, "账号或密码错误");
                 }
 
                 return SignIn(context, state.StartSession(user));
@@ -45,12 +46,12 @@ public static partial class AuthEndpoints
                 var phone = body.PhoneNumber ?? string.Empty;
                 if (!TakeCode(state, "login", phone, body.Code))
                 {
-                    return Api.Fail(400, "验证码错误或已过期", "INVALID_CODE");
+                    return Api.Fail(400, "验证码错误或已过期");
                 }
 
                 var user = state.Users.FirstOrDefault(item => item.Phone == phone);
                 return user is null
-                    ? Api.Fail(404, "该手机号未注册", "PHONE_NOT_REGISTERED")
+                    ? Api.Fail(404, "该手机号未注册")
                     : SignIn(context, state.StartSession(user));
             }
         });
@@ -63,23 +64,23 @@ public static partial class AuthEndpoints
                 var phone = string.IsNullOrWhiteSpace(body.PhoneNumber) ? null : body.PhoneNumber.Trim();
                 if (!EmailPattern().IsMatch(email))
                 {
-                    return Api.Fail(400, "请输入正确的邮箱", "INVALID_EMAIL");
+                    return Api.Fail(400, "请输入正确的邮箱");
                 }
 
                 if ((body.Password ?? string.Empty).Length < 8)
                 {
-                    return Api.Fail(400, "密码至少 8 位", "WEAK_PASSWORD");
+                    return Api.Fail(400, "密码至少 8 位");
                 }
 
                 if (state.Users.Any(user => string.Equals(user.Email, email, StringComparison.OrdinalIgnoreCase)) ||
                     (phone is not null && state.Users.Any(user => user.Phone == phone)))
                 {
-                    return Api.Fail(409, "该账号已注册", "ACCOUNT_EXISTS");
+                    return Api.Fail(409, "该账号已注册");
                 }
 
                 if (phone is not null && (email != phone + "@rennofen.phone.local" || !TakeCode(state, "register", phone, body.PhoneCode)))
                 {
-                    return Api.Fail(400, "验证码错误或已过期", "INVALID_CODE");
+                    return Api.Fail(400, "验证码错误或已过期");
                 }
 
                 var created = new UserAccount
@@ -93,7 +94,7 @@ public static partial class AuthEndpoints
                     SpCode = "RF" + RandomNumberGenerator.GetInt32(20000, 99999)
                 };
                 state.Users.Add(created);
-                return Api.Ok(new { userId = created.Id });
+                return Api.Ok();
             }
         });
 
@@ -122,12 +123,12 @@ public static partial class AuthEndpoints
             {
                 if (!state.QrSessions.TryGetValue(sessionId, out var session) || session.PollToken != pollToken)
                 {
-                    return Api.Fail(404, "二维码不存在", "QR_NOT_FOUND");
+                    return Api.Fail(404, "二维码不存在");
                 }
 
                 if (IsExpired(session))
                 {
-                    return Results.Json(new { code = 410, msg = "二维码已过期", errorCode = "QR_EXPIRED" }, statusCode: 410);
+                    return Results.Json(new { code = 410, msg = "二维码已过期" }, statusCode: 410);
                 }
 
                 // The login result is handed out once; later polls see the session consumed.
@@ -144,36 +145,31 @@ public static partial class AuthEndpoints
             }
         });
 
-        // The phone app's side of QR login: a signed-in user scans, then confirms or cancels.
-        app.MapPost("/api/app/auth/qr-login/sessions/{sessionId:guid}/{action:regex(^(scan|confirm|cancel)$)}", (Guid sessionId, string action, HttpContext context) =>
+        // The phone app's side of QR login: a signed-in user scans, then confirms.
+        app.MapPost("/api/app/auth/qr-login/sessions/{sessionId:guid}/{action:regex(^(scan|confirm)$)}", (Guid sessionId, string action, HttpContext context) =>
         {
-            if (Api.UserId(context) is not { } userId)
-            {
-                return Api.Unauthorized();
-            }
-
             lock (state.Sync)
             {
                 if (!state.QrSessions.TryGetValue(sessionId, out var session) || IsExpired(session))
                 {
-                    return Api.Fail(404, "二维码已失效", "QR_NOT_FOUND");
+                    return Api.Fail(404, "二维码已失效");
                 }
 
                 var allowed = action == "scan" ? session.Status == "pending" : session.Status is "pending" or "scanned";
                 if (!allowed)
                 {
-                    return Api.Fail(409, "二维码状态已变化", "QR_STATE");
+                    return Api.Fail(409, "二维码状态已变化");
                 }
 
-                session.Status = action switch { "scan" => "scanned", "confirm" => "confirmed", _ => "cancelled" };
+                session.Status = action == "scan" ? "scanned" : "confirmed";
                 if (action == "confirm")
                 {
-                    session.Login = state.StartSession(state.FindUser(userId)!);
+                    session.Login = state.StartSession(state.FindUser(Api.UserId(context)!.Value)!);
                 }
 
                 return Api.Ok(new { sessionId = session.Id, status = session.Status });
             }
-        });
+        }).SignedIn();
 
         app.MapPost("/api/app/auth/refresh", (RefreshRequest body, HttpContext context) =>
         {
@@ -190,26 +186,16 @@ public static partial class AuthEndpoints
             }
         });
 
-        app.MapGet("/api/app/user/{userId:guid}", (Guid userId, HttpContext context) =>
+        app.MapGet("/api/app/user/{userId:guid}", (Guid userId) =>
         {
-            if (Api.UserId(context) is null)
-            {
-                return Api.Unauthorized();
-            }
-
             lock (state.Sync)
             {
-                return state.FindUser(userId) is { } user ? Api.Ok(user.ToPublic()) : Api.Fail(404, "用户不存在", "USER_NOT_FOUND");
+                return state.FindUser(userId) is { } user ? Api.Ok(user.ToPublic()) : Api.Fail(404, "用户不存在");
             }
-        });
+        }).SignedIn();
 
         app.MapPost("/api/app/auth/logout", (HttpContext context) =>
         {
-            if (Api.UserId(context) is null)
-            {
-                return Api.Unauthorized();
-            }
-
             lock (state.Sync)
             {
                 state.Sessions[context.User.FindFirst("sid")!.Value].Revoked = true;
@@ -217,7 +203,7 @@ public static partial class AuthEndpoints
 
             context.Response.Cookies.Delete(ServerState.SessionCookieName);
             return Api.Ok();
-        });
+        }).SignedIn();
     }
 
     private static IResult SignIn(HttpContext context, LoginResult login, object? body = null)
@@ -231,7 +217,7 @@ public static partial class AuthEndpoints
         var phone = phoneNumber?.Trim() ?? string.Empty;
         if (!PhonePattern().IsMatch(phone))
         {
-            return Api.Fail(400, "请输入正确的手机号", "INVALID_PHONE");
+            return Api.Fail(400, "请输入正确的手机号");
         }
 
         lock (state.Sync)
@@ -239,14 +225,14 @@ public static partial class AuthEndpoints
             if (state.Users.Any(user => user.Phone == phone) != registered)
             {
                 return registered
-                    ? Api.Fail(404, "该手机号未注册", "PHONE_NOT_REGISTERED")
-                    : Api.Fail(409, "该手机号已注册", "PHONE_EXISTS");
+                    ? Api.Fail(404, "该手机号未注册")
+                    : Api.Fail(409, "该手机号已注册");
             }
 
             var now = DateTimeOffset.UtcNow;
             if (state.PhoneCodes.TryGetValue((purpose, phone), out var sent) && now - sent.SentAt < CodeRetryAfter)
             {
-                return Api.Fail(429, "验证码发送过于频繁，请稍后再试", "CODE_TOO_FREQUENT");
+                return Api.Fail(429, "验证码发送过于频繁，请稍后再试");
             }
 
             var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");

@@ -1,3 +1,4 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 using Microsoft.AspNetCore.SignalR;
 
 namespace Rennofen.Server;
@@ -6,7 +7,7 @@ namespace Rennofen.Server;
 /// /chat-hub: a signed-in user joins the threads they belong to and receives their new messages
 /// as ReceivePrivateMessage or ReceiveGroupMessage.
 /// </summary>
-public sealed class ChatHub(ServerState state) : Hub
+public sealed class ChatHub(ServerState state) : SignedInHub
 {
     public static string GroupName(string scope, Guid targetId) => scope + ":" + targetId;
 
@@ -34,7 +35,7 @@ public sealed class ChatHub(ServerState state) : Hub
     {
         lock (state.Sync)
         {
-            if (!state.Groups.Any(group => group.Id == groupId && group.MemberIds.Contains(UserId)))
+            if (state.MemberGroup(groupId, UserId) is null)
             {
                 throw new HubException("你不是该群成员");
             }
@@ -55,6 +56,4 @@ public sealed class ChatHub(ServerState state) : Hub
 
         return Groups.AddToGroupAsync(Context.ConnectionId, GroupName("private", conversationId));
     }
-
-    private Guid UserId => Guid.Parse(Context.UserIdentifier!);
 }

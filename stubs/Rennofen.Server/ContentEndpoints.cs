@@ -1,8 +1,9 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 namespace Rennofen.Server;
 
 /// <summary>
 /// The feed (signed out too), an item's detail, its comments and a comment's replies, posting a
-/// comment or a reply (which tells the content's author), and the notifications.
+/// comment or a reply, and the notifications.
 /// </summary>
 public static class ContentEndpoints
 {
@@ -31,10 +32,9 @@ public static class ContentEndpoints
             {
                 if (state.FindContent(kind, id) is not { } item)
                 {
-                    return Api.Fail(404, "内容不存在或已删除", "CONTENT_NOT_FOUND");
+                    return Api.Fail(404, "内容不存在或已删除");
                 }
 
-                item.ViewCount++;
                 return Api.Ok(state.ToPublic(item, Api.UserId(context)));
             }
         });
@@ -47,27 +47,22 @@ public static class ContentEndpoints
 
         app.MapPost(KindRoute + "/comments", (string kind, string id, CommentRequest body, HttpContext context) =>
         {
-            if (Api.UserId(context) is not { } userId)
-            {
-                return Api.Unauthorized();
-            }
-
             lock (state.Sync)
             {
-                if (state.FindContent(kind, id) is not { } item)
+                if (state.FindContent(kind, id) is null)
                 {
-                    return Api.Fail(404, "内容不存在或已删除", "CONTENT_NOT_FOUND");
+                    return Api.Fail(404, "内容不存在或已删除");
                 }
 
                 if (string.IsNullOrWhiteSpace(body.Content))
                 {
-                    return Api.Fail(400, "评论内容不能为空", "EMPTY_COMMENT");
+                    return Api.Fail(400, "评论内容不能为空");
                 }
 
                 var parentId = string.IsNullOrWhiteSpace(body.ParentId) ? null : body.ParentId;
                 if (parentId is not null && !state.Comments.Any(comment => comment.Id == parentId && comment.ContentId == id && comment.ParentId is null))
                 {
-                    return Api.Fail(404, "回复的评论不存在", "COMMENT_NOT_FOUND");
+                    return Api.Fail(404, "回复的评论不存在");
                 }
 
                 var comment = new ContentComment
@@ -75,42 +70,20 @@ public static class ContentEndpoints
                     Id = Guid.NewGuid().ToString(),
                     ContentId = id,
                     ParentId = parentId,
-                    AuthorId = userId,
+                    AuthorId = Api.UserId(context)!.Value,
                     Content = body.Content.Trim(),
                     ImageUrls = body.ImageUrls ?? [],
                     CreatedAt = DateTimeOffset.UtcNow
                 };
                 state.Comments.Add(comment);
-                if (item.AuthorId != userId)
-                {
-                    var actor = state.FindUser(userId)!;
-                    var label = item.Kind == 1 ? "视频" : "图文";
-                    state.Notifications.Add(new Notification
-                    {
-                        Id = Guid.NewGuid(),
-                        RecipientId = item.AuthorId,
-                        Title = parentId is null ? "新评论" : "新回复",
-                        Content = $"{actor.Nickname} {(parentId is null ? "评论" : "回复")}了你的{label}「{item.Title}」：{comment.Content}",
-                        Type = (parentId is null ? "comment." : "reply.") + kind,
-                        TargetType = (item.Kind == 1 ? "video_" : "image_text_") + "comment",
-                        TargetId = item.Id,
-                        ActorUserId = userId.ToString(),
-                        ActorAvatar = actor.AvatarUrl,
-                        CreatedAt = comment.CreatedAt
-                    });
-                }
-
                 return Api.Ok(state.ToPublic(comment));
             }
-        });
+        }).SignedIn();
 
-        app.MapGet("/api/app/notification", (int? skipCount, int? maxResultCount, bool? isRead, HttpContext context) =>
+        var notifications = app.MapGroup("/api/app/notification").SignedIn();
+        notifications.MapGet("", (int? skipCount, int? maxResultCount, bool? isRead, HttpContext context) =>
         {
-            if (Api.UserId(context) is not { } userId)
-            {
-                return Api.Unauthorized();
-            }
-
+            var userId = Api.UserId(context)!.Value;
             lock (state.Sync)
             {
                 var items = state.NotificationsOf(userId)
@@ -121,31 +94,23 @@ public static class ContentEndpoints
             }
         });
 
-        app.MapGet("/api/app/notification/unread-count", (HttpContext context) =>
+        notifications.MapGet("/unread-count", (HttpContext context) =>
         {
-            if (Api.UserId(context) is not { } userId)
-            {
-                return Api.Unauthorized();
-            }
-
+            var userId = Api.UserId(context)!.Value;
             lock (state.Sync)
             {
                 return Api.Ok(state.NotificationsOf(userId).Count(item => !state.NotificationReads.ContainsKey((item.Id, userId))));
             }
         });
 
-        app.MapPost("/api/app/notification/{id:guid}/read", (Guid id, HttpContext context) =>
+        notifications.MapPost("/{id:guid}/read", (Guid id, HttpContext context) =>
         {
-            if (Api.UserId(context) is not { } userId)
-            {
-                return Api.Unauthorized();
-            }
-
+            var userId = Api.UserId(context)!.Value;
             lock (state.Sync)
             {
                 if (!state.NotificationsOf(userId).Any(item => item.Id == id))
                 {
-                    return Api.Fail(404, "通知不存在", "NOTIFICATION_NOT_FOUND");
+                    return Api.Fail(404, "通知不存在");
                 }
 
                 state.NotificationReads.TryAdd((id, userId), DateTimeOffset.UtcNow);
@@ -153,13 +118,9 @@ public static class ContentEndpoints
             }
         });
 
-        app.MapPost("/api/app/notification/read-all", (HttpContext context) =>
+        notifications.MapPost("/read-all", (HttpContext context) =>
         {
-            if (Api.UserId(context) is not { } userId)
-            {
-                return Api.Unauthorized();
-            }
-
+            var userId = Api.UserId(context)!.Value;
             lock (state.Sync)
             {
                 foreach (var item in state.NotificationsOf(userId).ToList())
@@ -178,7 +139,7 @@ public static class ContentEndpoints
         {
             if (state.FindContent(kind, id) is null)
             {
-                return Api.Fail(404, "内容不存在或已删除", "CONTENT_NOT_FOUND");
+                return Api.Fail(404, "内容不存在或已删除");
             }
 
             // Comments come newest first; the replies of a comment in the order they were written.

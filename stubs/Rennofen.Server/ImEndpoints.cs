@@ -1,3 +1,4 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.SignalR;
 
@@ -12,8 +13,7 @@ public static class ImEndpoints
     public static void Map(WebApplication app, ServerState state)
     {
         var hub = app.Services.GetRequiredService<IHubContext<ChatHub>>();
-        var im = app.MapGroup("/api/app").AddEndpointFilter(async (context, next) =>
-            Api.UserId(context.HttpContext) is null ? Api.Unauthorized() : await next(context));
+        var im = app.MapGroup("/api/app").SignedIn();
 
         im.MapGet("/private-chat/conversations", (HttpContext context) =>
         {
@@ -71,7 +71,7 @@ public static class ImEndpoints
         {
             lock (state.Sync)
             {
-                if (MemberGroup(state, groupId, Api.UserId(context)!.Value) is not { } group)
+                if (state.MemberGroup(groupId, Api.UserId(context)!.Value) is not { } group)
                 {
                     return NotMember();
                 }
@@ -91,7 +91,7 @@ public static class ImEndpoints
             {
                 if (body.TargetUserId is not { } peer || peer == me || !state.AreFriends(me, peer))
                 {
-                    return Api.Fail(403, "只能与好友发起私信", "NOT_FRIEND");
+                    return Api.Fail(403, "只能与好友发起私信");
                 }
 
                 var conversation = state.Conversations.FirstOrDefault(item => item.Has(me) && item.Has(peer));
@@ -113,7 +113,7 @@ public static class ImEndpoints
                 var conversation = state.Conversations.FirstOrDefault(item => item.Id == conversationId);
                 if (conversation is not null && !conversation.Has(me))
                 {
-                    return Api.Fail(403, "无权查看该会话", "NOT_PARTICIPANT");
+                    return Api.Fail(403, "无权查看该会话");
                 }
 
                 // An unknown id (the client sometimes passes a contact's user id) has no messages.
@@ -126,7 +126,7 @@ public static class ImEndpoints
             var me = Api.UserId(context)!.Value;
             lock (state.Sync)
             {
-                return MemberGroup(state, groupId, me) is null ? NotMember() : Api.Ok(new { items = Newest(state, groupId, pageSize, me) });
+                return state.MemberGroup(groupId, me) is null ? NotMember() : Api.Ok(new { items = Newest(state, groupId, pageSize, me) });
             }
         });
 
@@ -137,7 +137,7 @@ public static class ImEndpoints
             {
                 if (state.Conversations.FirstOrDefault(item => item.Id == body.ConversationId && item.Has(me)) is null)
                 {
-                    return Api.Fail(403, "会话不存在或无权发送", "NOT_PARTICIPANT");
+                    return Api.Fail(403, "会话不存在或无权发送");
                 }
             }
 
@@ -149,7 +149,7 @@ public static class ImEndpoints
             var me = Api.UserId(context)!.Value;
             lock (state.Sync)
             {
-                if (body.GroupId is not { } groupId || MemberGroup(state, groupId, me) is null)
+                if (body.GroupId is not { } groupId || state.MemberGroup(groupId, me) is null)
                 {
                     return NotMember();
                 }
@@ -184,7 +184,7 @@ public static class ImEndpoints
             {
                 return state.StickerPacks.FirstOrDefault(pack => pack.Id == packId) is { } pack
                     ? Api.Ok(pack)
-                    : Api.Fail(404, "表情包不存在", "STICKER_PACK_NOT_FOUND");
+                    : Api.Fail(404, "表情包不存在");
             }
         });
 
@@ -203,7 +203,7 @@ public static class ImEndpoints
             var form = await context.Request.ReadFormAsync();
             if (form.Files["file"] is not { Length: > 0 } file || !(file.ContentType ?? string.Empty).StartsWith("image/", StringComparison.OrdinalIgnoreCase))
             {
-                return Api.Fail(400, "请选择图片文件", "INVALID_FILE");
+                return Api.Fail(400, "请选择图片文件");
             }
 
             using var buffer = new MemoryStream();
@@ -212,7 +212,7 @@ public static class ImEndpoints
             var md5 = Convert.ToHexString(MD5.HashData(bytes)).ToLowerInvariant();
             if (!string.Equals(form["md5"], md5, StringComparison.OrdinalIgnoreCase))
             {
-                return Api.Fail(400, "文件校验失败，请重新上传", "MD5_MISMATCH");
+                return Api.Fail(400, "文件校验失败，请重新上传");
             }
 
             lock (state.Sync)
@@ -242,12 +242,12 @@ public static class ImEndpoints
             {
                 if (body.CalleeId is not { } callee || !state.AreFriends(me, callee))
                 {
-                    return Api.Fail(403, "只能呼叫好友", "NOT_FRIEND");
+                    return Api.Fail(403, "只能呼叫好友");
                 }
 
                 if (state.Calls.Any(call => call.IsActive && (call.CallerId == callee || call.CalleeId == callee || call.CallerId == me || call.CalleeId == me)))
                 {
-                    return Api.Fail(409, "对方正在通话中", "CALL_BUSY");
+                    return Api.Fail(409, "对方正在通话中");
                 }
 
                 var now = DateTimeOffset.UtcNow;
@@ -275,9 +275,6 @@ public static class ImEndpoints
         // The callee's side, answered by the other user's phone.
         im.MapPost("/call/private/accept", (CallRequest body, HttpContext context) =>
             ChangeCall(state, body.CallId, Api.UserId(context)!.Value, call => call.Status == "ringing" ? "connected" : throw new InvalidOperationException(), calleeOnly: true));
-
-        im.MapPost("/call/private/decline", (CallRequest body, HttpContext context) =>
-            ChangeCall(state, body.CallId, Api.UserId(context)!.Value, call => call.Status == "ringing" ? "declined" : throw new InvalidOperationException(), calleeOnly: true));
     }
 
     private static object ToPublic(ServerState state, PrivateConversation conversation, Guid me)
@@ -296,10 +293,7 @@ public static class ImEndpoints
         };
     }
 
-    private static ChatGroup? MemberGroup(ServerState state, Guid groupId, Guid userId) =>
-        state.Groups.FirstOrDefault(group => group.Id == groupId && group.MemberIds.Contains(userId));
-
-    private static IResult NotMember() => Api.Fail(403, "你不是该群成员", "NOT_MEMBER");
+    private static IResult NotMember() => Api.Fail(403, "你不是该群成员");
 
     /// <summary>
     /// The newest pageSize messages of a thread, oldest first.
@@ -318,7 +312,7 @@ public static class ImEndpoints
         var fileUrl = body.FileUrl?.Trim() ?? string.Empty;
         if (type == 0 ? string.IsNullOrWhiteSpace(body.Content) : type is not (1 or 6) || fileUrl.Length == 0)
         {
-            return Api.Fail(400, "消息内容不能为空", "EMPTY_MESSAGE");
+            return Api.Fail(400, "消息内容不能为空");
         }
 
         var message = new ChatMessage
@@ -331,7 +325,6 @@ public static class ImEndpoints
             Content = body.Content ?? string.Empty,
             PreviewText = type switch { 1 => "[Image]", 6 => "[Sticker]", _ => body.Content!.Trim() },
             FileUrl = fileUrl,
-            StickerId = body.StickerId ?? string.Empty,
             SendTime = DateTimeOffset.UtcNow
         };
         object payload;
@@ -372,7 +365,7 @@ public static class ImEndpoints
             var call = state.Calls.FirstOrDefault(item => item.CallId == callId && (item.CalleeId == me || (!calleeOnly && item.CallerId == me)));
             if (call is null)
             {
-                return Api.Fail(404, "通话不存在", "CALL_NOT_FOUND");
+                return Api.Fail(404, "通话不存在");
             }
 
             try
@@ -381,7 +374,7 @@ public static class ImEndpoints
             }
             catch (InvalidOperationException)
             {
-                return Api.Fail(409, "通话状态已变化", "CALL_STATE");
+                return Api.Fail(409, "通话状态已变化");
             }
 
             return Api.Ok(call.ToPublic());
@@ -392,7 +385,7 @@ public static class ImEndpoints
 
     public sealed record OpenConversationRequest(Guid? TargetUserId);
 
-    public sealed record SendMessageRequest(Guid? ConversationId, Guid? GroupId, string? Content, int? Type, string? FileUrl, string? StickerId);
+    public sealed record SendMessageRequest(Guid? ConversationId, Guid? GroupId, string? Content, int? Type, string? FileUrl);
 
     public sealed record CallRequest(Guid? CalleeId, Guid? CallId);
 }

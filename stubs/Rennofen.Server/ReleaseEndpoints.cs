@@ -1,10 +1,8 @@
-using System.Security.Cryptography;
-
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 namespace Rennofen.Server;
 
 /// <summary>
-/// The latest Windows client release, with the hash and size of its installer, which is served
-/// from media/ like the other files.
+/// The latest Windows client release; its installer is served from media/ like the other files.
 /// </summary>
 public static class ReleaseEndpoints
 {
@@ -12,27 +10,12 @@ public static class ReleaseEndpoints
     {
         app.MapGet("/api/app/client-release/latest", () =>
         {
-            ClientRelease? release;
             lock (state.Sync)
             {
-                release = state.Release;
+                return state.Release is not { } release
+                    ? Api.Ok()
+                    : Api.Ok(new { latestVersion = release.Version, mandatory = release.Mandatory, downloadUrl = "/media/" + release.File });
             }
-
-            if (release is null)
-            {
-                return Api.Ok();
-            }
-
-            var installer = File.ReadAllBytes(Path.Combine(state.MediaRoot, release.File));
-            return Api.Ok(new
-            {
-                latestVersion = release.Version,
-                mandatory = release.Mandatory,
-                releaseNotes = release.ReleaseNotes,
-                downloadUrl = "/media/" + release.File,
-                sha256 = Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant(),
-                fileSize = installer.Length
-            });
         });
     }
 }

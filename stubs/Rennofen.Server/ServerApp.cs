@@ -1,3 +1,4 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 using System.Security.Claims;
 using Microsoft.Extensions.FileProviders;
 

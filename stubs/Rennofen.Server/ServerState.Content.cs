@@ -1,3 +1,4 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 namespace Rennofen.Server;
 
 /// <summary>
@@ -151,7 +152,6 @@ public sealed class ClientRelease
 {
     public string Version { get; set; } = string.Empty;
     public bool Mandatory { get; set; }
-    public string ReleaseNotes { get; set; } = string.Empty;
     /// <summary>The installer's path under media/.</summary>
     public string File { get; set; } = string.Empty;
 }

@@ -1,3 +1,4 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 namespace Rennofen.Server;
 
 /// <summary>
@@ -32,6 +33,12 @@ public sealed partial class ServerState
 
     public Dictionary<Guid, int> ChatConnections { get; } = [];
 
+    /// <summary>
+    /// The group, when the user is one of its members.
+    /// </summary>
+    public ChatGroup? MemberGroup(Guid groupId, Guid userId) =>
+        Groups.FirstOrDefault(group => group.Id == groupId && group.MemberIds.Contains(userId));
+
     public bool AreFriends(Guid left, Guid right) =>
         Friendships.Any(item => (item.UserId == left && item.FriendId == right) || (item.UserId == right && item.FriendId == left));
 
@@ -65,7 +72,6 @@ public sealed partial class ServerState
             content = message.Content,
             previewText = message.PreviewText,
             fileUrl = message.FileUrl,
-            stickerId = message.StickerId,
             sendTime = message.SendTime,
             isMine = viewerId is { } id ? id == message.SenderId : (bool?)null
         };
@@ -108,7 +114,6 @@ public sealed class ChatMessage
     public string Content { get; set; } = string.Empty;
     public string PreviewText { get; set; } = string.Empty;
     public string FileUrl { get; set; } = string.Empty;
-    public string StickerId { get; set; } = string.Empty;
     public DateTimeOffset SendTime { get; set; }
 }
 
@@ -141,7 +146,7 @@ public sealed class PrivateCall
     public Guid CalleeId { get; set; }
     public string RoomId { get; set; } = string.Empty;
     public string Token { get; set; } = string.Empty;
-    /// <summary>ringing, connected, declined or ended.</summary>
+    /// <summary>ringing, connected or ended.</summary>
     public string Status { get; set; } = "ringing";
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset ExpiresAt { get; set; }

@@ -1,3 +1,4 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 namespace Rennofen.Server;
 
 /// <summary>

@@ -1,3 +1,4 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -89,8 +90,6 @@ public sealed partial class ServerState
         Tokens.Issue(session.UserId, session.Id, DateTimeOffset.UtcNow.Add(AccessTokenLifetime)),
         session.RefreshToken,
         session.UserId.ToString(),
-        (int)AccessTokenLifetime.TotalSeconds,
-        "Bearer",
         session.Id);
 
     public static string NewSecret() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
@@ -149,8 +148,6 @@ public sealed record LoginResult(
     string AccessToken,
     string RefreshToken,
     string UserId,
-    int ExpiresIn,
-    string TokenType,
     [property: System.Text.Json.Serialization.JsonIgnore] string SessionId);
 
 public sealed record PhoneCode(string Code, DateTimeOffset ExpiresAt, DateTimeOffset SentAt);

@@ -1,3 +1,4 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 using Microsoft.AspNetCore.SignalR;
 
 namespace Rennofen.Server;
@@ -12,17 +13,16 @@ public static class VoiceEndpoints
     public static void Map(WebApplication app, ServerState state)
     {
         var hub = app.Services.GetRequiredService<IHubContext<VoiceHub>>();
-        var voice = app.MapGroup("/api/app/voice-channel").AddEndpointFilter(async (context, next) =>
-            Api.UserId(context.HttpContext) is null ? Api.Unauthorized() : await next(context));
+        var voice = app.MapGroup("/api/app/voice-channel").SignedIn();
 
         voice.MapGet("/channels", (Guid groupId, HttpContext context) =>
         {
             var me = Api.UserId(context)!.Value;
             lock (state.Sync)
             {
-                if (!state.Groups.Any(group => group.Id == groupId && group.MemberIds.Contains(me)))
+                if (state.MemberGroup(groupId, me) is null)
                 {
-                    return Api.Fail(403, "你不是该群成员", "NOT_MEMBER");
+                    return Api.Fail(403, "你不是该群成员");
                 }
 
                 return Api.Ok(new
@@ -68,13 +68,13 @@ public static class VoiceEndpoints
                 var already = state.VoicePresences.TryGetValue(me, out var previous) && previous.ChannelId == channel.Id;
                 if (!already && channel.IsLocked)
                 {
-                    return Api.Fail(403, "频道已锁定", "CHANNEL_LOCKED");
+                    return Api.Fail(403, "频道已锁定");
                 }
 
                 if (!already && channel.MaxParticipants > 0 &&
                     state.VoicePresences.Values.Count(presence => presence.ChannelId == channel.Id) >= channel.MaxParticipants)
                 {
-                    return Api.Fail(409, "频道人数已满", "CHANNEL_FULL");
+                    return Api.Fail(409, "频道人数已满");
                 }
 
                 if (previous is not null && !already)
@@ -103,64 +103,64 @@ public static class VoiceEndpoints
         });
 
         voice.MapPost("/leave", (LeaveRequest body, HttpContext context) =>
-        {
-            var me = Api.UserId(context)!.Value;
-            IResult result;
-            VoiceChannel? channel;
-            lock (state.Sync)
+            Change(state, hub, body.ChannelId, Api.UserId(context)!.Value, (channel, me) =>
             {
-                if ((channel = Find(state, body.ChannelId, me)) is null)
-                {
-                    return NotFound();
-                }
-
                 if (state.VoicePresences.TryGetValue(me, out var presence) && presence.ChannelId == channel.Id)
                 {
                     state.VoicePresences.Remove(me);
                 }
 
-                result = Api.Ok(state.ToDetail(channel, me));
-            }
-
-            Push(state, hub, [channel]);
-            return result;
-        });
+                return null;
+            }));
 
         voice.MapPost("/state", (StateRequest body, HttpContext context) =>
-        {
-            var me = Api.UserId(context)!.Value;
-            IResult result;
-            VoiceChannel? channel;
-            lock (state.Sync)
+            Change(state, hub, body.ChannelId, Api.UserId(context)!.Value, (channel, me) =>
             {
-                if ((channel = Find(state, body.ChannelId, me)) is null)
-                {
-                    return NotFound();
-                }
-
                 if (!state.VoicePresences.TryGetValue(me, out var presence) || presence.ChannelId != channel.Id)
                 {
-                    return Api.Fail(409, "你不在该频道中", "NOT_IN_CHANNEL");
+                    return Api.Fail(409, "你不在该频道中");
                 }
 
                 presence.IsMutedBySelf = body.IsMutedBySelf;
                 presence.IsDeafened = body.IsDeafened;
-                result = Api.Ok(state.ToDetail(channel, me));
+                return null;
+            }));
+    }
+
+    /// <summary>
+    /// Finds the user's channel and applies the change under Sync; a change that returns a result
+    /// refuses with it. Otherwise the caller gets the channel's detail and its group the push.
+    /// </summary>
+    private static IResult Change(ServerState state, IHubContext<VoiceHub> hub, Guid? channelId, Guid me, Func<VoiceChannel, Guid, IResult?> change)
+    {
+        IResult result;
+        VoiceChannel? channel;
+        lock (state.Sync)
+        {
+            if ((channel = Find(state, channelId, me)) is null)
+            {
+                return NotFound();
             }
 
-            Push(state, hub, [channel]);
-            return result;
-        });
+            if (change(channel, me) is { } refused)
+            {
+                return refused;
+            }
+
+            result = Api.Ok(state.ToDetail(channel, me));
+        }
+
+        Push(state, hub, [channel]);
+        return result;
     }
 
     /// <summary>
     /// A channel of a group the user belongs to. Call under Sync.
     /// </summary>
     private static VoiceChannel? Find(ServerState state, Guid? channelId, Guid userId) =>
-        state.VoiceChannels.FirstOrDefault(channel => channel.Id == channelId &&
-            state.Groups.Any(group => group.Id == channel.GroupId && group.MemberIds.Contains(userId)));
+        state.VoiceChannels.FirstOrDefault(channel => channel.Id == channelId && state.MemberGroup(channel.GroupId, userId) is not null);
 
-    private static IResult NotFound() => Api.Fail(404, "频道不存在", "CHANNEL_NOT_FOUND");
+    private static IResult NotFound() => Api.Fail(404, "频道不存在");
 
     /// <summary>
     /// Sends each changed channel's detail to its group's subscribers, seen by no one in particular.

@@ -1,3 +1,4 @@
+// Part of the replacement for the app's backend (stubs/Rennofen.Server).
 using Microsoft.AspNetCore.SignalR;
 
 namespace Rennofen.Server;
@@ -6,7 +7,7 @@ namespace Rennofen.Server;
 /// /voice-hub: a signed-in user subscribes to the voice events of their groups and confirms with
 /// a heartbeat that they are still in their channel.
 /// </summary>
-public sealed class VoiceHub(ServerState state) : Hub
+public sealed class VoiceHub(ServerState state) : SignedInHub
 {
     public static string GroupName(Guid groupId) => "voice:" + groupId;
 
@@ -14,7 +15,7 @@ public sealed class VoiceHub(ServerState state) : Hub
     {
         lock (state.Sync)
         {
-            if (!state.Groups.Any(group => group.Id == groupId && group.MemberIds.Contains(UserId)))
+            if (state.MemberGroup(groupId, UserId) is null)
             {
                 throw new HubException("你不是该群成员");
             }
@@ -33,6 +34,4 @@ public sealed class VoiceHub(ServerState state) : Hub
             return state.VoicePresences.TryGetValue(UserId, out var presence) && presence.ChannelId == channelId;
         }
     }
-
-    private Guid UserId => Guid.Parse(Context.UserIdentifier!);
 }
