@@ -301,7 +301,16 @@ public sealed class BrowsingCenterCacheService : IBrowsingCenterCacheService
         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
         // The schema is checked on every open, so the tables exist even if the database file was
         // deleted after construction; CREATE ... IF NOT EXISTS makes this repeatable.
-        await EnsureSchemaAsync(connection, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await EnsureSchemaAsync(connection, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            await connection.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
+
         return connection;
     }
 
@@ -495,13 +504,16 @@ public sealed class BrowsingCenterCacheService : IBrowsingCenterCacheService
                     return existingPassword;
                 }
             }
-            catch
+            catch (System.Security.Cryptography.CryptographicException)
             {
-                // An unreadable or foreign key file is deleted so a new key is generated below; a
-                // database written under the old key will then no longer open with the new one.
+                // A foreign key file is deleted so a new key is generated below; a read failure is
+                // thrown, and the key is kept.
                 File.Delete(keyPath);
             }
         }
+
+        // A database written under an earlier key no longer opens with a new one, so it goes too.
+        File.Delete(Path.Combine(storeDirectory, "rennofen_browsing_center.db"));
 
         // 48 random bytes encode to a 64-character Base64 password (48 / 3 * 4), which always
         // passes the blank check on the next load.

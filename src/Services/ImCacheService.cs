@@ -295,7 +295,16 @@ DELETE FROM im_messages WHERE owner_id = @owner_id AND scope = @scope AND thread
         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
         // The schema is checked on every open. Every statement uses IF NOT EXISTS or a column
         // check, so repeating it is harmless.
-        await EnsureSchemaAsync(connection, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await EnsureSchemaAsync(connection, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            await connection.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
+
         return connection;
     }
 
@@ -638,13 +647,16 @@ WHERE rowid IN (
                     return savedKey;
                 }
             }
-            catch
+            catch (CryptographicException)
             {
-                // If the key file cannot be read or unprotected, it is deleted so that a fresh key
-                // is generated and written below.
+                // If the key file cannot be unprotected, it is deleted so that a fresh key is
+                // generated and written below. A read failure is thrown, and the key is kept.
                 File.Delete(keyPath);
             }
         }
+
+        // A database written under an earlier key cannot be opened with a new one, so it goes too.
+        File.Delete(Path.Combine(storeDirectory, "rennofen_im_cache.db"));
 
         // 48 random bytes become a 64-character Base64 string, and that string is the SQLite
         // password. The text is used, not the raw bytes, so the stored file round-trips through

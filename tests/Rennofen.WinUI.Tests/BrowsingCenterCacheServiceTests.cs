@@ -36,6 +36,15 @@ public class BrowsingCenterCacheServiceTests
         Assert.StartsWith(TestEnvironment.DataRoot, summary.RootPath);
         Assert.True(summary.FileCount >= 2);
         Assert.True(summary.TotalBytes > 0);
+
+        // A key file another instance holds open is not replaced: this open fails and the history
+        // is still there afterwards.
+        using (File.Open(Path.Combine(summary.RootPath, "rennofen_browsing_center.key"), FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Throws<IOException>(() => new BrowsingCenterCacheService());
+        }
+
+        Assert.Equal(2, (await new BrowsingCenterCacheService().LoadHistoryAsync(owner, 2)).Count);
     }
 
     private static TimelineItem Item(string id, bool isFavorite) =>

@@ -40,6 +40,14 @@ public class ImCacheServiceTests
         Assert.Empty(await reopened.LoadMessagesAsync(alice, chat));
         Assert.Single(await reopened.LoadRecentConversationsAsync(bob));
         Assert.Single(await reopened.LoadMessagesAsync(bob, chat));
+
+        // A key file this user can no longer unprotect, as after a profile reset, leaves a new,
+        // empty cache that works.
+        await File.WriteAllBytesAsync(Path.Combine(TestEnvironment.DataRoot, "RennoFen", "WinUI", "rennofen_im_cache.key"), new byte[64]);
+        var reset = new ImCacheService();
+        Assert.Empty(await reset.LoadMessagesAsync(bob, chat));
+        await reset.SaveMessagesAsync(alice, chat, [first]);
+        Assert.Single(await new ImCacheService().LoadMessagesAsync(alice, chat));
     }
 
     private static ImMessage Message(ImListItem chat, string id, string content, DateTime sendTime) =>
