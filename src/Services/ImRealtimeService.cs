@@ -240,9 +240,10 @@ public sealed class ImRealtimeService : IImRealtimeService, IAsyncDisposable
 
         try
         {
-            // The id is recorded before the invoke. A join that throws stays in the set and is
-            // retried by ResubscribeAsync. Add returning false skips rooms that were already
-            // joined.
+            // The id is recorded before the invoke. A join the hub refuses or that is cancelled
+            // is taken out again, so the next sync retries it; one cut off by a dropped connection
+            // stays and is retried by ResubscribeAsync. Add returning false skips rooms that were
+            // already joined.
             if (item.Source == ImPanelTab.Groups && _groupSubscriptions.Add(item.Id))
             {
                 await _connection.InvokeAsync("JoinGroupChat", id, cancellationToken).ConfigureAwait(false);
@@ -255,6 +256,12 @@ public sealed class ImRealtimeService : IImRealtimeService, IAsyncDisposable
         catch (HubException)
         {
             // 单个房间订阅失败不阻断列表拉取或其他会话订阅。
+            (item.Source == ImPanelTab.Groups ? _groupSubscriptions : _privateSubscriptions).Remove(item.Id);
+        }
+        catch (OperationCanceledException)
+        {
+            (item.Source == ImPanelTab.Groups ? _groupSubscriptions : _privateSubscriptions).Remove(item.Id);
+            throw;
         }
         catch (InvalidOperationException)
         {

@@ -90,15 +90,22 @@ public sealed class VoiceRealtimeService : IVoiceRealtimeService, IAsyncDisposab
             return;
         }
 
-        // The group is recorded before the hub call. If InvokeAsync then throws, the group stays
-        // in the set: later calls return here without retrying, and only a reconnect or a fresh
-        // start sends it again.
+        // The group is recorded before the hub call. If InvokeAsync then throws, the group is taken
+        // out again, so a later call retries it.
         if (!_groupSubscriptions.Add(groupId))
         {
             return;
         }
 
-        await connection.InvokeAsync("SubscribeVoiceGroup", groupGuid, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await connection.InvokeAsync("SubscribeVoiceGroup", groupGuid, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            _groupSubscriptions.Remove(groupId);
+            throw;
+        }
     }
 
     public async Task<bool?> HeartbeatAsync(string channelId, CancellationToken cancellationToken = default)

@@ -88,6 +88,9 @@ public class ImTests(ServerFixture server)
         await using var realtime = new ImRealtimeService(me.Api, me.Store, me.Session, me.Media);
         var received = new TaskCompletionSource<ImRealtimeMessageReceivedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         realtime.MessageReceived += (_, args) => received.TrySetResult(args);
+        // A join cancelled while the connection stays up is made by the next sync.
+        await realtime.SyncSubscriptionsAsync([]);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => realtime.SyncSubscriptionsAsync([chat], chat, new CancellationToken(true)));
         await realtime.SyncSubscriptionsAsync([chat], chat);
 
         var peerChat = (await server.Yiming.Im!.GetConversationsAsync()).Single(item => item.Id == chat.Id);
