@@ -199,7 +199,7 @@ public sealed partial class MainPage : Page
         _activeView = view;
         _activeViewName = viewName;
         PrepareEnteringView(view, direction);
-        AnimateLeavingView(leavingView, direction, version);
+        AnimateLeavingView(leavingView, direction);
         AnimateEnteringView(view, version);
     }
 
@@ -278,7 +278,7 @@ public sealed partial class MainPage : Page
         Microsoft.UI.Xaml.Controls.Canvas.SetZIndex(view, 2);
     }
 
-    private void AnimateLeavingView(FrameworkElement view, int direction, int version)
+    private void AnimateLeavingView(FrameworkElement view, int direction)
     {
         Microsoft.UI.Xaml.Controls.Canvas.SetZIndex(view, 1);
         var transform = EnsureTranslateTransform(view);
@@ -287,10 +287,10 @@ public sealed partial class MainPage : Page
         AddDoubleAnimation(storyboard, transform, "X", -direction * 18, TimeSpan.FromMilliseconds(160), enableEase: true);
         storyboard.Completed += (_, _) =>
         {
-            // Version check drops a stale completion: a newer transition has started since this
-            // one began. The identity check stops it from collapsing a view that has just been
-            // navigated back to and is active again.
-            if (version != _transitionVersion || ReferenceEquals(_activeView, view))
+            // A view that has left is collapsed even when a newer transition has started since,
+            // so it cannot stay over later views. The identity check stops it from collapsing a
+            // view that has just been navigated back to and is active again.
+            if (ReferenceEquals(_activeView, view))
             {
                 return;
             }

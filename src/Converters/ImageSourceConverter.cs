@@ -21,7 +21,7 @@ public sealed class ImageSourceConverter : IValueConverter
         // An existing local file is loaded as an absolute file URI.
         if (File.Exists(path))
         {
-            return new BitmapImage(new Uri(path, UriKind.Absolute));
+            return new BitmapImage(new Uri(Path.GetFullPath(path), UriKind.Absolute));
         }
 
         // Strings that are neither an existing file nor an absolute URI give null.

@@ -60,7 +60,7 @@ public sealed class VoiceParticipant
         // Returns the same instance when nothing changed, letting callers detect no-op updates by
         // reference.
         if (string.Equals(nextName, UserName, StringComparison.Ordinal)
-            && string.Equals(nextAvatar, AvatarUrl, StringComparison.OrdinalIgnoreCase))
+            && string.Equals(nextAvatar, AvatarUrl, StringComparison.Ordinal))
         {
             return this;
         }

@@ -57,12 +57,18 @@ public sealed class VoiceAudioDeviceService : IVoiceAudioDeviceService
                 // the default.
                 var defaultId = defaultDevice?.ID ?? string.Empty;
                 // Only active endpoints are listed, with the default first and the rest sorted by
-                // name, ignoring case.
+                // name, ignoring case. Each endpoint is disposed once read.
                 return enumerator.EnumerateAudioEndPoints(dataFlow, DeviceState.Active)
-                    .Select(device => new VoiceAudioDeviceOption(
-                        device.ID,
-                        string.IsNullOrWhiteSpace(device.FriendlyName) ? fallbackName : device.FriendlyName,
-                        string.Equals(device.ID, defaultId, StringComparison.Ordinal)))
+                    .Select(device =>
+                    {
+                        using (device)
+                        {
+                            return new VoiceAudioDeviceOption(
+                                device.ID,
+                                string.IsNullOrWhiteSpace(device.FriendlyName) ? fallbackName : device.FriendlyName,
+                                string.Equals(device.ID, defaultId, StringComparison.Ordinal));
+                        }
+                    })
                     .OrderByDescending(device => device.IsSystemDefault)
                     .ThenBy(device => device.Name, StringComparer.CurrentCultureIgnoreCase)
                     .ToList();

@@ -406,6 +406,13 @@ public sealed class ContentDetailWindowViewModel : ObservableObject
 
             var nextPage = loadMore ? _commentsPage + 1 : 1;
             var pageResult = await _contentFeedService.GetCommentsAsync(Item, nextPage, CommentPageSize);
+            // A later page that no longer follows the loaded ones, because a refresh finished in
+            // between, is dropped.
+            if (loadMore && nextPage != _commentsPage + 1)
+            {
+                return;
+            }
+
             if (!loadMore)
             {
                 Comments.Clear();
@@ -430,10 +437,16 @@ public sealed class ContentDetailWindowViewModel : ObservableObject
         }
         finally
         {
-            // Both flags are cleared regardless of which mode ran; that is harmless, because the
-            // mode that did not run left its own flag untouched.
-            IsCommentsLoading = false;
-            IsCommentsLoadingMore = false;
+            // Only the flag of the mode that ran is cleared, as the other mode may still be in
+            // flight.
+            if (loadMore)
+            {
+                IsCommentsLoadingMore = false;
+            }
+            else
+            {
+                IsCommentsLoading = false;
+            }
         }
     }
 

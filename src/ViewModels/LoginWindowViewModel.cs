@@ -1020,13 +1020,18 @@ public sealed class LoginWindowViewModel : ObservableObject, IDisposable
         return image;
     }
 
-    private void ShowLogin()
+    private async void ShowLogin()
     {
         if (!CanSwitchPanelMode())
         {
             return;
         }
         IsRegisterMode = false;
+        // ShowRegister stopped the QR session, so coming back to QR mode starts a new one.
+        if (_isQrMode)
+        {
+            await RefreshQrLoginCoreAsync();
+        }
     }
 
     private void ShowRegister()

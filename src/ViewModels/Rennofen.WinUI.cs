@@ -907,13 +907,14 @@ namespace Rennofen.WinUI.ViewModels
         if (this._homeLoaded)
           return;
       }
+      ContentFeedFilter filter = this.GetCurrentFilter();
       try
       {
         this.IsLoading = true;
         this.StatusText = "正在加载内容流...";
         // The home feed always asks for the first page of 36 items with the current tab filter and
         // search text.
-        IReadOnlyList<TimelineItem> readOnlyList1 = (await this._contentFeedService.GetFeedAsync(this.GetCurrentFilter(), this.SearchText, 1, 36)).Items;
+        IReadOnlyList<TimelineItem> readOnlyList1 = (await this._contentFeedService.GetFeedAsync(filter, this.SearchText, 1, 36)).Items;
         this.FeedItems.Clear();
         foreach (TimelineItem timelineItem in (IEnumerable<TimelineItem>) readOnlyList1)
           this.FeedItems.Add(timelineItem);
@@ -936,6 +937,9 @@ namespace Rennofen.WinUI.ViewModels
         this.RaisePropertyChanged("HasSpotlightItems");
         this.IsLoading = false;
       }
+      // A tab picked while this load ran found it loading; the feed is loaded again for that tab.
+      if (filter != this.GetCurrentFilter())
+        await this.LoadHomeAsync(true);
     }
 
     private void RefreshHomeHighlights()
@@ -1197,6 +1201,9 @@ namespace Rennofen.WinUI.ViewModels
       int openRequestVersion = Interlocked.Increment(ref this._imOpenRequestVersion);
       this.SelectedImListItem = item;
       this.SelectedImItem = item;
+      // A call still running is ended on the server too, not only dropped here.
+      if (this._activePrivateCall != null)
+        _ = this._imService.EndPrivateCallAsync(this._activePrivateCall.CallId);
       this.ClearActivePrivateCall(false);
       this.ImDraftText = string.Empty;
       this.ImMessages.Clear();
@@ -1301,7 +1308,11 @@ namespace Rennofen.WinUI.ViewModels
           // The service has no offset, so each older page asks again for the newest N with N grown
           // by 30, and the messages already shown are filtered out by id.
           int nextSize = Math.Min(this._loadedImMessageRequestSize + 30, 200);
+          int openRequestVersion = this._imOpenRequestVersion;
           IReadOnlyList<ImMessage> sourceMessages = await this._imService.GetMessagesAsync(conversation, nextSize);
+          // A page that arrives after another conversation was opened belongs to the old one and is dropped.
+          if (openRequestVersion != this._imOpenRequestVersion)
+            return 0;
           HashSet<string> existingIds = this.ImMessages.Select<ImMessage, string>((Func<ImMessage, string>) (message => message.Id)).ToHashSet<string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
           // New older messages are sorted oldest first before they are inserted at the top, so the
           // list stays in send-time order.
@@ -2640,8 +2651,17 @@ namespace Rennofen.WinUI.ViewModels
         return;
 
       // Logout and shutdown find the channel the same three ways as leave, so a join known only to
-      // the server is left too.
-      VoiceChannelDetail active = this._activeVoiceChannel ?? this.CreateActiveVoiceChannelFromJoinedSnapshot() ?? await this._voiceService.GetCurrentChannelAsync(cancellationToken);
+      // the server is left too. A server that cannot say leaves nothing known to leave, and logout
+      // and shutdown go on.
+      VoiceChannelDetail active;
+      try
+      {
+        active = this._activeVoiceChannel ?? this.CreateActiveVoiceChannelFromJoinedSnapshot() ?? await this._voiceService.GetCurrentChannelAsync(cancellationToken);
+      }
+      catch
+      {
+        return;
+      }
       if (active == null)
         return;
 
@@ -3437,8 +3457,8 @@ namespace Rennofen.WinUI.ViewModels
     /// </summary>
     private static bool IsSameImMessage(ImMessage existing, ImMessage incoming)
     {
-      if (!string.IsNullOrWhiteSpace(existing.Id) && !string.IsNullOrWhiteSpace(incoming.Id) && string.Equals(existing.Id, incoming.Id, StringComparison.OrdinalIgnoreCase))
-        return true;
+      if (!string.IsNullOrWhiteSpace(existing.Id) && !string.IsNullOrWhiteSpace(incoming.Id))
+        return string.Equals(existing.Id, incoming.Id, StringComparison.OrdinalIgnoreCase);
       return string.Equals(existing.SenderId, incoming.SenderId, StringComparison.OrdinalIgnoreCase) && existing.Kind == incoming.Kind && string.Equals(existing.Content, incoming.Content, StringComparison.Ordinal) && string.Equals(existing.FileUrl ?? string.Empty, incoming.FileUrl ?? string.Empty, StringComparison.OrdinalIgnoreCase) && Math.Abs((existing.SendTime - incoming.SendTime).TotalSeconds) <= 5.0;
     }
 
