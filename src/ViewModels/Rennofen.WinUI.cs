@@ -1310,7 +1310,8 @@ namespace Rennofen.WinUI.ViewModels
           int nextSize = Math.Min(this._loadedImMessageRequestSize + 30, 200);
           int openRequestVersion = this._imOpenRequestVersion;
           IReadOnlyList<ImMessage> sourceMessages = await this._imService.GetMessagesAsync(conversation, nextSize);
-          // A page that arrives after another conversation was opened belongs to the old one and is dropped.
+          // A page that arrives after another conversation was opened belongs to the old one and
+          // is dropped.
           if (openRequestVersion != this._imOpenRequestVersion)
             return 0;
           HashSet<string> existingIds = this.ImMessages.Select<ImMessage, string>((Func<ImMessage, string>) (message => message.Id)).ToHashSet<string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
