@@ -1237,10 +1237,10 @@ namespace Rennofen.WinUI.ViewModels
         {
           // Only the newest 10 cached messages are shown at first, matching the 10-message server
           // page requested next, so the list does not shrink when the server reply replaces it.
-          this.ReplaceImMessages((IEnumerable<ImMessage>) cachedMessages.TakeLast<ImMessage>(10));
+          this.ReplaceImMessages((IEnumerable<ImMessage>) cachedMessages.TakeLast<ImMessage>(InitialImMessagePageSize));
           this.ImStatusText = $"已从本地缓存加载 {cachedMessages.Count} 条消息，正在同步最新记录...";
         }
-        IReadOnlyList<ImMessage> messages = await this._imService.GetMessagesAsync(conversation, 10, cancellationToken);
+        IReadOnlyList<ImMessage> messages = await this._imService.GetMessagesAsync(conversation, InitialImMessagePageSize, cancellationToken);
         if (openRequestVersion != this._imOpenRequestVersion || cancellationToken.IsCancellationRequested)
           return;
         List<ImMessage> list = messages.Select<ImMessage, ImMessage>(new Func<ImMessage, ImMessage>(this.NormalizeImMessageOwnership)).ToList<ImMessage>();
@@ -1248,10 +1248,10 @@ namespace Rennofen.WinUI.ViewModels
         await this._imCacheService.SaveMessagesAsync(ownerId, conversation, (IEnumerable<ImMessage>) list, cancellationToken);
         // The request size records how many messages were asked for; older-page loads grow it by
         // 30 up to 200, e.g. 10, 40, 70 … 190, 200.
-        this._loadedImMessageRequestSize = 10;
+        this._loadedImMessageRequestSize = InitialImMessagePageSize;
         // A full page (10 or more) means the server may hold older messages; a short page means
         // the whole history is already loaded.
-        this._hasMoreImMessages = messages.Count >= 10;
+        this._hasMoreImMessages = messages.Count >= InitialImMessagePageSize;
         this.RaisePropertyChanged("HasMoreImMessages");
         this.ImStatusText = messages.Count == 0 ? "暂无聊天记录" : $"已加载 {messages.Count} 条消息";
         // A failed read receipt must not turn a good open into an error, so it is swallowed and
@@ -1297,7 +1297,7 @@ namespace Rennofen.WinUI.ViewModels
       ImListItem conversation = this.SelectedImItem;
       // Nothing is fetched while a page is loading, when the last page was short, or once 200
       // messages have been requested, the cap on history kept in the view.
-      if (conversation == null || this._isLoadingOlderImMessages || !this._hasMoreImMessages || this._loadedImMessageRequestSize >= 200)
+      if (conversation == null || this._isLoadingOlderImMessages || !this._hasMoreImMessages || this._loadedImMessageRequestSize >= MaxImMessagePageSize)
         return 0;
       try
       {
@@ -1307,7 +1307,7 @@ namespace Rennofen.WinUI.ViewModels
           this.RaisePropertyChanged("IsLoadingOlderImMessages");
           // The service has no offset, so each older page asks again for the newest N with N grown
           // by 30, and the messages already shown are filtered out by id.
-          int nextSize = Math.Min(this._loadedImMessageRequestSize + 30, 200);
+          int nextSize = Math.Min(this._loadedImMessageRequestSize + OlderImMessagePageSize, MaxImMessagePageSize);
           int openRequestVersion = this._imOpenRequestVersion;
           IReadOnlyList<ImMessage> sourceMessages = await this._imService.GetMessagesAsync(conversation, nextSize);
           // A page that arrives after another conversation was opened belongs to the old one and
@@ -1326,7 +1326,7 @@ namespace Rennofen.WinUI.ViewModels
           this._loadedImMessageRequestSize = nextSize;
           // More pages remain only when the server filled the whole request and the 200 cap is not
           // yet reached; e.g. asking for 70 and getting 55 ends paging.
-          this._hasMoreImMessages = sourceMessages.Count >= nextSize && nextSize < 200;
+          this._hasMoreImMessages = sourceMessages.Count >= nextSize && nextSize < MaxImMessagePageSize;
           this.RaisePropertyChanged("HasImMessages");
           this.RaisePropertyChanged("HasMoreImMessages");
           // The cache is rewritten with the whole visible list only when something new arrived, so
@@ -1925,7 +1925,7 @@ namespace Rennofen.WinUI.ViewModels
       if (dispatcherQueue != null && this._voiceHeartbeatTimer == null)
       {
         this._voiceHeartbeatTimer = dispatcherQueue.CreateTimer();
-        this._voiceHeartbeatTimer.Interval = TimeSpan.FromSeconds(30.0);
+        this._voiceHeartbeatTimer.Interval = TimeSpan.FromSeconds(VoiceHeartbeatIntervalSeconds);
         this._voiceHeartbeatTimer.Tick += new Windows.Foundation.TypedEventHandler<Microsoft.UI.Dispatching.DispatcherQueueTimer, object>(this.OnVoiceHeartbeatTimerTick);
       }
       if (this._voiceHeartbeatTimer != null && !this._voiceHeartbeatTimer.IsRunning)
@@ -2619,7 +2619,7 @@ namespace Rennofen.WinUI.ViewModels
       this.CancelStartupWarmup();
       // Shutdown gets 5 seconds in total for leaving voice and stopping both realtime connections,
       // so closing the window cannot hang.
-      CancellationTokenSource shutdownCts = new CancellationTokenSource(TimeSpan.FromSeconds(5.0));
+      CancellationTokenSource shutdownCts = new CancellationTokenSource(TimeSpan.FromSeconds(VoiceShutdownTimeoutSeconds));
       try
       {
         await this.LeaveActiveVoiceChannelForShutdownAsync(shutdownCts.Token);
@@ -2884,7 +2884,7 @@ namespace Rennofen.WinUI.ViewModels
     {
       try
       {
-        await Task.Delay(1500, cancellationToken);
+        await Task.Delay(StartupWarmupDelayMs, cancellationToken);
         if (!this.IsSameWarmupOwner(ownerId))
           return;
         await this.LoadNotificationsAsync(silent: true);
@@ -2908,7 +2908,7 @@ namespace Rennofen.WinUI.ViewModels
 
     private async Task DelayWarmupStepAsync(CancellationToken cancellationToken)
     {
-      await Task.Delay(250, cancellationToken);
+      await Task.Delay(StartupWarmupStepDelayMs, cancellationToken);
     }
 
     private bool IsSameWarmupOwner(string ownerId)
@@ -2922,7 +2922,7 @@ namespace Rennofen.WinUI.ViewModels
     {
       // Only the first three private chats or contacts are warmed, and only when nothing is cached
       // yet for them.
-      List<ImListItem> list = ((IEnumerable<ImListItem>) this.ImItems).Where<ImListItem>((Func<ImListItem, bool>) (item => item.Source is ImPanelTab.Conversations or ImPanelTab.Contacts)).Take<ImListItem>(3).ToList<ImListItem>();
+      List<ImListItem> list = ((IEnumerable<ImListItem>) this.ImItems).Where<ImListItem>((Func<ImListItem, bool>) (item => item.Source is ImPanelTab.Conversations or ImPanelTab.Contacts)).Take<ImListItem>(StartupImConversationWarmupCount).ToList<ImListItem>();
       foreach (ImListItem conversation in list)
       {
         cancellationToken.ThrowIfCancellationRequested();
@@ -2933,7 +2933,7 @@ namespace Rennofen.WinUI.ViewModels
             IReadOnlyList<ImMessage> source = await this._imCacheService.LoadMessagesAsync(ownerId, conversation, cancellationToken);
             if (source.Count <= 0)
             {
-              List<ImMessage> list1 = (await this._imService.GetMessagesAsync(conversation, 10, cancellationToken)).Select<ImMessage, ImMessage>(new Func<ImMessage, ImMessage>(this.NormalizeImMessageOwnership)).ToList<ImMessage>();
+              List<ImMessage> list1 = (await this._imService.GetMessagesAsync(conversation, InitialImMessagePageSize, cancellationToken)).Select<ImMessage, ImMessage>(new Func<ImMessage, ImMessage>(this.NormalizeImMessageOwnership)).ToList<ImMessage>();
               this.RememberUserProfiles((IEnumerable<ImMessage>) list1);
               await this._imCacheService.SaveMessagesAsync(ownerId, conversation, (IEnumerable<ImMessage>) list1, cancellationToken);
             }
