@@ -52,8 +52,8 @@ namespace Rennofen.WinUI.ViewModels
     private bool _isLoadingImStickers;
     private readonly List<ImListItem> _recentConversationItems = new List<ImListItem>();
     private readonly Dictionary<ImPanelTab, List<ImListItem>> _imTabSnapshots = new Dictionary<ImPanelTab, List<ImListItem>>();
-    private readonly Dictionary<string, ImUserProfile> _imUserProfiles = new Dictionary<string, ImUserProfile>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<string> _loadedGroupMemberProfileGroups = new HashSet<string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, ImUserProfile> _imUserProfiles = new Dictionary<string, ImUserProfile>(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _loadedGroupMemberProfileGroups = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     private string _userProfileOwnerId = string.Empty;
     private bool _isDarkTheme;
     private bool _homeLoaded;
@@ -169,62 +169,62 @@ namespace Rennofen.WinUI.ViewModels
       this._openLoginOverlay = openLoginOverlay;
       this._openContentDetailWindow = openContentDetailWindow;
       this._sessionService.SessionChanged += new EventHandler(this.OnSessionChanged);
-      this._imRealtimeService.MessageReceived += new EventHandler<ImRealtimeMessageReceivedEventArgs>(this.OnImRealtimeMessageReceived);
-      this._voiceRealtimeService.ChannelChanged += new EventHandler<VoiceChannelChangedEventArgs>(this.OnVoiceChannelChanged);
-      this._voiceRealtimeService.ChannelDeleted += new EventHandler<VoiceChannelDeletedEventArgs>(this.OnVoiceChannelDeleted);
-      this._voiceRealtimeService.PresenceChanged += new EventHandler<VoicePresenceChangedEventArgs>(this.OnVoicePresenceChanged);
-      this._voiceRealtimeService.ParticipantKicked += new EventHandler<VoiceParticipantKickedEventArgs>(this.OnVoiceParticipantKicked);
-      this.PrimaryNavigationItems = (IReadOnlyList<NavigationItem>) new[]
+      this._imRealtimeService.MessageReceived += this.OnImRealtimeMessageReceived;
+      this._voiceRealtimeService.ChannelChanged += this.OnVoiceChannelChanged;
+      this._voiceRealtimeService.ChannelDeleted += this.OnVoiceChannelDeleted;
+      this._voiceRealtimeService.PresenceChanged += this.OnVoicePresenceChanged;
+      this._voiceRealtimeService.ParticipantKicked += this.OnVoiceParticipantKicked;
+      this.PrimaryNavigationItems = new[]
       {
         new NavigationItem("发现", "推荐 / 视频 / 图文", "\uE721", "home", ""),
         new NavigationItem("IM", "会话 / 联系人 / 域群", "\uE8BD", "im", ""),
         new NavigationItem("集市", "工坊 / 商城", "\uE719", "market", "")
       };
-      this.FixedNavigationItems = (IReadOnlyList<NavigationItem>) new[]
+      this.FixedNavigationItems = new[]
       {
         new NavigationItem("个人中心", "浏览中心 / 本地缓存 / 收藏", "\uE77B", "profile", ""),
         new NavigationItem("通知中心", "通知收件箱", "\uE715", "messages", "8")
       };
-      this.NavigationItems = (IReadOnlyList<NavigationItem>) this.PrimaryNavigationItems.Concat<NavigationItem>((IEnumerable<NavigationItem>) this.FixedNavigationItems).ToArray<NavigationItem>();
-      this.FeedTabs = (IReadOnlyList<string>) new[] { "全部", "视频", "图文" };
-      this.ImTabs = (IReadOnlyList<ImPanelTabItem>) new[]
+      this.NavigationItems = this.PrimaryNavigationItems.Concat(this.FixedNavigationItems).ToArray();
+      this.FeedTabs = new[] { "全部", "视频", "图文" };
+      this.ImTabs = new[]
       {
         new ImPanelTabItem(ImPanelTab.Conversations, "会话"),
         new ImPanelTabItem(ImPanelTab.Groups, "域群"),
         new ImPanelTabItem(ImPanelTab.Contacts, "联系人")
       };
-      this.NavigateCommand = new RelayCommand<NavigationItem>(new Action<NavigationItem>(this.Navigate));
-      this.LoadHomeCommand = new RelayCommand((async () => await this.LoadHomeAsync()), (() => !this.IsLoading));
-      this.RefreshCommand = new RelayCommand((async () => await this.LoadHomeAsync(true)), (() => !this.IsLoading));
-      this.SearchCommand = new RelayCommand((async() => await this.LoadHomeAsync(true)), (() => !this.IsLoading));
-      this.OpenLoginCommand = new RelayCommand(new Action(this.OpenLogin), (() => !this.IsSessionBusy));
-      this.LogoutCommand = new RelayCommand((async() => await this.LogoutAsync()), (() => this.IsLoggedIn && !this.IsSessionBusy));
-      this.ToggleThemeCommand = new RelayCommand(new Action(this.ToggleTheme));
-      this.OpenFeedItemCommand = new RelayCommand<TimelineItem>(new Action<TimelineItem>(this.OpenFeedItem));
-      this.LoadNotificationsCommand = new RelayCommand((async() => await this.LoadNotificationsAsync(true)), (() => !this.IsLoadingNotifications));
-      this.MarkAllNotificationsReadCommand = new RelayCommand((async() => await this.MarkAllNotificationsReadAsync()), (() => this.IsLoggedIn && !this.IsLoadingNotifications));
-      this.OpenNotificationCommand = new RelayCommand<NotificationItem>(new Action<NotificationItem>(this.OpenNotification));
-      this.LoadImCommand = new RelayCommand((async() => await this.LoadImAsync(true)), (() => !this.IsLoadingIm));
-      this.SelectImTabCommand = new RelayCommand<ImPanelTabItem>(new Action<ImPanelTabItem>(this.SelectImTab));
-      this.SelectImItemCommand = new RelayCommand<ImListItem>(new Action<ImListItem>(this.SelectImItem));
-      this.SendImTextCommand = new RelayCommand((async() => await this.SendImTextAsync()), (() => this.CanSendImText()));
-      this.SendImImageCommand = new RelayCommand<string>((async(path) => await this.SendImImageAsync(path)), (path => this.SelectedImItem != null && !string.IsNullOrWhiteSpace(path)));
-      this.SendImStickerCommand = new RelayCommand<ImSticker>((async(sticker) => await this.SendImStickerAsync(sticker)), (sticker => this.SelectedImItem != null && sticker != null));
-      this.LoadImStickersCommand = new RelayCommand((async() => await this.LoadImStickersAsync()), (() => !this._isLoadingImStickers));
-      this.StartPrivateCallCommand = new RelayCommand((async() => await this.StartPrivateCallAsync()), (() => this.CanStartPrivateCall));
-      this.EndPrivateCallCommand = new RelayCommand((async() => await this.EndPrivateCallAsync()), (() => this.HasActivePrivateCall));
-      this.RefreshVoiceChannelsCommand = new RelayCommand((async() => await this.LoadVoiceChannelsForSelectionAsync(true)), (() => this.HasSelectedGroupConversation && !this.IsLoadingVoiceChannels));
-      this.JoinVoiceChannelCommand = new RelayCommand<VoiceChannel>((async(channel) => await this.JoinVoiceChannelAsync(channel)), (channel => this.CanJoinVoiceChannel(channel)));
-      this.LeaveVoiceChannelCommand = new RelayCommand((async() => await this.LeaveVoiceChannelAsync()), (() => this.CanLeaveVoiceChannel()));
-      this.ToggleVoiceMuteCommand = new RelayCommand((async() => await this.SetVoiceStateAsync(!this.IsVoiceMutedBySelf, this.IsVoiceDeafened)), (() => this.HasActiveVoiceChannel));
-      this.ToggleVoiceDeafenCommand = new RelayCommand((async() => await this.SetVoiceStateAsync(this.IsVoiceMutedBySelf, !this.IsVoiceDeafened)), (() => this.HasActiveVoiceChannel));
+      this.NavigateCommand = new RelayCommand<NavigationItem>(this.Navigate);
+      this.LoadHomeCommand = new RelayCommand(async () => await this.LoadHomeAsync(), () => !this.IsLoading);
+      this.RefreshCommand = new RelayCommand(async () => await this.LoadHomeAsync(true), () => !this.IsLoading);
+      this.SearchCommand = new RelayCommand(async () => await this.LoadHomeAsync(true), () => !this.IsLoading);
+      this.OpenLoginCommand = new RelayCommand(this.OpenLogin, () => !this.IsSessionBusy);
+      this.LogoutCommand = new RelayCommand(async () => await this.LogoutAsync(), () => this.IsLoggedIn && !this.IsSessionBusy);
+      this.ToggleThemeCommand = new RelayCommand(this.ToggleTheme);
+      this.OpenFeedItemCommand = new RelayCommand<TimelineItem>(this.OpenFeedItem);
+      this.LoadNotificationsCommand = new RelayCommand(async () => await this.LoadNotificationsAsync(true), () => !this.IsLoadingNotifications);
+      this.MarkAllNotificationsReadCommand = new RelayCommand(async () => await this.MarkAllNotificationsReadAsync(), () => this.IsLoggedIn && !this.IsLoadingNotifications);
+      this.OpenNotificationCommand = new RelayCommand<NotificationItem>(this.OpenNotification);
+      this.LoadImCommand = new RelayCommand(async () => await this.LoadImAsync(true), () => !this.IsLoadingIm);
+      this.SelectImTabCommand = new RelayCommand<ImPanelTabItem>(this.SelectImTab);
+      this.SelectImItemCommand = new RelayCommand<ImListItem>(this.SelectImItem);
+      this.SendImTextCommand = new RelayCommand(async () => await this.SendImTextAsync(), () => this.CanSendImText());
+      this.SendImImageCommand = new RelayCommand<string>(async path => await this.SendImImageAsync(path), path => this.SelectedImItem != null && !string.IsNullOrWhiteSpace(path));
+      this.SendImStickerCommand = new RelayCommand<ImSticker>(async sticker => await this.SendImStickerAsync(sticker), sticker => this.SelectedImItem != null && sticker != null);
+      this.LoadImStickersCommand = new RelayCommand(async () => await this.LoadImStickersAsync(), () => !this._isLoadingImStickers);
+      this.StartPrivateCallCommand = new RelayCommand(async () => await this.StartPrivateCallAsync(), () => this.CanStartPrivateCall);
+      this.EndPrivateCallCommand = new RelayCommand(async () => await this.EndPrivateCallAsync(), () => this.HasActivePrivateCall);
+      this.RefreshVoiceChannelsCommand = new RelayCommand(async () => await this.LoadVoiceChannelsForSelectionAsync(true), () => this.HasSelectedGroupConversation && !this.IsLoadingVoiceChannels);
+      this.JoinVoiceChannelCommand = new RelayCommand<VoiceChannel>(async channel => await this.JoinVoiceChannelAsync(channel), channel => this.CanJoinVoiceChannel(channel));
+      this.LeaveVoiceChannelCommand = new RelayCommand(async () => await this.LeaveVoiceChannelAsync(), () => this.CanLeaveVoiceChannel());
+      this.ToggleVoiceMuteCommand = new RelayCommand(async () => await this.SetVoiceStateAsync(!this.IsVoiceMutedBySelf, this.IsVoiceDeafened), () => this.HasActiveVoiceChannel);
+      this.ToggleVoiceDeafenCommand = new RelayCommand(async () => await this.SetVoiceStateAsync(this.IsVoiceMutedBySelf, !this.IsVoiceDeafened), () => this.HasActiveVoiceChannel);
       this.SelectVoiceInputDeviceCommand = new RelayCommand<VoiceAudioDeviceOption>(device => this.SelectVoiceInputDeviceAsync(device), device => this.HasJoinedVoiceChannel && device != null);
       this.SelectVoiceOutputDeviceCommand = new RelayCommand<VoiceAudioDeviceOption>(device => this.SelectVoiceOutputDeviceAsync(device), device => this.HasJoinedVoiceChannel && device != null);
-      this.OpenPersonalCenterCommand = new RelayCommand(new Action(this.OpenPersonalCenter));
-      this.LoadPersonalCenterCommand = new RelayCommand((async() => await this.LoadPersonalCenterAsync(true)), (() => !this.IsLoadingPersonalCenter));
-      this.CheckForUpdatesCommand = new RelayCommand((async() => await this.CheckForUpdatesAsync(false)), (() => !this.IsCheckingForUpdate && !this.IsInstallingUpdate));
-      this.InstallUpdateCommand = new RelayCommand((async() => await this.InstallUpdateAsync()), (() => this.HasAvailableUpdate && !this.IsCheckingForUpdate && !this.IsInstallingUpdate));
-      this.SettingsCommand = new RelayCommand((Action) (() => this.StatusText = "设置功能正在迁移到 WinUI3"));
+      this.OpenPersonalCenterCommand = new RelayCommand(this.OpenPersonalCenter);
+      this.LoadPersonalCenterCommand = new RelayCommand(async () => await this.LoadPersonalCenterAsync(true), () => !this.IsLoadingPersonalCenter);
+      this.CheckForUpdatesCommand = new RelayCommand(async () => await this.CheckForUpdatesAsync(false), () => !this.IsCheckingForUpdate && !this.IsInstallingUpdate);
+      this.InstallUpdateCommand = new RelayCommand(async () => await this.InstallUpdateAsync(), () => this.HasAvailableUpdate && !this.IsCheckingForUpdate && !this.IsInstallingUpdate);
+      this.SettingsCommand = new RelayCommand(() => this.StatusText = "设置功能正在迁移到 WinUI3");
       this.SelectedImTab = this.ImTabs[0];
       this.SelectedNavigationItem = this.PrimaryNavigationItems[0];
     }
@@ -305,7 +305,7 @@ namespace Rennofen.WinUI.ViewModels
 
     public bool HasItems => this.FeedItems.Count > 0;
 
-    public TimelineItem FeaturedFeedItem => this.FeedItems.FirstOrDefault<TimelineItem>();
+    public TimelineItem FeaturedFeedItem => this.FeedItems.FirstOrDefault();
 
     public bool HasFeaturedFeedItem => this.FeaturedFeedItem != null;
 
@@ -326,7 +326,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._isLoadingPersonalCenter;
       private set
       {
-        if (!this.SetProperty<bool>(ref this._isLoadingPersonalCenter, value, nameof (IsLoadingPersonalCenter)))
+        if (!this.SetProperty(ref this._isLoadingPersonalCenter, value, nameof (IsLoadingPersonalCenter)))
           return;
         this.LoadPersonalCenterCommand.RaiseCanExecuteChanged();
       }
@@ -335,19 +335,19 @@ namespace Rennofen.WinUI.ViewModels
     public string PersonalCenterStatusText
     {
       get => this._personalCenterStatusText;
-      private set => this.SetProperty<string>(ref this._personalCenterStatusText, value, nameof (PersonalCenterStatusText));
+      private set => this.SetProperty(ref this._personalCenterStatusText, value, nameof (PersonalCenterStatusText));
     }
 
     public string LocalCacheSizeText
     {
       get => this._localCacheSizeText;
-      private set => this.SetProperty<string>(ref this._localCacheSizeText, value, nameof (LocalCacheSizeText));
+      private set => this.SetProperty(ref this._localCacheSizeText, value, nameof (LocalCacheSizeText));
     }
 
     public string LocalCacheStatusText
     {
       get => this._localCacheStatusText;
-      private set => this.SetProperty<string>(ref this._localCacheStatusText, value, nameof (LocalCacheStatusText));
+      private set => this.SetProperty(ref this._localCacheStatusText, value, nameof (LocalCacheStatusText));
     }
 
     public string BrowsingHistoryCountText => $"{this.BrowsingHistoryItems.Count} 条";
@@ -365,7 +365,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._availableUpdate;
       private set
       {
-        if (!this.SetProperty<AppUpdateInfo>(ref this._availableUpdate, value, nameof (AvailableUpdate)))
+        if (!this.SetProperty(ref this._availableUpdate, value, nameof (AvailableUpdate)))
           return;
         this.RaisePropertyChanged("HasAvailableUpdate");
         this.RaisePropertyChanged("AvailableUpdateVersion");
@@ -383,7 +383,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._updateStatusText;
       private set
       {
-        if (!this.SetProperty<string>(ref this._updateStatusText, value, nameof (UpdateStatusText)))
+        if (!this.SetProperty(ref this._updateStatusText, value, nameof (UpdateStatusText)))
           return;
         this.RaisePropertyChanged("UpdateMenuText");
       }
@@ -406,7 +406,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._isCheckingForUpdate;
       private set
       {
-        if (!this.SetProperty<bool>(ref this._isCheckingForUpdate, value, nameof (IsCheckingForUpdate)))
+        if (!this.SetProperty(ref this._isCheckingForUpdate, value, nameof (IsCheckingForUpdate)))
           return;
         this.RaisePropertyChanged("UpdateMenuText");
         this.CheckForUpdatesCommand.RaiseCanExecuteChanged();
@@ -419,7 +419,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._isInstallingUpdate;
       private set
       {
-        if (!this.SetProperty<bool>(ref this._isInstallingUpdate, value, nameof (IsInstallingUpdate)))
+        if (!this.SetProperty(ref this._isInstallingUpdate, value, nameof (IsInstallingUpdate)))
           return;
         this.RaisePropertyChanged("UpdateMenuText");
         this.CheckForUpdatesCommand.RaiseCanExecuteChanged();
@@ -438,7 +438,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._isLoadingNotifications;
       private set
       {
-        if (!this.SetProperty<bool>(ref this._isLoadingNotifications, value, nameof (IsLoadingNotifications)))
+        if (!this.SetProperty(ref this._isLoadingNotifications, value, nameof (IsLoadingNotifications)))
           return;
         this.LoadNotificationsCommand.RaiseCanExecuteChanged();
         this.MarkAllNotificationsReadCommand.RaiseCanExecuteChanged();
@@ -474,7 +474,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._isLoadingIm;
       private set
       {
-        if (!this.SetProperty<bool>(ref this._isLoadingIm, value, nameof (IsLoadingIm)))
+        if (!this.SetProperty(ref this._isLoadingIm, value, nameof (IsLoadingIm)))
           return;
         this.LoadImCommand.RaiseCanExecuteChanged();
         this.RaisePropertyChanged("ShowImEmptyState");
@@ -484,7 +484,7 @@ namespace Rennofen.WinUI.ViewModels
     public bool IsLoadingImMessages
     {
       get => this._isLoadingImMessages;
-      private set => this.SetProperty<bool>(ref this._isLoadingImMessages, value, nameof (IsLoadingImMessages));
+      private set => this.SetProperty(ref this._isLoadingImMessages, value, nameof (IsLoadingImMessages));
     }
 
     public ImPanelTabItem SelectedImTab
@@ -492,7 +492,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._selectedImTab;
       private set
       {
-        if (!this.SetProperty<ImPanelTabItem>(ref this._selectedImTab, value, nameof (SelectedImTab)))
+        if (!this.SetProperty(ref this._selectedImTab, value, nameof (SelectedImTab)))
           return;
         this.RaisePropertyChanged("SelectedImTabTitle");
         this.RaisePropertyChanged("IsImConversationsTabSelected");
@@ -517,7 +517,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._selectedImItem;
       private set
       {
-        if (!this.SetProperty<ImListItem>(ref this._selectedImItem, value, nameof (SelectedImItem)))
+        if (!this.SetProperty(ref this._selectedImItem, value, nameof (SelectedImItem)))
           return;
         this.RaisePropertyChanged("HasSelectedImItem");
         this.RaisePropertyChanged("HasSelectedPrivateConversation");
@@ -564,7 +564,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._isLoadingVoiceChannels;
       private set
       {
-        if (!this.SetProperty<bool>(ref this._isLoadingVoiceChannels, value, nameof (IsLoadingVoiceChannels)))
+        if (!this.SetProperty(ref this._isLoadingVoiceChannels, value, nameof (IsLoadingVoiceChannels)))
           return;
         this.RefreshVoiceChannelsCommand.RaiseCanExecuteChanged();
       }
@@ -573,13 +573,13 @@ namespace Rennofen.WinUI.ViewModels
     public VoiceChannel SelectedVoiceChannel
     {
       get => this._selectedVoiceChannel;
-      private set => this.SetProperty<VoiceChannel>(ref this._selectedVoiceChannel, value, nameof (SelectedVoiceChannel));
+      private set => this.SetProperty(ref this._selectedVoiceChannel, value, nameof (SelectedVoiceChannel));
     }
 
     public string VoiceStatusText
     {
       get => this._voiceStatusText;
-      private set => this.SetProperty<string>(ref this._voiceStatusText, value, nameof (VoiceStatusText));
+      private set => this.SetProperty(ref this._voiceStatusText, value, nameof (VoiceStatusText));
     }
 
     public string ActiveVoiceChannelTitle => this._activeVoiceChannel != null ? this._activeVoiceChannel.Name : "频道语音";
@@ -591,7 +591,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._isVoiceMutedBySelf;
       private set
       {
-        if (!this.SetProperty<bool>(ref this._isVoiceMutedBySelf, value, nameof (IsVoiceMutedBySelf)))
+        if (!this.SetProperty(ref this._isVoiceMutedBySelf, value, nameof (IsVoiceMutedBySelf)))
           return;
         this.RaisePropertyChanged("VoiceMuteButtonText");
       }
@@ -602,7 +602,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._isVoiceDeafened;
       private set
       {
-        if (!this.SetProperty<bool>(ref this._isVoiceDeafened, value, nameof (IsVoiceDeafened)))
+        if (!this.SetProperty(ref this._isVoiceDeafened, value, nameof (IsVoiceDeafened)))
           return;
         this.RaisePropertyChanged("VoiceDeafenButtonText");
       }
@@ -611,7 +611,7 @@ namespace Rennofen.WinUI.ViewModels
     public bool IsVoiceMicrophoneAvailable
     {
       get => this._isVoiceMicrophoneAvailable;
-      private set => this.SetProperty<bool>(ref this._isVoiceMicrophoneAvailable, value, nameof (IsVoiceMicrophoneAvailable));
+      private set => this.SetProperty(ref this._isVoiceMicrophoneAvailable, value, nameof (IsVoiceMicrophoneAvailable));
     }
 
     public double VoiceMicrophoneVolume
@@ -620,7 +620,7 @@ namespace Rennofen.WinUI.ViewModels
       set
       {
         double num = Math.Clamp(Math.Round(value), 0.0, 100.0);
-        if (!this.SetProperty<double>(ref this._voiceMicrophoneVolume, num, nameof (VoiceMicrophoneVolume)))
+        if (!this.SetProperty(ref this._voiceMicrophoneVolume, num, nameof (VoiceMicrophoneVolume)))
           return;
         this.RaisePropertyChanged("VoiceMicrophoneVolumeText");
         if (this._isApplyingVoiceMicrophoneState)
@@ -634,13 +634,13 @@ namespace Rennofen.WinUI.ViewModels
     public string VoiceMicrophoneDeviceName
     {
       get => this._voiceMicrophoneDeviceName;
-      private set => this.SetProperty<string>(ref this._voiceMicrophoneDeviceName, value, nameof (VoiceMicrophoneDeviceName));
+      private set => this.SetProperty(ref this._voiceMicrophoneDeviceName, value, nameof (VoiceMicrophoneDeviceName));
     }
 
     public string VoiceMicrophoneStatusText
     {
       get => this._voiceMicrophoneStatusText;
-      private set => this.SetProperty<string>(ref this._voiceMicrophoneStatusText, value, nameof (VoiceMicrophoneStatusText));
+      private set => this.SetProperty(ref this._voiceMicrophoneStatusText, value, nameof (VoiceMicrophoneStatusText));
     }
 
     public string VoiceMuteButtonText => this.IsVoiceMutedBySelf ? "取消静音" : "静音";
@@ -650,7 +650,7 @@ namespace Rennofen.WinUI.ViewModels
     public bool IsVoiceOutputAvailable
     {
       get => this._isVoiceOutputAvailable;
-      private set => this.SetProperty<bool>(ref this._isVoiceOutputAvailable, value, nameof (IsVoiceOutputAvailable));
+      private set => this.SetProperty(ref this._isVoiceOutputAvailable, value, nameof (IsVoiceOutputAvailable));
     }
 
     public double VoiceOutputVolume
@@ -659,7 +659,7 @@ namespace Rennofen.WinUI.ViewModels
       set
       {
         double num = Math.Clamp(Math.Round(value), 0.0, 100.0);
-        if (!this.SetProperty<double>(ref this._voiceOutputVolume, num, nameof (VoiceOutputVolume)))
+        if (!this.SetProperty(ref this._voiceOutputVolume, num, nameof (VoiceOutputVolume)))
           return;
         this.RaisePropertyChanged("VoiceOutputVolumeText");
         if (this._isApplyingVoiceOutputState)
@@ -673,13 +673,13 @@ namespace Rennofen.WinUI.ViewModels
     public string VoiceOutputDeviceName
     {
       get => this._voiceOutputDeviceName;
-      private set => this.SetProperty<string>(ref this._voiceOutputDeviceName, value, nameof (VoiceOutputDeviceName));
+      private set => this.SetProperty(ref this._voiceOutputDeviceName, value, nameof (VoiceOutputDeviceName));
     }
 
     public string VoiceOutputStatusText
     {
       get => this._voiceOutputStatusText;
-      private set => this.SetProperty<string>(ref this._voiceOutputStatusText, value, nameof (VoiceOutputStatusText));
+      private set => this.SetProperty(ref this._voiceOutputStatusText, value, nameof (VoiceOutputStatusText));
     }
 
     public string FormatVoiceChannelLocation(VoiceChannelDetail channel) => this.FormatVoiceChannelLocation(channel.GroupId, channel.Name);
@@ -691,25 +691,25 @@ namespace Rennofen.WinUI.ViewModels
     public string PrivateCallStatusText
     {
       get => this._privateCallStatusText;
-      private set => this.SetProperty<string>(ref this._privateCallStatusText, value, nameof (PrivateCallStatusText));
+      private set => this.SetProperty(ref this._privateCallStatusText, value, nameof (PrivateCallStatusText));
     }
 
     public string PrivateCallDurationText
     {
       get => this._privateCallDurationText;
-      private set => this.SetProperty<string>(ref this._privateCallDurationText, value, nameof (PrivateCallDurationText));
+      private set => this.SetProperty(ref this._privateCallDurationText, value, nameof (PrivateCallDurationText));
     }
 
     public ImListItem SelectedImListItem
     {
       get => this._selectedImListItem;
-      private set => this.SetProperty<ImListItem>(ref this._selectedImListItem, value, nameof (SelectedImListItem));
+      private set => this.SetProperty(ref this._selectedImListItem, value, nameof (SelectedImListItem));
     }
 
     public string ImStatusText
     {
       get => this._imStatusText;
-      private set => this.SetProperty<string>(ref this._imStatusText, value, nameof (ImStatusText));
+      private set => this.SetProperty(ref this._imStatusText, value, nameof (ImStatusText));
     }
 
     public string ImDraftText
@@ -717,7 +717,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._imDraftText;
       set
       {
-        if (!this.SetProperty<string>(ref this._imDraftText, value, nameof (ImDraftText)))
+        if (!this.SetProperty(ref this._imDraftText, value, nameof (ImDraftText)))
           return;
         this.SendImTextCommand.RaiseCanExecuteChanged();
       }
@@ -728,7 +728,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._notificationUnreadCount;
       private set
       {
-        if (!this.SetProperty<int>(ref this._notificationUnreadCount, value, nameof (NotificationUnreadCount)))
+        if (!this.SetProperty(ref this._notificationUnreadCount, value, nameof (NotificationUnreadCount)))
           return;
         this.RaisePropertyChanged("NotificationStatusText");
       }
@@ -765,7 +765,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._avatarImageUrl;
       private set
       {
-        if (!this.SetProperty<string>(ref this._avatarImageUrl, value, nameof (AvatarImageUrl)))
+        if (!this.SetProperty(ref this._avatarImageUrl, value, nameof (AvatarImageUrl)))
           return;
         this.RaisePropertyChanged("HasAvatar");
       }
@@ -776,7 +776,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._selectedNavigationItem;
       set
       {
-        if (!this.SetProperty<NavigationItem>(ref this._selectedNavigationItem, value, nameof (SelectedNavigationItem)) || value is null)
+        if (!this.SetProperty(ref this._selectedNavigationItem, value, nameof (SelectedNavigationItem)) || value is null)
           return;
         this.SelectedViewName = value.ViewName;
       }
@@ -787,7 +787,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._selectedViewName;
       private set
       {
-        if (!this.SetProperty<string>(ref this._selectedViewName, value, nameof (SelectedViewName)))
+        if (!this.SetProperty(ref this._selectedViewName, value, nameof (SelectedViewName)))
           return;
         this.RaisePropertyChanged("IsHomeSelected");
         this.RaisePropertyChanged("IsImSelected");
@@ -818,7 +818,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._selectedFeedTab;
       set
       {
-        if (!this.SetProperty<string>(ref this._selectedFeedTab, value, nameof (SelectedFeedTab)))
+        if (!this.SetProperty(ref this._selectedFeedTab, value, nameof (SelectedFeedTab)))
           return;
         this.RaisePropertyChanged("IsAllFeedTabSelected");
         this.RaisePropertyChanged("IsVideoFeedTabSelected");
@@ -838,7 +838,7 @@ namespace Rennofen.WinUI.ViewModels
     public string SearchText
     {
       get => this._searchText;
-      set => this.SetProperty<string>(ref this._searchText, value, nameof (SearchText));
+      set => this.SetProperty(ref this._searchText, value, nameof (SearchText));
     }
 
     public bool IsLoading
@@ -846,7 +846,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._isLoading;
       private set
       {
-        if (!this.SetProperty<bool>(ref this._isLoading, value, nameof (IsLoading)))
+        if (!this.SetProperty(ref this._isLoading, value, nameof (IsLoading)))
           return;
         this.LoadHomeCommand.RaiseCanExecuteChanged();
         this.RefreshCommand.RaiseCanExecuteChanged();
@@ -857,7 +857,7 @@ namespace Rennofen.WinUI.ViewModels
     public string StatusText
     {
       get => this._statusText;
-      private set => this.SetProperty<string>(ref this._statusText, value, nameof (StatusText));
+      private set => this.SetProperty(ref this._statusText, value, nameof (StatusText));
     }
 
     public bool IsDarkTheme
@@ -865,7 +865,7 @@ namespace Rennofen.WinUI.ViewModels
       get => this._isDarkTheme;
       private set
       {
-        if (!this.SetProperty<bool>(ref this._isDarkTheme, value, nameof (IsDarkTheme)))
+        if (!this.SetProperty(ref this._isDarkTheme, value, nameof (IsDarkTheme)))
           return;
         this.RaisePropertyChanged("ThemeIcon");
         this.RaisePropertyChanged("ThemeName");
@@ -916,10 +916,10 @@ namespace Rennofen.WinUI.ViewModels
         // search text.
         IReadOnlyList<TimelineItem> readOnlyList1 = (await this._contentFeedService.GetFeedAsync(filter, this.SearchText, 1, 36)).Items;
         this.FeedItems.Clear();
-        foreach (TimelineItem timelineItem in (IEnumerable<TimelineItem>) readOnlyList1)
+        foreach (TimelineItem timelineItem in readOnlyList1)
           this.FeedItems.Add(timelineItem);
         this.RefreshHomeHighlights();
-        await this.SaveFavoriteSnapshotsAsync((IEnumerable<TimelineItem>) readOnlyList1);
+        await this.SaveFavoriteSnapshotsAsync(readOnlyList1);
         this._homeLoaded = true;
         this.StatusText = this.FeedItems.Count == 0 ? "暂无内容" : $"已加载 {this.FeedItems.Count} 条内容";
       }
@@ -946,7 +946,7 @@ namespace Rennofen.WinUI.ViewModels
     {
       this.SpotlightItems.Clear();
       // The first item is the featured one, so spotlights take the next six, items 2 to 7.
-      foreach (TimelineItem timelineItem in (IEnumerable<TimelineItem>) this.FeedItems.Skip<TimelineItem>(1).Take<TimelineItem>(6))
+      foreach (TimelineItem timelineItem in this.FeedItems.Skip(1).Take(6))
         this.SpotlightItems.Add(timelineItem);
       this.RaisePropertyChanged("FeaturedFeedItem");
       this.RaisePropertyChanged("HasFeaturedFeedItem");
@@ -981,7 +981,7 @@ namespace Rennofen.WinUI.ViewModels
 
     private void OpenPersonalCenter()
     {
-      NavigationItem navigationItem = this.NavigationItems.FirstOrDefault<NavigationItem>((Func<NavigationItem, bool>) (item => item.ViewName == "profile"));
+      NavigationItem navigationItem = this.NavigationItems.FirstOrDefault(item => item.ViewName == "profile");
       if (navigationItem == null)
         return;
       this.SelectedNavigationItem = navigationItem;
@@ -1080,12 +1080,12 @@ namespace Rennofen.WinUI.ViewModels
 
     private async Task SaveFavoriteSnapshotsAsync(IEnumerable<TimelineItem> items)
     {
-      List<TimelineItem> list = items.Where<TimelineItem>((Func<TimelineItem, bool>) (item => item.IsFavorite)).ToList<TimelineItem>();
+      List<TimelineItem> list = items.Where(item => item.IsFavorite).ToList();
       if (list.Count == 0)
         return;
       try
       {
-        await this._browsingCenterCacheService.SaveFavoriteSnapshotsAsync(this.CurrentBrowsingOwnerId, (IEnumerable<TimelineItem>) list, new CancellationToken());
+        await this._browsingCenterCacheService.SaveFavoriteSnapshotsAsync(this.CurrentBrowsingOwnerId, list);
         // Saving favourites or history reloads the personal centre only when it is showing;
         // otherwise it is marked for reload on the next visit.
         this._personalCenterLoaded = false;
@@ -1136,7 +1136,7 @@ namespace Rennofen.WinUI.ViewModels
     {
       string[] strArray = new string[4] { "B", "KB", "MB", "GB" };
       long num = Math.Max(0L, bytes);
-      double val1 = (double) num;
+      double val1 = num;
       int index;
       for (index = 0; val1 >= 1024.0 && index < strArray.Length - 1; val1 /= 1024.0)
         ++index;
@@ -1159,14 +1159,14 @@ namespace Rennofen.WinUI.ViewModels
         this._imListLoadCts?.Cancel();
         Interlocked.Increment(ref this._imOpenRequestVersion);
         Interlocked.Increment(ref this._imListLoadRequestVersion);
-        this.SelectedImListItem = (ImListItem) null;
-        this.SelectedImItem = (ImListItem) null;
+        this.SelectedImListItem = null;
+        this.SelectedImItem = null;
         this.ImDraftText = string.Empty;
         this.ImMessages.Clear();
         // A cached snapshot of the tab is shown at once if there is one; otherwise the loaded tab
         // is reset so the next load is not skipped by the "already loaded" check.
         if (!this.TryApplyImTabSnapshot(tab.Tab))
-          this._loadedImTab = new ImPanelTab?();
+          this._loadedImTab = null;
         this.ImStatusText = "正在加载" + tab.Title + "...";
         this.RaisePropertyChanged("HasImMessages");
         // The setter of SelectedImTab starts the real load, so this must stay the last step, after
@@ -1237,15 +1237,15 @@ namespace Rennofen.WinUI.ViewModels
         {
           // Only the newest 10 cached messages are shown at first, matching the 10-message server
           // page requested next, so the list does not shrink when the server reply replaces it.
-          this.ReplaceImMessages((IEnumerable<ImMessage>) cachedMessages.TakeLast<ImMessage>(InitialImMessagePageSize));
+          this.ReplaceImMessages(cachedMessages.TakeLast(InitialImMessagePageSize));
           this.ImStatusText = $"已从本地缓存加载 {cachedMessages.Count} 条消息，正在同步最新记录...";
         }
         IReadOnlyList<ImMessage> messages = await this._imService.GetMessagesAsync(conversation, InitialImMessagePageSize, cancellationToken);
         if (openRequestVersion != this._imOpenRequestVersion || cancellationToken.IsCancellationRequested)
           return;
-        List<ImMessage> list = messages.Select<ImMessage, ImMessage>(new Func<ImMessage, ImMessage>(this.NormalizeImMessageOwnership)).ToList<ImMessage>();
-        this.ReplaceImMessages((IEnumerable<ImMessage>) list);
-        await this._imCacheService.SaveMessagesAsync(ownerId, conversation, (IEnumerable<ImMessage>) list, cancellationToken);
+        List<ImMessage> list = messages.Select(this.NormalizeImMessageOwnership).ToList();
+        this.ReplaceImMessages(list);
+        await this._imCacheService.SaveMessagesAsync(ownerId, conversation, list, cancellationToken);
         // The request size records how many messages were asked for; older-page loads grow it by
         // 30 up to 200, e.g. 10, 40, 70 … 190, 200.
         this._loadedImMessageRequestSize = InitialImMessagePageSize;
@@ -1314,11 +1314,11 @@ namespace Rennofen.WinUI.ViewModels
           // is dropped.
           if (openRequestVersion != this._imOpenRequestVersion)
             return 0;
-          HashSet<string> existingIds = this.ImMessages.Select<ImMessage, string>((Func<ImMessage, string>) (message => message.Id)).ToHashSet<string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+          HashSet<string> existingIds = this.ImMessages.Select(message => message.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
           // New older messages are sorted oldest first before they are inserted at the top, so the
           // list stays in send-time order.
-          List<ImMessage> older = sourceMessages.Select<ImMessage, ImMessage>(new Func<ImMessage, ImMessage>(this.NormalizeImMessageOwnership)).Where<ImMessage>((Func<ImMessage, bool>) (message => !existingIds.Contains(message.Id))).OrderBy<ImMessage, DateTime>((Func<ImMessage, DateTime>) (message => message.SendTime)).ToList<ImMessage>();
-          this.RememberUserProfiles((IEnumerable<ImMessage>) older);
+          List<ImMessage> older = sourceMessages.Select(this.NormalizeImMessageOwnership).Where(message => !existingIds.Contains(message.Id)).OrderBy(message => message.SendTime).ToList();
+          this.RememberUserProfiles(older);
           // Inserting at index 0 from the last item backwards leaves them in ascending order above
           // the existing messages.
           for (int index = older.Count - 1; index >= 0; --index)
@@ -1332,7 +1332,7 @@ namespace Rennofen.WinUI.ViewModels
           // The cache is rewritten with the whole visible list only when something new arrived, so
           // history paged in survives the next open.
           if (older.Count > 0)
-            await this._imCacheService.SaveMessagesAsync(this.CurrentOwnerId, conversation, (IEnumerable<ImMessage>) this.ImMessages);
+            await this._imCacheService.SaveMessagesAsync(this.CurrentOwnerId, conversation, this.ImMessages);
           // The count returned lets the view keep its scroll position after rows are prepended; 0
           // means nothing was added or the load failed.
           return older.Count;
@@ -1435,7 +1435,7 @@ namespace Rennofen.WinUI.ViewModels
         this.LoadImStickersCommand.RaiseCanExecuteChanged();
         IReadOnlyList<ImStickerPack> packs = await this._imService.GetStickerPacksAsync();
         this.ImStickerPacks.Clear();
-        foreach (ImStickerPack imStickerPack in (IEnumerable<ImStickerPack>) packs)
+        foreach (ImStickerPack imStickerPack in packs)
           this.ImStickerPacks.Add(imStickerPack);
       }
       catch (Exception ex)
@@ -1487,10 +1487,10 @@ namespace Rennofen.WinUI.ViewModels
           Task profileLoadTask = this.EnsureGroupMemberProfilesAsync(group.Id, force);
           IReadOnlyList<VoiceChannel> source = await this._voiceService.GetChannelsAsync(group.Id);
           await profileLoadTask;
-          List<VoiceChannel> list = source.Select<VoiceChannel, VoiceChannel>(new Func<VoiceChannel, VoiceChannel>(this.HydrateVoiceChannelParticipants)).ToList<VoiceChannel>();
+          List<VoiceChannel> list = source.Select(this.HydrateVoiceChannelParticipants).ToList();
           // The joined channel as reported by the server is adopted as the active one before the
           // list is drawn, so a join made elsewhere or before restart is picked up.
-          this.RestoreActiveVoiceChannelFromSnapshot(group.Id, (IReadOnlyList<VoiceChannel>) list);
+          this.RestoreActiveVoiceChannelFromSnapshot(group.Id, list);
           this.VoiceChannels.Clear();
           foreach (VoiceChannel voiceChannel in list)
             this.VoiceChannels.Add(this.MarkActiveVoiceChannel(voiceChannel));
@@ -1548,7 +1548,7 @@ namespace Rennofen.WinUI.ViewModels
         VoiceChannelDetail voiceChannelDetail = await this._voiceService.JoinAsync(channel.Id, this._voiceRealtimeService.ConnectionId ?? string.Empty, user?.Nickname ?? string.Empty, user?.AvatarUrl ?? string.Empty);
         this.ApplyActiveVoiceChannel(voiceChannelDetail);
         VoiceChannel channel1 = voiceChannelDetail.Channel;
-        this.UpsertVoiceChannel(channel1.With(new int?(), participants: voiceChannelDetail.Participants));
+        this.UpsertVoiceChannel(channel1.With(participants: voiceChannelDetail.Participants));
         this.VoiceStatusText = "已加入 " + voiceChannelDetail.Name;
       }
       catch (Exception ex)
@@ -1574,7 +1574,7 @@ namespace Rennofen.WinUI.ViewModels
         else
           this.ApplyActiveVoiceChannel(detail);
         VoiceChannel channel = detail.Channel;
-        this.UpsertVoiceChannel(channel.With(new int?(), participants: detail.Participants));
+        this.UpsertVoiceChannel(channel.With(participants: detail.Participants));
         this.VoiceStatusText = flag ? "已离开频道语音" : "频道状态仍在同步，请再次退出";
       }
       catch (Exception ex)
@@ -1606,7 +1606,7 @@ namespace Rennofen.WinUI.ViewModels
         VoiceChannelDetail detail = await this._voiceService.SetStateAsync(active.Id, isMutedBySelf, isDeafened);
         this.ApplyActiveVoiceChannel(detail);
         VoiceChannel channel = detail.Channel;
-        this.UpsertVoiceChannel(channel.With(new int?(), participants: detail.Participants));
+        this.UpsertVoiceChannel(channel.With(participants: detail.Participants));
         if (outputState != null)
           this.ApplyVoiceOutputDeviceState(outputState, outputState.IsAvailable ? (isDeafened ? "输出已静音" : "输出已开启") : "频道状态已更新，未检测到可用输出设备");
         if (inputState != null)
@@ -1633,7 +1633,7 @@ namespace Rennofen.WinUI.ViewModels
       this._activeVoiceChannel = detail;
       this.SelectedVoiceChannel = detail.Channel;
       string currentUserId = this.CurrentOwnerId;
-      VoiceParticipant voiceParticipant = detail.Participants.FirstOrDefault<VoiceParticipant>((Func<VoiceParticipant, bool>) (participant => !string.IsNullOrWhiteSpace(currentUserId) && string.Equals(participant.UserId, currentUserId, StringComparison.OrdinalIgnoreCase)));
+      VoiceParticipant voiceParticipant = detail.Participants.FirstOrDefault(participant => !string.IsNullOrWhiteSpace(currentUserId) && string.Equals(participant.UserId, currentUserId, StringComparison.OrdinalIgnoreCase));
       this.IsVoiceMutedBySelf = voiceParticipant?.IsMutedBySelf ?? false;
       this.IsVoiceDeafened = voiceParticipant?.IsDeafened ?? false;
       // Heartbeat and device sync run on every apply; both guard against running twice.
@@ -1651,8 +1651,8 @@ namespace Rennofen.WinUI.ViewModels
       this.StopVoiceHeartbeat();
       this.StopVoiceMicrophoneVolumeTimer();
       this.StopVoiceOutputVolumeTimer();
-      this._activeVoiceChannel = (VoiceChannelDetail) null;
-      this.SelectedVoiceChannel = (VoiceChannel) null;
+      this._activeVoiceChannel = null;
+      this.SelectedVoiceChannel = null;
       this.IsVoiceMutedBySelf = false;
       this.IsVoiceDeafened = false;
       this.RaiseVoiceStateChanged();
@@ -1778,7 +1778,7 @@ namespace Rennofen.WinUI.ViewModels
         {
           this._voiceMicrophoneVolumeTimer = dispatcherQueue.CreateTimer();
           this._voiceMicrophoneVolumeTimer.Interval = TimeSpan.FromMilliseconds(140.0);
-          this._voiceMicrophoneVolumeTimer.Tick += new Windows.Foundation.TypedEventHandler<Microsoft.UI.Dispatching.DispatcherQueueTimer, object>(this.OnVoiceMicrophoneVolumeTimerTick);
+          this._voiceMicrophoneVolumeTimer.Tick += this.OnVoiceMicrophoneVolumeTimerTick;
         }
         if (this._voiceMicrophoneVolumeTimer.IsRunning)
           this._voiceMicrophoneVolumeTimer.Stop();
@@ -1838,7 +1838,7 @@ namespace Rennofen.WinUI.ViewModels
         {
           this._voiceOutputVolumeTimer = dispatcherQueue.CreateTimer();
           this._voiceOutputVolumeTimer.Interval = TimeSpan.FromMilliseconds(140.0);
-          this._voiceOutputVolumeTimer.Tick += new Windows.Foundation.TypedEventHandler<Microsoft.UI.Dispatching.DispatcherQueueTimer, object>(this.OnVoiceOutputVolumeTimerTick);
+          this._voiceOutputVolumeTimer.Tick += this.OnVoiceOutputVolumeTimerTick;
         }
         if (this._voiceOutputVolumeTimer.IsRunning)
           this._voiceOutputVolumeTimer.Stop();
@@ -1926,7 +1926,7 @@ namespace Rennofen.WinUI.ViewModels
       {
         this._voiceHeartbeatTimer = dispatcherQueue.CreateTimer();
         this._voiceHeartbeatTimer.Interval = TimeSpan.FromSeconds(VoiceHeartbeatIntervalSeconds);
-        this._voiceHeartbeatTimer.Tick += new Windows.Foundation.TypedEventHandler<Microsoft.UI.Dispatching.DispatcherQueueTimer, object>(this.OnVoiceHeartbeatTimerTick);
+        this._voiceHeartbeatTimer.Tick += this.OnVoiceHeartbeatTimerTick;
       }
       if (this._voiceHeartbeatTimer != null && !this._voiceHeartbeatTimer.IsRunning)
         this._voiceHeartbeatTimer.Start();
@@ -1989,7 +1989,7 @@ namespace Rennofen.WinUI.ViewModels
       {
         if (string.Equals(this.VoiceChannels[index].Id, channelId, StringComparison.OrdinalIgnoreCase))
         {
-          this.VoiceChannels[index] = this.VoiceChannels[index].With(new int?(), new bool?(false));
+          this.VoiceChannels[index] = this.VoiceChannels[index].With(currentUserJoined: false);
           this.RaiseVoiceChannelListChanged();
           break;
         }
@@ -1999,7 +1999,7 @@ namespace Rennofen.WinUI.ViewModels
     private VoiceChannel MarkActiveVoiceChannel(VoiceChannel channel)
     {
       return string.Equals(this._activeVoiceChannel?.Id, channel.Id, StringComparison.OrdinalIgnoreCase)
-        ? channel.With(new int?(), new bool?(true))
+        ? channel.With(currentUserJoined: true)
         : channel;
     }
 
@@ -2010,20 +2010,20 @@ namespace Rennofen.WinUI.ViewModels
     /// </summary>
     private void RestoreActiveVoiceChannelFromSnapshot(string groupId, IReadOnlyList<VoiceChannel> channels)
     {
-      VoiceChannel voiceChannel = channels.FirstOrDefault<VoiceChannel>((Func<VoiceChannel, bool>) (channel => channel.CurrentUserJoined));
+      VoiceChannel voiceChannel = channels.FirstOrDefault(channel => channel.CurrentUserJoined);
       if (voiceChannel == null)
       {
         if (this._activeVoiceChannel != null && string.Equals(this._activeVoiceChannel.GroupId, groupId, StringComparison.OrdinalIgnoreCase))
           this.ClearActiveVoiceChannel();
       }
       else
-        this.ApplyActiveVoiceChannel(new VoiceChannelDetail(voiceChannel.With(new int?(), new bool?(true)), voiceChannel.Participants, this._activeVoiceChannel != null && string.Equals(this._activeVoiceChannel.Id, voiceChannel.Id, StringComparison.OrdinalIgnoreCase) ? this._activeVoiceChannel.Sfu : (VoiceSfuAccess) null));
+        this.ApplyActiveVoiceChannel(new VoiceChannelDetail(voiceChannel.With(currentUserJoined: true), voiceChannel.Participants, this._activeVoiceChannel != null && string.Equals(this._activeVoiceChannel.Id, voiceChannel.Id, StringComparison.OrdinalIgnoreCase) ? this._activeVoiceChannel.Sfu : null));
     }
 
     private VoiceChannelDetail CreateActiveVoiceChannelFromJoinedSnapshot()
     {
-      VoiceChannel voiceChannel = this.VoiceChannels.FirstOrDefault<VoiceChannel>((Func<VoiceChannel, bool>) (channel => channel.CurrentUserJoined));
-      return voiceChannel is null ? (VoiceChannelDetail) null : this.HydrateVoiceChannelDetail(new VoiceChannelDetail(voiceChannel, voiceChannel.Participants, (VoiceSfuAccess) null));
+      VoiceChannel voiceChannel = this.VoiceChannels.FirstOrDefault(channel => channel.CurrentUserJoined);
+      return voiceChannel is null ? null : this.HydrateVoiceChannelDetail(new VoiceChannelDetail(voiceChannel, voiceChannel.Participants, null));
     }
 
     /// <summary>
@@ -2036,11 +2036,11 @@ namespace Rennofen.WinUI.ViewModels
       if (string.IsNullOrWhiteSpace(voiceConnectionId))
         return string.Empty;
       string currentUserId = this.CurrentOwnerId;
-      VoiceParticipant voiceParticipant = active.Participants.FirstOrDefault<VoiceParticipant>((Func<VoiceParticipant, bool>) (item => !string.IsNullOrWhiteSpace(currentUserId) && string.Equals(item.UserId, currentUserId, StringComparison.OrdinalIgnoreCase)));
+      VoiceParticipant voiceParticipant = active.Participants.FirstOrDefault(item => !string.IsNullOrWhiteSpace(currentUserId) && string.Equals(item.UserId, currentUserId, StringComparison.OrdinalIgnoreCase));
       return voiceParticipant != null && string.Equals(voiceParticipant.ConnectionId, voiceConnectionId, StringComparison.Ordinal) ? voiceConnectionId : string.Empty;
     }
 
-    private async Task EnsureGroupMemberProfilesAsync(string groupId, bool force = false, CancellationToken cancellationToken = default (CancellationToken))
+    private async Task EnsureGroupMemberProfilesAsync(string groupId, bool force = false, CancellationToken cancellationToken = default)
     {
       if (string.IsNullOrWhiteSpace(groupId))
         return;
@@ -2052,7 +2052,7 @@ namespace Rennofen.WinUI.ViewModels
       try
       {
         IReadOnlyList<ImUserProfile> groupMembersAsync = await this._imService.GetGroupMembersAsync(groupId, cancellationToken);
-        this.RememberUserProfiles((IEnumerable<ImUserProfile>) groupMembersAsync);
+        this.RememberUserProfiles(groupMembersAsync);
         this._loadedGroupMemberProfileGroups.Add(groupId);
       }
       catch (OperationCanceledException)
@@ -2115,7 +2115,7 @@ namespace Rennofen.WinUI.ViewModels
         }
       }
       this.VoiceChannels.Add(channel);
-      List<VoiceChannel> list = this.VoiceChannels.OrderBy<VoiceChannel, int>((Func<VoiceChannel, int>) (item => item.SortOrder)).ThenBy<VoiceChannel, string>((Func<VoiceChannel, string>) (item => item.Name), (IComparer<string>) StringComparer.OrdinalIgnoreCase).ToList<VoiceChannel>();
+      List<VoiceChannel> list = this.VoiceChannels.OrderBy(item => item.SortOrder).ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase).ToList();
       this.VoiceChannels.Clear();
       foreach (VoiceChannel voiceChannel in list)
         this.VoiceChannels.Add(voiceChannel);
@@ -2124,7 +2124,7 @@ namespace Rennofen.WinUI.ViewModels
 
     private void RemoveVoiceChannel(string channelId)
     {
-      VoiceChannel voiceChannel = this.VoiceChannels.FirstOrDefault<VoiceChannel>((Func<VoiceChannel, bool>) (channel => string.Equals(channel.Id, channelId, StringComparison.OrdinalIgnoreCase)));
+      VoiceChannel voiceChannel = this.VoiceChannels.FirstOrDefault(channel => string.Equals(channel.Id, channelId, StringComparison.OrdinalIgnoreCase));
       if (voiceChannel == null)
         return;
       this.VoiceChannels.Remove(voiceChannel);
@@ -2209,7 +2209,7 @@ namespace Rennofen.WinUI.ViewModels
     private void SetActivePrivateCall(PrivateCallSession call)
     {
       this._activePrivateCall = call;
-      this._privateCallConnectedAt = call.IsConnected ? new DateTime?(DateTime.Now) : new DateTime?();
+      this._privateCallConnectedAt = call.IsConnected ? DateTime.Now : null;
       this.PrivateCallStatusText = call.IsConnected ? "通话中" : "等待对方接听";
       this.PrivateCallDurationText = "00:00";
       this.RaisePrivateCallStateChanged();
@@ -2223,7 +2223,7 @@ namespace Rennofen.WinUI.ViewModels
       if (call.IsConnected)
       {
         if (!this._privateCallConnectedAt.HasValue)
-          this._privateCallConnectedAt = new DateTime?(DateTime.Now);
+          this._privateCallConnectedAt = DateTime.Now;
         this.PrivateCallStatusText = "通话中";
         this.UpdatePrivateCallDurationText();
       }
@@ -2236,11 +2236,11 @@ namespace Rennofen.WinUI.ViewModels
     {
       this._privateCallStatusCts?.Cancel();
       this._privateCallStatusCts?.Dispose();
-      this._privateCallStatusCts = (CancellationTokenSource) null;
+      this._privateCallStatusCts = null;
       this._privateCallDurationTimer?.Stop();
-      this._privateCallDurationTimer = (Microsoft.UI.Dispatching.DispatcherQueueTimer) null;
-      this._activePrivateCall = (PrivateCallSession) null;
-      this._privateCallConnectedAt = new DateTime?();
+      this._privateCallDurationTimer = null;
+      this._activePrivateCall = null;
+      this._privateCallConnectedAt = null;
       this.PrivateCallDurationText = "00:00";
       this.PrivateCallStatusText = string.Empty;
       if (updateStatusText)
@@ -2335,7 +2335,7 @@ namespace Rennofen.WinUI.ViewModels
     public async Task LoadImAsync(
       bool force = false,
       bool allowHidden = false,
-      CancellationToken cancellationToken = default (CancellationToken))
+      CancellationToken cancellationToken = default)
     {
       if (!allowHidden && !this.IsImSelected)
         return;
@@ -2362,9 +2362,9 @@ namespace Rennofen.WinUI.ViewModels
         this.ImItems.Clear();
         this.ImMessages.Clear();
         this._imTabSnapshots.Clear();
-        this.SelectedImListItem = (ImListItem) null;
-        this.SelectedImItem = (ImListItem) null;
-        this._loadedImTab = new ImPanelTab?();
+        this.SelectedImListItem = null;
+        this.SelectedImItem = null;
+        this._loadedImTab = null;
         this._imOpenCts?.Cancel();
         Interlocked.Increment(ref this._imOpenRequestVersion);
         this.ImStatusText = "请先登录后使用聊天功能";
@@ -2387,7 +2387,7 @@ namespace Rennofen.WinUI.ViewModels
         // The load may only apply its result while it is still the newest request and the same tab
         // is still selected; otherwise a slow reply for an old tab could fill the list of the
         // current one.
-        await this.LoadImItemsCoreAsync(requestedTab, force, linkedCts.Token, (Func<bool>) (() => requestVersion == this._imListLoadRequestVersion && this.SelectedImTab?.Tab == requestedTab));
+        await this.LoadImItemsCoreAsync(requestedTab, force, linkedCts.Token, () => requestVersion == this._imListLoadRequestVersion && this.SelectedImTab?.Tab == requestedTab);
         if (requestVersion == this._imListLoadRequestVersion && this.SelectedImTab?.Tab == requestedTab)
           this.ImStatusText = this.ImItems.Count == 0 ? "暂无" + tabTitle : $"已加载 {this.ImItems.Count} 条{tabTitle}";
       }
@@ -2409,7 +2409,7 @@ namespace Rennofen.WinUI.ViewModels
         // flag; a newer request has already replaced both and is still running.
         if (this._imListLoadCts == linkedCts)
         {
-          this._imListLoadCts = (CancellationTokenSource) null;
+          this._imListLoadCts = null;
           this.IsLoadingIm = false;
         }
         linkedCts.Dispose();
@@ -2452,7 +2452,7 @@ namespace Rennofen.WinUI.ViewModels
     private async Task LoadImItemsCoreAsync(
       ImPanelTab? requestedTab,
       bool force,
-      CancellationToken cancellationToken = default (CancellationToken),
+      CancellationToken cancellationToken = default,
       Func<bool> canApply = null)
     {
       // The selection is captured before the list is replaced so it can be matched to the new
@@ -2476,7 +2476,7 @@ namespace Rennofen.WinUI.ViewModels
         }
         catch when (this._recentConversationItems.Count > 0)
         {
-          nextItems = this.MergeConversationItems((IReadOnlyList<ImListItem>) Array.Empty<ImListItem>());
+          nextItems = this.MergeConversationItems(Array.Empty<ImListItem>());
         }
       }
       else if (requestedTab == ImPanelTab.Groups)
@@ -2484,14 +2484,14 @@ namespace Rennofen.WinUI.ViewModels
       else if (requestedTab == ImPanelTab.Contacts)
         nextItems = await this._imService.GetContactsAsync(cancellationToken);
       else
-        nextItems = (IReadOnlyList<ImListItem>) Array.Empty<ImListItem>();
+        nextItems = Array.Empty<ImListItem>();
       if (canApply == null || canApply())
       {
         // The result is stored per tab so a later switch back to that tab can show it at once
         // while a fresh load runs.
         if (requestedTab.HasValue)
-          this._imTabSnapshots[requestedTab.Value] = nextItems.ToList<ImListItem>();
-        this.RememberUserProfiles((IEnumerable<ImListItem>) nextItems);
+          this._imTabSnapshots[requestedTab.Value] = nextItems.ToList();
+        this.RememberUserProfiles(nextItems);
         // A forced reload voids any open in progress, since the item it is opening may be replaced
         // in the new list.
         if (force)
@@ -2503,17 +2503,17 @@ namespace Rennofen.WinUI.ViewModels
         this._imRealtimeService.SyncSubscriptionsAsync(this.GetRealtimeSubscriptionItems(this.SelectedImItem), this.SelectedImItem);
         if (!string.IsNullOrWhiteSpace(previousSelectedId) && previousSelectedSource.HasValue)
         {
-          ImListItem selectedImListItem = this.ImItems.FirstOrDefault<ImListItem>((Func<ImListItem, bool>) (item =>
+          ImListItem selectedImListItem = this.ImItems.FirstOrDefault(item =>
           {
             ImPanelTab? source = item.Source;
             ImPanelTab? nullable = previousSelectedSource;
             return source.GetValueOrDefault() == nullable.GetValueOrDefault() & source.HasValue == nullable.HasValue && string.Equals(item.Id, previousSelectedId, StringComparison.OrdinalIgnoreCase);
-          }));
+          });
           this.SelectedImListItem = selectedImListItem;
         }
         if (previousConversation != null)
         {
-          ImListItem refreshedConversation = this.ImItems.FirstOrDefault<ImListItem>((Func<ImListItem, bool>) (item => MainViewModel.IsSameConversation(item, previousConversation)));
+          ImListItem refreshedConversation = this.ImItems.FirstOrDefault(item => MainViewModel.IsSameConversation(item, previousConversation));
           // If the open conversation is not in the new list (for example a contact opened as a
           // private chat), the old item stays selected rather than closing the chat.
           this.SelectedImItem = refreshedConversation ?? previousConversation;
@@ -2532,9 +2532,9 @@ namespace Rennofen.WinUI.ViewModels
       List<ImListItem> imListItemList;
       if (!this._imTabSnapshots.TryGetValue(tab, out imListItemList))
         return false;
-      this.RememberUserProfiles((IEnumerable<ImListItem>) imListItemList);
-      this.SyncImItems((IReadOnlyList<ImListItem>) imListItemList);
-      this._loadedImTab = new ImPanelTab?(tab);
+      this.RememberUserProfiles(imListItemList);
+      this.SyncImItems(imListItemList);
+      this._loadedImTab = tab;
       this.RaiseImItemsStateChanged();
       return true;
     }
@@ -2550,7 +2550,7 @@ namespace Rennofen.WinUI.ViewModels
       for (int index = this.ImItems.Count - 1; index >= 0; --index)
       {
         int currentIndex = index;
-        if (!nextItems.Any<ImListItem>((Func<ImListItem, bool>) (item => MainViewModel.IsSameConversation(item, this.ImItems[currentIndex]))))
+        if (!nextItems.Any(item => MainViewModel.IsSameConversation(item, this.ImItems[currentIndex])))
           this.ImItems.RemoveAt(currentIndex);
       }
       // Then each new item is placed at its target index: inserted if new, replaced only when its
@@ -2566,7 +2566,7 @@ namespace Rennofen.WinUI.ViewModels
         else
         {
           ImListItem imItem = this.ImItems[num];
-          if (!ReferenceEquals((object) imItem, (object) nextItem) && !MainViewModel.IsSameImListItemContent(imItem, nextItem))
+          if (!ReferenceEquals(imItem, nextItem) && !MainViewModel.IsSameImListItemContent(imItem, nextItem))
             this.ImItems[num] = nextItem;
           if (num != nextIndex)
             this.ImItems.Move(num, nextIndex);
@@ -2710,7 +2710,7 @@ namespace Rennofen.WinUI.ViewModels
             this.IsLoadingNotifications = true;
           NotificationPage notificationPage = await this._notificationService.GetListAsync(0, 100);
           this.Notifications.Clear();
-          foreach (NotificationItem notification in (IEnumerable<NotificationItem>) notificationPage.Items)
+          foreach (NotificationItem notification in notificationPage.Items)
             this.Notifications.Add(notification);
           this._notificationsLoaded = true;
           this.RaisePropertyChanged("HasNotifications");
@@ -2830,8 +2830,8 @@ namespace Rennofen.WinUI.ViewModels
         this._personalCenterLoaded = false;
         this.RaiseBrowsingCenterStateChanged();
         this._notificationsLoaded = false;
-        this.SelectedImListItem = (ImListItem) null;
-        this.SelectedImItem = (ImListItem) null;
+        this.SelectedImListItem = null;
+        this.SelectedImItem = null;
         this.ClearActivePrivateCall(false);
         this.ClearActiveVoiceChannel();
         this.VoiceStatusText = "选择域群后可加入频道语音";
@@ -2854,7 +2854,7 @@ namespace Rennofen.WinUI.ViewModels
     {
       this._startupWarmupCts?.Cancel();
       this._startupWarmupCts?.Dispose();
-      this._startupWarmupCts = (CancellationTokenSource) null;
+      this._startupWarmupCts = null;
       this._startupWarmupOwnerId = string.Empty;
     }
 
@@ -2922,7 +2922,7 @@ namespace Rennofen.WinUI.ViewModels
     {
       // Only the first three private chats or contacts are warmed, and only when nothing is cached
       // yet for them.
-      List<ImListItem> list = ((IEnumerable<ImListItem>) this.ImItems).Where<ImListItem>((Func<ImListItem, bool>) (item => item.Source is ImPanelTab.Conversations or ImPanelTab.Contacts)).Take<ImListItem>(StartupImConversationWarmupCount).ToList<ImListItem>();
+      List<ImListItem> list = this.ImItems.Where(item => item.Source is ImPanelTab.Conversations or ImPanelTab.Contacts).Take(StartupImConversationWarmupCount).ToList();
       foreach (ImListItem conversation in list)
       {
         cancellationToken.ThrowIfCancellationRequested();
@@ -2933,9 +2933,9 @@ namespace Rennofen.WinUI.ViewModels
             IReadOnlyList<ImMessage> source = await this._imCacheService.LoadMessagesAsync(ownerId, conversation, cancellationToken);
             if (source.Count <= 0)
             {
-              List<ImMessage> list1 = (await this._imService.GetMessagesAsync(conversation, InitialImMessagePageSize, cancellationToken)).Select<ImMessage, ImMessage>(new Func<ImMessage, ImMessage>(this.NormalizeImMessageOwnership)).ToList<ImMessage>();
-              this.RememberUserProfiles((IEnumerable<ImMessage>) list1);
-              await this._imCacheService.SaveMessagesAsync(ownerId, conversation, (IEnumerable<ImMessage>) list1, cancellationToken);
+              List<ImMessage> list1 = (await this._imService.GetMessagesAsync(conversation, InitialImMessagePageSize, cancellationToken)).Select(this.NormalizeImMessageOwnership).ToList();
+              this.RememberUserProfiles(list1);
+              await this._imCacheService.SaveMessagesAsync(ownerId, conversation, list1, cancellationToken);
             }
           }
           catch (OperationCanceledException)
@@ -3051,7 +3051,7 @@ namespace Rennofen.WinUI.ViewModels
     private ImListItem FindConversationForRealtimeMessage(
       ImRealtimeMessageReceivedEventArgs e)
     {
-      return this.SelectedImItem != null && this.SelectedImItem.Source == e.Scope && string.Equals(this.SelectedImItem.Id, e.TargetId, StringComparison.OrdinalIgnoreCase) ? this.SelectedImItem : this.ImItems.FirstOrDefault<ImListItem>((Func<ImListItem, bool>) (item => item.Source == e.Scope && string.Equals(item.Id, e.TargetId, StringComparison.OrdinalIgnoreCase)));
+      return this.SelectedImItem != null && this.SelectedImItem.Source == e.Scope && string.Equals(this.SelectedImItem.Id, e.TargetId, StringComparison.OrdinalIgnoreCase) ? this.SelectedImItem : this.ImItems.FirstOrDefault(item => item.Source == e.Scope && string.Equals(item.Id, e.TargetId, StringComparison.OrdinalIgnoreCase));
     }
 
     private void UpdateImListPreview(
@@ -3073,9 +3073,9 @@ namespace Rennofen.WinUI.ViewModels
       // it is a known recent, by rebuilding the merged list.
       if (index1 < 0)
       {
-        if (this.SelectedImTab?.Tab == ImPanelTab.Conversations && this._recentConversationItems.FirstOrDefault<ImListItem>((Func<ImListItem, bool>) (item => MainViewModel.IsSameConversation(item, conversation))) != null)
+        if (this.SelectedImTab?.Tab == ImPanelTab.Conversations && this._recentConversationItems.FirstOrDefault(item => MainViewModel.IsSameConversation(item, conversation)) != null)
         {
-          this.SyncImItems((IReadOnlyList<ImListItem>) this.MergeConversationItems(this.ImItems.ToList<ImListItem>()));
+          this.SyncImItems(this.MergeConversationItems(this.ImItems.ToList()));
           this.RaiseImItemsStateChanged();
         }
       }
@@ -3085,7 +3085,7 @@ namespace Rennofen.WinUI.ViewModels
         // The row moves to the top with the new preview; its unread count grows by one or resets
         // to 0, same rule as in the recent list.
         int num = incrementUnread ? imItem.UnreadCount + 1 : 0;
-        ImListItem imListItem = new ImListItem(imItem.Id, imItem.Source, imItem.Title, MainViewModel.GetMessagePreview(message), imItem.AvatarUrl, num, new DateTime?(message.SendTime == new DateTime() ? DateTime.Now : message.SendTime), imItem.PeerUserId);
+        ImListItem imListItem = new ImListItem(imItem.Id, imItem.Source, imItem.Title, MainViewModel.GetMessagePreview(message), imItem.AvatarUrl, num, message.SendTime == new DateTime() ? DateTime.Now : message.SendTime, imItem.PeerUserId);
         this.ImItems.RemoveAt(index1);
         this.ImItems.Insert(0, imListItem);
         // When the moved row is the selected one, the selection is pointed at the new instance so
@@ -3147,7 +3147,7 @@ namespace Rennofen.WinUI.ViewModels
 
     private void ReplaceRecentConversationUnread(ImListItem conversation)
     {
-      int index = this._recentConversationItems.FindIndex((Predicate<ImListItem>) (item => MainViewModel.IsSameConversation(item, conversation)));
+      int index = this._recentConversationItems.FindIndex(item => MainViewModel.IsSameConversation(item, conversation));
       if (index >= 0)
       {
         this._recentConversationItems[index] = MainViewModel.WithUnreadCount(this._recentConversationItems[index], 0);
@@ -3163,9 +3163,9 @@ namespace Rennofen.WinUI.ViewModels
 
     private void ReplaceSnapshotConversationUnread(ImListItem conversation)
     {
-      foreach (List<ImListItem> imListItemList in (IEnumerable<List<ImListItem>>) this._imTabSnapshots.Values)
+      foreach (List<ImListItem> imListItemList in this._imTabSnapshots.Values)
       {
-        int index = imListItemList.FindIndex((Predicate<ImListItem>) (item => MainViewModel.IsSameConversation(item, conversation)));
+        int index = imListItemList.FindIndex(item => MainViewModel.IsSameConversation(item, conversation));
         if (index >= 0)
           imListItemList[index] = MainViewModel.WithUnreadCount(imListItemList[index], 0);
       }
@@ -3178,17 +3178,17 @@ namespace Rennofen.WinUI.ViewModels
     private IReadOnlyList<ImListItem> MergeConversationItems(
       IReadOnlyList<ImListItem> backendItems)
     {
-      List<ImListItem> list = backendItems.ToList<ImListItem>();
+      List<ImListItem> list = backendItems.ToList();
       foreach (ImListItem recentConversationItem in this._recentConversationItems)
       {
         ImListItem item = recentConversationItem;
-        int index = list.FindIndex((Predicate<ImListItem>) (existing => MainViewModel.IsSameConversation(existing, item)));
+        int index = list.FindIndex(existing => MainViewModel.IsSameConversation(existing, item));
         if (index >= 0)
           list[index] = MainViewModel.MergeBackendConversation(list[index], item);
         else
           list.Add(item);
       }
-      return (IReadOnlyList<ImListItem>) list.OrderByDescending<ImListItem, DateTime>((Func<ImListItem, DateTime>) (item => item.UpdatedAt)).ToList<ImListItem>();
+      return list.OrderByDescending(item => item.UpdatedAt).ToList();
     }
 
     /// <summary>
@@ -3217,7 +3217,7 @@ namespace Rennofen.WinUI.ViewModels
         if (!string.Equals(this._loadedRecentConversationOwnerId, ownerId, StringComparison.OrdinalIgnoreCase))
         {
           IReadOnlyList<ImListItem> readOnlyList = await this._imCacheService.LoadRecentConversationsAsync(ownerId, cancellationToken);
-          foreach (ImListItem conversation in (IEnumerable<ImListItem>) readOnlyList)
+          foreach (ImListItem conversation in readOnlyList)
             this.UpsertRecentConversation(conversation, persist: false);
           this._loadedRecentConversationOwnerId = ownerId;
         }
@@ -3248,12 +3248,12 @@ namespace Rennofen.WinUI.ViewModels
         this._recentConversationOwnerId = currentOwnerId;
         this._loadedRecentConversationOwnerId = string.Empty;
       }
-      int num = this._recentConversationItems.FindIndex((Predicate<ImListItem>) (item => MainViewModel.IsSameConversation(item, conversation)));
+      int num = this._recentConversationItems.FindIndex(item => MainViewModel.IsSameConversation(item, conversation));
       ImListItem conversation1 = num >= 0 ? this._recentConversationItems[num] : conversation;
       // With a message, the preview, time and unread count come from it: the count grows by one
       // only for messages arriving in a conversation not open, otherwise it resets to 0. An unset
       // send time falls back to now.
-      ImListItem conversation2 = message == null ? MainViewModel.NewerConversation(conversation1, conversation) : new ImListItem(conversation1.Id, conversation1.Source, conversation1.Title, MainViewModel.GetMessagePreview(message), conversation1.AvatarUrl, incrementUnread ? conversation1.UnreadCount + 1 : 0, new DateTime?(message.SendTime == new DateTime() ? DateTime.Now : message.SendTime), conversation1.PeerUserId);
+      ImListItem conversation2 = message == null ? MainViewModel.NewerConversation(conversation1, conversation) : new ImListItem(conversation1.Id, conversation1.Source, conversation1.Title, MainViewModel.GetMessagePreview(message), conversation1.AvatarUrl, incrementUnread ? conversation1.UnreadCount + 1 : 0, message.SendTime == new DateTime() ? DateTime.Now : message.SendTime, conversation1.PeerUserId);
       if (num >= 0)
         this._recentConversationItems.RemoveAt(num);
       this._recentConversationItems.Insert(0, conversation2);
@@ -3271,10 +3271,10 @@ namespace Rennofen.WinUI.ViewModels
     private IReadOnlyList<ImListItem> GetRealtimeSubscriptionItems(
       ImListItem activeConversation)
     {
-      IEnumerable<ImListItem> source = this.ImItems.Concat<ImListItem>((IEnumerable<ImListItem>) this._recentConversationItems);
+      IEnumerable<ImListItem> source = this.ImItems.Concat(this._recentConversationItems);
       if (activeConversation != null)
         source = source.Append<ImListItem>(activeConversation);
-      return source.Where<ImListItem>((Func<ImListItem, bool>) (item => item.Source is ImPanelTab.Conversations or ImPanelTab.Contacts)).GroupBy<ImListItem, string>((Func<ImListItem, string>) (item => string.Format("{0}:{1}", (object) item.Source, (object) item.Id)), (IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase).Select<IGrouping<string, ImListItem>, ImListItem>((Func<IGrouping<string, ImListItem>, ImListItem>) (group => group.First<ImListItem>())).ToList<ImListItem>();
+      return source.Where(item => item.Source is ImPanelTab.Conversations or ImPanelTab.Contacts).GroupBy(item => string.Format("{0}:{1}", item.Source, item.Id), StringComparer.OrdinalIgnoreCase).Select(group => group.First()).ToList();
     }
 
     private string FormatVoiceChannelLocation(string groupId, string channelName)
@@ -3306,7 +3306,7 @@ namespace Rennofen.WinUI.ViewModels
         yield return imItem;
       foreach (ImListItem recentConversationItem in this._recentConversationItems)
         yield return recentConversationItem;
-      foreach (ImListItem imListItem in this._imTabSnapshots.Values.SelectMany<List<ImListItem>, ImListItem>((Func<List<ImListItem>, IEnumerable<ImListItem>>) (items => (IEnumerable<ImListItem>) items)))
+      foreach (ImListItem imListItem in this._imTabSnapshots.Values.SelectMany(items => items))
         yield return imListItem;
     }
 
@@ -3340,7 +3340,7 @@ namespace Rennofen.WinUI.ViewModels
     private static ImListItem WithUnreadCount(ImListItem item, int unreadCount)
     {
       int num = Math.Max(0, unreadCount);
-      return item.UnreadCount == num ? item : new ImListItem(item.Id, item.Source, item.Title, item.Subtitle, item.AvatarUrl, num, new DateTime?(item.UpdatedAt), item.PeerUserId);
+      return item.UnreadCount == num ? item : new ImListItem(item.Id, item.Source, item.Title, item.Subtitle, item.AvatarUrl, num, item.UpdatedAt, item.PeerUserId);
     }
 
     private static string GetMessagePreview(ImMessage message)
@@ -3387,7 +3387,7 @@ namespace Rennofen.WinUI.ViewModels
             userId = imListItem.PeerUserId ?? imListItem.Id;
             break;
           default:
-            userId = (string) null;
+            userId = null;
             break;
         }
         string str = userId;
@@ -3445,7 +3445,7 @@ namespace Rennofen.WinUI.ViewModels
 
     private bool AppendImMessageIfMissing(ImMessage message)
     {
-      if (this.ImMessages.Any<ImMessage>((Func<ImMessage, bool>) (existing => MainViewModel.IsSameImMessage(existing, message))))
+      if (this.ImMessages.Any(existing => MainViewModel.IsSameImMessage(existing, message)))
         return false;
       this.RememberUserProfile(message);
       this.ImMessages.Add(message);
