@@ -114,7 +114,7 @@ namespace Rennofen.WinUI.ViewModels
     private bool _isInstallingUpdate;
     private string _imStatusText = "请选择 IM 页签";
 
-    public Func<VoiceChannelDetail, VoiceChannel, System.Threading.Tasks.Task<bool>> ConfirmVoiceChannelSwitchAsync { get; set; }
+    public Func<VoiceChannelDetail, VoiceChannel, Task<bool>> ConfirmVoiceChannelSwitchAsync { get; set; }
 
     public ObservableCollection<TimelineItem> FeedItems { get; } = new ObservableCollection<TimelineItem>();
 
@@ -168,7 +168,7 @@ namespace Rennofen.WinUI.ViewModels
       this._mediaUrlResolver = mediaUrlResolver;
       this._openLoginOverlay = openLoginOverlay;
       this._openContentDetailWindow = openContentDetailWindow;
-      this._sessionService.SessionChanged += new EventHandler(this.OnSessionChanged);
+      this._sessionService.SessionChanged += this.OnSessionChanged;
       this._imRealtimeService.MessageReceived += this.OnImRealtimeMessageReceived;
       this._voiceRealtimeService.ChannelChanged += this.OnVoiceChannelChanged;
       this._voiceRealtimeService.ChannelDeleted += this.OnVoiceChannelDeleted;
@@ -619,8 +619,8 @@ namespace Rennofen.WinUI.ViewModels
       get => this._voiceMicrophoneVolume;
       set
       {
-        double num = Math.Clamp(Math.Round(value), 0.0, 100.0);
-        if (!this.SetProperty(ref this._voiceMicrophoneVolume, num, nameof (VoiceMicrophoneVolume)))
+        double volume = Math.Clamp(Math.Round(value), 0.0, 100.0);
+        if (!this.SetProperty(ref this._voiceMicrophoneVolume, volume, nameof (VoiceMicrophoneVolume)))
           return;
         this.RaisePropertyChanged("VoiceMicrophoneVolumeText");
         if (this._isApplyingVoiceMicrophoneState)
@@ -658,8 +658,8 @@ namespace Rennofen.WinUI.ViewModels
       get => this._voiceOutputVolume;
       set
       {
-        double num = Math.Clamp(Math.Round(value), 0.0, 100.0);
-        if (!this.SetProperty(ref this._voiceOutputVolume, num, nameof (VoiceOutputVolume)))
+        double volume = Math.Clamp(Math.Round(value), 0.0, 100.0);
+        if (!this.SetProperty(ref this._voiceOutputVolume, volume, nameof (VoiceOutputVolume)))
           return;
         this.RaisePropertyChanged("VoiceOutputVolumeText");
         if (this._isApplyingVoiceOutputState)
@@ -753,8 +753,8 @@ namespace Rennofen.WinUI.ViewModels
     {
       get
       {
-        string str = this.DisplayName.Trim();
-        return !string.IsNullOrWhiteSpace(str) && !this.IsLoggedOut ? str.Substring(0, 1).ToUpperInvariant() : "S";
+        string displayName = this.DisplayName.Trim();
+        return !string.IsNullOrWhiteSpace(displayName) && !this.IsLoggedOut ? displayName.Substring(0, 1).ToUpperInvariant() : "S";
       }
     }
 
@@ -804,12 +804,8 @@ namespace Rennofen.WinUI.ViewModels
           this.LoadImAsync();
         else if (value == "home")
           this.LoadHomeAsync();
-        else
-        {
-          if (!(value == "profile"))
-            return;
+        else if (value == "profile")
           this.LoadPersonalCenterAsync();
-        }
       }
     }
 
@@ -902,11 +898,8 @@ namespace Rennofen.WinUI.ViewModels
     {
       if (this.IsLoading)
         return;
-      if (!force)
-      {
-        if (this._homeLoaded)
-          return;
-      }
+      if (!force && this._homeLoaded)
+        return;
       ContentFeedFilter filter = this.GetCurrentFilter();
       try
       {
@@ -914,12 +907,12 @@ namespace Rennofen.WinUI.ViewModels
         this.StatusText = "正在加载内容流...";
         // The home feed always asks for the first page of 36 items with the current tab filter and
         // search text.
-        IReadOnlyList<TimelineItem> readOnlyList1 = (await this._contentFeedService.GetFeedAsync(filter, this.SearchText, 1, 36)).Items;
+        IReadOnlyList<TimelineItem> feedItems = (await this._contentFeedService.GetFeedAsync(filter, this.SearchText, 1, 36)).Items;
         this.FeedItems.Clear();
-        foreach (TimelineItem timelineItem in readOnlyList1)
+        foreach (TimelineItem timelineItem in feedItems)
           this.FeedItems.Add(timelineItem);
         this.RefreshHomeHighlights();
-        await this.SaveFavoriteSnapshotsAsync(readOnlyList1);
+        await this.SaveFavoriteSnapshotsAsync(feedItems);
         this._homeLoaded = true;
         this.StatusText = this.FeedItems.Count == 0 ? "暂无内容" : $"已加载 {this.FeedItems.Count} 条内容";
       }
@@ -999,7 +992,7 @@ namespace Rennofen.WinUI.ViewModels
         this.AvailableUpdate = appUpdateInfo;
         if (appUpdateInfo == null)
         {
-          this.UpdateStatusText = silent ? "当前已是最新版本 v" + this.CurrentAppVersion : "当前已是最新版本 v" + this.CurrentAppVersion;
+          this.UpdateStatusText = "当前已是最新版本 v" + this.CurrentAppVersion;
         }
         else
         {
@@ -1043,11 +1036,8 @@ namespace Rennofen.WinUI.ViewModels
     {
       if (this.IsLoadingPersonalCenter)
         return;
-      if (!force)
-      {
-        if (this._personalCenterLoaded)
-          return;
-      }
+      if (!force && this._personalCenterLoaded)
+        return;
       try
       {
         this.IsLoadingPersonalCenter = true;
@@ -1134,13 +1124,13 @@ namespace Rennofen.WinUI.ViewModels
     /// </summary>
     private static string FormatByteSize(long bytes)
     {
-      string[] strArray = new string[4] { "B", "KB", "MB", "GB" };
-      long num = Math.Max(0L, bytes);
-      double val1 = num;
+      string[] units = new string[4] { "B", "KB", "MB", "GB" };
+      long byteCount = Math.Max(0L, bytes);
+      double size = byteCount;
       int index;
-      for (index = 0; val1 >= 1024.0 && index < strArray.Length - 1; val1 /= 1024.0)
+      for (index = 0; size >= 1024.0 && index < units.Length - 1; size /= 1024.0)
         ++index;
-      return index == 0 ? $"{num} {strArray[index]}" : $"{val1:0.#} {strArray[index]}";
+      return index == 0 ? $"{byteCount} {units[index]}" : $"{size:0.#} {units[index]}";
     }
 
     private void SelectImTab(ImPanelTabItem tab)
@@ -1547,8 +1537,7 @@ namespace Rennofen.WinUI.ViewModels
         PublicUser user = this._sessionService.CurrentSession.User;
         VoiceChannelDetail voiceChannelDetail = await this._voiceService.JoinAsync(channel.Id, this._voiceRealtimeService.ConnectionId ?? string.Empty, user?.Nickname ?? string.Empty, user?.AvatarUrl ?? string.Empty);
         this.ApplyActiveVoiceChannel(voiceChannelDetail);
-        VoiceChannel channel1 = voiceChannelDetail.Channel;
-        this.UpsertVoiceChannel(channel1.With(participants: voiceChannelDetail.Participants));
+        this.UpsertVoiceChannel(voiceChannelDetail.Channel.With(participants: voiceChannelDetail.Participants));
         this.VoiceStatusText = "已加入 " + voiceChannelDetail.Name;
       }
       catch (Exception ex)
@@ -1568,14 +1557,13 @@ namespace Rennofen.WinUI.ViewModels
         detail = this.HydrateVoiceChannelDetail(detail);
         // The server may still list this user after leaving; then the channel stays active and the
         // user is asked to leave again.
-        bool flag = !detail.CurrentUserJoined;
-        if (flag)
+        bool left = !detail.CurrentUserJoined;
+        if (left)
           this.ClearActiveVoiceChannel();
         else
           this.ApplyActiveVoiceChannel(detail);
-        VoiceChannel channel = detail.Channel;
-        this.UpsertVoiceChannel(channel.With(participants: detail.Participants));
-        this.VoiceStatusText = flag ? "已离开频道语音" : "频道状态仍在同步，请再次退出";
+        this.UpsertVoiceChannel(detail.Channel.With(participants: detail.Participants));
+        this.VoiceStatusText = left ? "已离开频道语音" : "频道状态仍在同步，请再次退出";
       }
       catch (Exception ex)
       {
@@ -1605,8 +1593,7 @@ namespace Rennofen.WinUI.ViewModels
           outputState = await this._voiceAudioDeviceService.SetOutputMutedAsync(this._voiceOutputDeviceId, isDeafened);
         VoiceChannelDetail detail = await this._voiceService.SetStateAsync(active.Id, isMutedBySelf, isDeafened);
         this.ApplyActiveVoiceChannel(detail);
-        VoiceChannel channel = detail.Channel;
-        this.UpsertVoiceChannel(channel.With(participants: detail.Participants));
+        this.UpsertVoiceChannel(detail.Channel.With(participants: detail.Participants));
         if (outputState != null)
           this.ApplyVoiceOutputDeviceState(outputState, outputState.IsAvailable ? (isDeafened ? "输出已静音" : "输出已开启") : "频道状态已更新，未检测到可用输出设备");
         if (inputState != null)
@@ -2044,15 +2031,12 @@ namespace Rennofen.WinUI.ViewModels
     {
       if (string.IsNullOrWhiteSpace(groupId))
         return;
-      if (!force)
-      {
-        if (this._loadedGroupMemberProfileGroups.Contains(groupId))
-          return;
-      }
+      if (!force && this._loadedGroupMemberProfileGroups.Contains(groupId))
+        return;
       try
       {
-        IReadOnlyList<ImUserProfile> groupMembersAsync = await this._imService.GetGroupMembersAsync(groupId, cancellationToken);
-        this.RememberUserProfiles(groupMembersAsync);
+        IReadOnlyList<ImUserProfile> members = await this._imService.GetGroupMembersAsync(groupId, cancellationToken);
+        this.RememberUserProfiles(members);
         this._loadedGroupMemberProfileGroups.Add(groupId);
       }
       catch (OperationCanceledException)
@@ -2067,18 +2051,14 @@ namespace Rennofen.WinUI.ViewModels
     private VoiceChannelDetail HydrateVoiceChannelDetail(VoiceChannelDetail detail)
     {
       var hydratedParticipants = detail.Participants.Select(this.HydrateVoiceParticipant).ToList();
-      VoiceChannel channel = detail.Channel;
-      IReadOnlyList<VoiceParticipant> participants = hydratedParticipants;
-      return new VoiceChannelDetail(channel.With(participants: participants), hydratedParticipants, detail.Sfu);
+      return new VoiceChannelDetail(detail.Channel.With(participants: hydratedParticipants), hydratedParticipants, detail.Sfu);
     }
 
     private VoiceChannel HydrateVoiceChannelParticipants(VoiceChannel channel)
     {
       if (channel.Participants.Count == 0)
         return channel;
-      VoiceChannel voiceChannel = channel;
-      IReadOnlyList<VoiceParticipant> participants = channel.Participants.Select(this.HydrateVoiceParticipant).ToList();
-      return voiceChannel.With(participants: participants);
+      return channel.With(participants: channel.Participants.Select(this.HydrateVoiceParticipant).ToList());
     }
 
     /// <summary>
@@ -2087,12 +2067,12 @@ namespace Rennofen.WinUI.ViewModels
     /// </summary>
     private VoiceParticipant HydrateVoiceParticipant(VoiceParticipant participant)
     {
-      string str = this._mediaUrlResolver.Resolve(participant.AvatarUrl)?.AbsoluteUri ?? participant.AvatarUrl;
+      string avatarUrl = this._mediaUrlResolver.Resolve(participant.AvatarUrl)?.AbsoluteUri ?? participant.AvatarUrl;
       PublicUser user = this._sessionService.CurrentSession.User;
       if (user != null && !string.IsNullOrWhiteSpace(user.Id) && string.Equals(participant.UserId, user.Id, StringComparison.OrdinalIgnoreCase))
-        return participant.WithProfile(user.Nickname, this.AvatarImageUrl ?? this._mediaUrlResolver.Resolve(user.AvatarUrl)?.AbsoluteUri ?? str);
+        return participant.WithProfile(user.Nickname, this.AvatarImageUrl ?? this._mediaUrlResolver.Resolve(user.AvatarUrl)?.AbsoluteUri ?? avatarUrl);
       ImUserProfile imUserProfile;
-      return !this._imUserProfiles.TryGetValue(participant.UserId, out imUserProfile) ? participant.WithProfile(participant.UserName, str) : participant.WithProfile(imUserProfile.DisplayName, imUserProfile.AvatarUrl ?? str);
+      return !this._imUserProfiles.TryGetValue(participant.UserId, out imUserProfile) ? participant.WithProfile(participant.UserName, avatarUrl) : participant.WithProfile(imUserProfile.DisplayName, imUserProfile.AvatarUrl ?? avatarUrl);
     }
 
     /// <summary>
@@ -2265,7 +2245,7 @@ namespace Rennofen.WinUI.ViewModels
         return;
       this._privateCallDurationTimer = dispatcherQueue.CreateTimer();
       this._privateCallDurationTimer.Interval = TimeSpan.FromSeconds(1.0);
-      this._privateCallDurationTimer.Tick += (Windows.Foundation.TypedEventHandler<Microsoft.UI.Dispatching.DispatcherQueueTimer, object>) ((_, _) => this.UpdatePrivateCallDurationText());
+      this._privateCallDurationTimer.Tick += (_, _) => this.UpdatePrivateCallDurationText();
       this._privateCallDurationTimer.Start();
     }
 
@@ -2294,7 +2274,7 @@ namespace Rennofen.WinUI.ViewModels
       this._privateCallStatusCts?.Dispose();
       this._privateCallStatusCts = new CancellationTokenSource();
       CancellationToken ct = this._privateCallStatusCts.Token;
-      Task.Run((async () =>
+      Task.Run(async () =>
       {
         while (!ct.IsCancellationRequested)
         {
@@ -2306,13 +2286,13 @@ namespace Rennofen.WinUI.ViewModels
             {
               Microsoft.UI.Dispatching.DispatcherQueue dispatcherQueue = App.MainWindowInstance?.DispatcherQueue;
               if (dispatcherQueue != null && !dispatcherQueue.HasThreadAccess)
-                dispatcherQueue.TryEnqueue((Microsoft.UI.Dispatching.DispatcherQueueHandler) (() =>
+                dispatcherQueue.TryEnqueue(() =>
                 {
                   if (call.IsFinished)
                     this.ClearActivePrivateCall();
                   else
                     this.UpdateActivePrivateCall(call);
-                }));
+                });
               else if (call.IsFinished)
                 this.ClearActivePrivateCall();
               else
@@ -2329,7 +2309,7 @@ namespace Rennofen.WinUI.ViewModels
           {
           }
         }
-      }), ct);
+      }, ct);
     }
 
     public async Task LoadImAsync(
@@ -2425,11 +2405,8 @@ namespace Rennofen.WinUI.ViewModels
       try
       {
         this._isWarmingUpIm = true;
-        ImPanelTab? loadedImTab = this._loadedImTab;
-        ImPanelTab? tab = this.SelectedImTab?.Tab;
-        // This is a null-aware equality of the two tab values: a tab already loaded with items is
-        // left as it is.
-        if (loadedImTab.GetValueOrDefault() == tab.GetValueOrDefault() & loadedImTab.HasValue == tab.HasValue && this.ImItems.Count > 0)
+        // A tab already loaded with items is left as it is.
+        if (this._loadedImTab == this.SelectedImTab?.Tab && this.ImItems.Count > 0)
           return;
         await this.LoadImItemsCoreAsync(this.SelectedImTab?.Tab, false, cancellationToken);
       }
@@ -2503,13 +2480,7 @@ namespace Rennofen.WinUI.ViewModels
         this._imRealtimeService.SyncSubscriptionsAsync(this.GetRealtimeSubscriptionItems(this.SelectedImItem), this.SelectedImItem);
         if (!string.IsNullOrWhiteSpace(previousSelectedId) && previousSelectedSource.HasValue)
         {
-          ImListItem selectedImListItem = this.ImItems.FirstOrDefault(item =>
-          {
-            ImPanelTab? source = item.Source;
-            ImPanelTab? nullable = previousSelectedSource;
-            return source.GetValueOrDefault() == nullable.GetValueOrDefault() & source.HasValue == nullable.HasValue && string.Equals(item.Id, previousSelectedId, StringComparison.OrdinalIgnoreCase);
-          });
-          this.SelectedImListItem = selectedImListItem;
+          this.SelectedImListItem = this.ImItems.FirstOrDefault(item => item.Source == previousSelectedSource && string.Equals(item.Id, previousSelectedId, StringComparison.OrdinalIgnoreCase));
         }
         if (previousConversation != null)
         {
@@ -2529,11 +2500,11 @@ namespace Rennofen.WinUI.ViewModels
 
     private bool TryApplyImTabSnapshot(ImPanelTab tab)
     {
-      List<ImListItem> imListItemList;
-      if (!this._imTabSnapshots.TryGetValue(tab, out imListItemList))
+      List<ImListItem> snapshot;
+      if (!this._imTabSnapshots.TryGetValue(tab, out snapshot))
         return false;
-      this.RememberUserProfiles(imListItemList);
-      this.SyncImItems(imListItemList);
+      this.RememberUserProfiles(snapshot);
+      this.SyncImItems(snapshot);
       this._loadedImTab = tab;
       this.RaiseImItemsStateChanged();
       return true;
@@ -2549,27 +2520,26 @@ namespace Rennofen.WinUI.ViewModels
       // shift the indexes still to visit.
       for (int index = this.ImItems.Count - 1; index >= 0; --index)
       {
-        int currentIndex = index;
-        if (!nextItems.Any(item => MainViewModel.IsSameConversation(item, this.ImItems[currentIndex])))
-          this.ImItems.RemoveAt(currentIndex);
+        if (!nextItems.Any(item => MainViewModel.IsSameConversation(item, this.ImItems[index])))
+          this.ImItems.RemoveAt(index);
       }
       // Then each new item is placed at its target index: inserted if new, replaced only when its
       // shown fields changed, and moved if out of place.
       for (int nextIndex = 0; nextIndex < nextItems.Count; ++nextIndex)
       {
         ImListItem nextItem = nextItems[nextIndex];
-        int num = this.FindImItemIndex(nextItem);
-        if (num < 0)
+        int currentIndex = this.FindImItemIndex(nextItem);
+        if (currentIndex < 0)
         {
           this.ImItems.Insert(nextIndex, nextItem);
         }
         else
         {
-          ImListItem imItem = this.ImItems[num];
+          ImListItem imItem = this.ImItems[currentIndex];
           if (!ReferenceEquals(imItem, nextItem) && !MainViewModel.IsSameImListItemContent(imItem, nextItem))
-            this.ImItems[num] = nextItem;
-          if (num != nextIndex)
-            this.ImItems.Move(num, nextIndex);
+            this.ImItems[currentIndex] = nextItem;
+          if (currentIndex != nextIndex)
+            this.ImItems.Move(currentIndex, nextIndex);
         }
       }
     }
@@ -2690,11 +2660,8 @@ namespace Rennofen.WinUI.ViewModels
     {
       if (this.IsLoadingNotifications)
         return;
-      if (!force)
-      {
-        if (this._notificationsLoaded)
-          return;
-      }
+      if (!force && this._notificationsLoaded)
+        return;
       if (!this.IsLoggedIn)
       {
         this.Notifications.Clear();
@@ -2930,12 +2897,12 @@ namespace Rennofen.WinUI.ViewModels
         {
           try
           {
-            IReadOnlyList<ImMessage> source = await this._imCacheService.LoadMessagesAsync(ownerId, conversation, cancellationToken);
-            if (source.Count <= 0)
+            IReadOnlyList<ImMessage> cachedMessages = await this._imCacheService.LoadMessagesAsync(ownerId, conversation, cancellationToken);
+            if (cachedMessages.Count <= 0)
             {
-              List<ImMessage> list1 = (await this._imService.GetMessagesAsync(conversation, InitialImMessagePageSize, cancellationToken)).Select(this.NormalizeImMessageOwnership).ToList();
-              this.RememberUserProfiles(list1);
-              await this._imCacheService.SaveMessagesAsync(ownerId, conversation, list1, cancellationToken);
+              List<ImMessage> messages = (await this._imService.GetMessagesAsync(conversation, InitialImMessagePageSize, cancellationToken)).Select(this.NormalizeImMessageOwnership).ToList();
+              this.RememberUserProfiles(messages);
+              await this._imCacheService.SaveMessagesAsync(ownerId, conversation, messages, cancellationToken);
             }
           }
           catch (OperationCanceledException)
@@ -2960,7 +2927,7 @@ namespace Rennofen.WinUI.ViewModels
     {
       Microsoft.UI.Dispatching.DispatcherQueue dispatcherQueue = App.MainWindowInstance?.DispatcherQueue;
       if (dispatcherQueue != null && !dispatcherQueue.HasThreadAccess)
-        dispatcherQueue.TryEnqueue(new Microsoft.UI.Dispatching.DispatcherQueueHandler(() => this.ApplyRealtimeMessage(e)));
+        dispatcherQueue.TryEnqueue(() => this.ApplyRealtimeMessage(e));
       else
         this.ApplyRealtimeMessage(e);
     }
@@ -3043,7 +3010,7 @@ namespace Rennofen.WinUI.ViewModels
     {
       Microsoft.UI.Dispatching.DispatcherQueue dispatcherQueue = App.MainWindowInstance?.DispatcherQueue;
       if (dispatcherQueue != null && !dispatcherQueue.HasThreadAccess)
-        dispatcherQueue.TryEnqueue((Microsoft.UI.Dispatching.DispatcherQueueHandler) (() => action()));
+        dispatcherQueue.TryEnqueue(() => action());
       else
         action();
     }
@@ -3060,18 +3027,18 @@ namespace Rennofen.WinUI.ViewModels
       bool incrementUnread = false)
     {
       this.UpsertRecentConversation(conversation, message, incrementUnread);
-      int index1 = -1;
-      for (int index2 = 0; index2 < this.ImItems.Count; ++index2)
+      int index = -1;
+      for (int i = 0; i < this.ImItems.Count; ++i)
       {
-        if (this.ImItems[index2].Source == conversation.Source && string.Equals(this.ImItems[index2].Id, conversation.Id, StringComparison.OrdinalIgnoreCase))
+        if (this.ImItems[i].Source == conversation.Source && string.Equals(this.ImItems[i].Id, conversation.Id, StringComparison.OrdinalIgnoreCase))
         {
-          index1 = index2;
+          index = i;
           break;
         }
       }
       // A conversation not in the visible list is added only on the conversations tab and only if
       // it is a known recent, by rebuilding the merged list.
-      if (index1 < 0)
+      if (index < 0)
       {
         if (this.SelectedImTab?.Tab == ImPanelTab.Conversations && this._recentConversationItems.FirstOrDefault(item => MainViewModel.IsSameConversation(item, conversation)) != null)
         {
@@ -3081,12 +3048,12 @@ namespace Rennofen.WinUI.ViewModels
       }
       else
       {
-        ImListItem imItem = this.ImItems[index1];
+        ImListItem imItem = this.ImItems[index];
         // The row moves to the top with the new preview; its unread count grows by one or resets
         // to 0, same rule as in the recent list.
-        int num = incrementUnread ? imItem.UnreadCount + 1 : 0;
-        ImListItem imListItem = new ImListItem(imItem.Id, imItem.Source, imItem.Title, MainViewModel.GetMessagePreview(message), imItem.AvatarUrl, num, message.SendTime == new DateTime() ? DateTime.Now : message.SendTime, imItem.PeerUserId);
-        this.ImItems.RemoveAt(index1);
+        int unreadCount = incrementUnread ? imItem.UnreadCount + 1 : 0;
+        ImListItem imListItem = new ImListItem(imItem.Id, imItem.Source, imItem.Title, MainViewModel.GetMessagePreview(message), imItem.AvatarUrl, unreadCount, message.SendTime == new DateTime() ? DateTime.Now : message.SendTime, imItem.PeerUserId);
+        this.ImItems.RemoveAt(index);
         this.ImItems.Insert(0, imListItem);
         // When the moved row is the selected one, the selection is pointed at the new instance so
         // it is not lost.
@@ -3109,10 +3076,10 @@ namespace Rennofen.WinUI.ViewModels
       {
         case ImPanelTab.Conversations:
         case ImPanelTab.Contacts:
-          ImListItem conversation1 = MainViewModel.WithUnreadCount(conversation, 0);
-          this.ReplaceVisibleConversation(conversation1);
-          this.ReplaceRecentConversationUnread(conversation1);
-          this.ReplaceSnapshotConversationUnread(conversation1);
+          ImListItem readConversation = MainViewModel.WithUnreadCount(conversation, 0);
+          this.ReplaceVisibleConversation(readConversation);
+          this.ReplaceRecentConversationUnread(readConversation);
+          this.ReplaceSnapshotConversationUnread(readConversation);
           break;
       }
     }
@@ -3163,11 +3130,11 @@ namespace Rennofen.WinUI.ViewModels
 
     private void ReplaceSnapshotConversationUnread(ImListItem conversation)
     {
-      foreach (List<ImListItem> imListItemList in this._imTabSnapshots.Values)
+      foreach (List<ImListItem> snapshot in this._imTabSnapshots.Values)
       {
-        int index = imListItemList.FindIndex(item => MainViewModel.IsSameConversation(item, conversation));
+        int index = snapshot.FindIndex(item => MainViewModel.IsSameConversation(item, conversation));
         if (index >= 0)
-          imListItemList[index] = MainViewModel.WithUnreadCount(imListItemList[index], 0);
+          snapshot[index] = MainViewModel.WithUnreadCount(snapshot[index], 0);
       }
     }
 
@@ -3179,9 +3146,8 @@ namespace Rennofen.WinUI.ViewModels
       IReadOnlyList<ImListItem> backendItems)
     {
       List<ImListItem> list = backendItems.ToList();
-      foreach (ImListItem recentConversationItem in this._recentConversationItems)
+      foreach (ImListItem item in this._recentConversationItems)
       {
-        ImListItem item = recentConversationItem;
         int index = list.FindIndex(existing => MainViewModel.IsSameConversation(existing, item));
         if (index >= 0)
           list[index] = MainViewModel.MergeBackendConversation(list[index], item);
@@ -3216,8 +3182,8 @@ namespace Rennofen.WinUI.ViewModels
         }
         if (!string.Equals(this._loadedRecentConversationOwnerId, ownerId, StringComparison.OrdinalIgnoreCase))
         {
-          IReadOnlyList<ImListItem> readOnlyList = await this._imCacheService.LoadRecentConversationsAsync(ownerId, cancellationToken);
-          foreach (ImListItem conversation in readOnlyList)
+          IReadOnlyList<ImListItem> recentConversations = await this._imCacheService.LoadRecentConversationsAsync(ownerId, cancellationToken);
+          foreach (ImListItem conversation in recentConversations)
             this.UpsertRecentConversation(conversation, persist: false);
           this._loadedRecentConversationOwnerId = ownerId;
         }
@@ -3248,20 +3214,20 @@ namespace Rennofen.WinUI.ViewModels
         this._recentConversationOwnerId = currentOwnerId;
         this._loadedRecentConversationOwnerId = string.Empty;
       }
-      int num = this._recentConversationItems.FindIndex(item => MainViewModel.IsSameConversation(item, conversation));
-      ImListItem conversation1 = num >= 0 ? this._recentConversationItems[num] : conversation;
+      int index = this._recentConversationItems.FindIndex(item => MainViewModel.IsSameConversation(item, conversation));
+      ImListItem existing = index >= 0 ? this._recentConversationItems[index] : conversation;
       // With a message, the preview, time and unread count come from it: the count grows by one
       // only for messages arriving in a conversation not open, otherwise it resets to 0. An unset
       // send time falls back to now.
-      ImListItem conversation2 = message == null ? MainViewModel.NewerConversation(conversation1, conversation) : new ImListItem(conversation1.Id, conversation1.Source, conversation1.Title, MainViewModel.GetMessagePreview(message), conversation1.AvatarUrl, incrementUnread ? conversation1.UnreadCount + 1 : 0, message.SendTime == new DateTime() ? DateTime.Now : message.SendTime, conversation1.PeerUserId);
-      if (num >= 0)
-        this._recentConversationItems.RemoveAt(num);
-      this._recentConversationItems.Insert(0, conversation2);
+      ImListItem updated = message == null ? MainViewModel.NewerConversation(existing, conversation) : new ImListItem(existing.Id, existing.Source, existing.Title, MainViewModel.GetMessagePreview(message), existing.AvatarUrl, incrementUnread ? existing.UnreadCount + 1 : 0, message.SendTime == new DateTime() ? DateTime.Now : message.SendTime, existing.PeerUserId);
+      if (index >= 0)
+        this._recentConversationItems.RemoveAt(index);
+      this._recentConversationItems.Insert(0, updated);
       // Entries read back from the cache are inserted with persist false so restoring does not
       // write every row back.
       if (!persist)
         return;
-      this._imCacheService.SaveRecentConversationAsync(currentOwnerId, conversation2);
+      this._imCacheService.SaveRecentConversationAsync(currentOwnerId, updated);
     }
 
     /// <summary>
@@ -3273,15 +3239,15 @@ namespace Rennofen.WinUI.ViewModels
     {
       IEnumerable<ImListItem> source = this.ImItems.Concat(this._recentConversationItems);
       if (activeConversation != null)
-        source = source.Append<ImListItem>(activeConversation);
+        source = source.Append(activeConversation);
       return source.Where(item => item.Source is ImPanelTab.Conversations or ImPanelTab.Contacts).GroupBy(item => string.Format("{0}:{1}", item.Source, item.Id), StringComparer.OrdinalIgnoreCase).Select(group => group.First()).ToList();
     }
 
     private string FormatVoiceChannelLocation(string groupId, string channelName)
     {
-      string value = this.ResolveGroupTitle(groupId);
-      string str1 = string.IsNullOrWhiteSpace(channelName) ? "语音频道" : channelName.Trim();
-      return (string.IsNullOrWhiteSpace(value) ? "未知群" : value) + " / " + str1;
+      string groupTitle = this.ResolveGroupTitle(groupId);
+      string name = string.IsNullOrWhiteSpace(channelName) ? "语音频道" : channelName.Trim();
+      return (string.IsNullOrWhiteSpace(groupTitle) ? "未知群" : groupTitle) + " / " + name;
     }
 
     private string ResolveGroupTitle(string groupId)
@@ -3339,8 +3305,8 @@ namespace Rennofen.WinUI.ViewModels
     /// </summary>
     private static ImListItem WithUnreadCount(ImListItem item, int unreadCount)
     {
-      int num = Math.Max(0, unreadCount);
-      return item.UnreadCount == num ? item : new ImListItem(item.Id, item.Source, item.Title, item.Subtitle, item.AvatarUrl, num, item.UpdatedAt, item.PeerUserId);
+      int count = Math.Max(0, unreadCount);
+      return item.UnreadCount == count ? item : new ImListItem(item.Id, item.Source, item.Title, item.Subtitle, item.AvatarUrl, count, item.UpdatedAt, item.PeerUserId);
     }
 
     private static string GetMessagePreview(ImMessage message)
@@ -3367,10 +3333,7 @@ namespace Rennofen.WinUI.ViewModels
       PublicUser user = this._sessionService.CurrentSession.User;
       if (user == null || string.IsNullOrWhiteSpace(user.Id))
         return;
-      string id = user.Id;
-      string nickname = user.Nickname;
-      string str = this.AvatarImageUrl ?? this._mediaUrlResolver.Resolve(user.AvatarUrl)?.AbsoluteUri;
-      this.RememberUserProfile(new ImUserProfile(id, nickname, str));
+      this.RememberUserProfile(new ImUserProfile(user.Id, user.Nickname, this.AvatarImageUrl ?? this._mediaUrlResolver.Resolve(user.AvatarUrl)?.AbsoluteUri));
     }
 
     private void RememberUserProfiles(IEnumerable<ImListItem> items)
@@ -3390,9 +3353,8 @@ namespace Rennofen.WinUI.ViewModels
             userId = null;
             break;
         }
-        string str = userId;
-        if (!string.IsNullOrWhiteSpace(str))
-          this.RememberUserProfile(new ImUserProfile(str, imListItem.Title, imListItem.AvatarUrl));
+        if (!string.IsNullOrWhiteSpace(userId))
+          this.RememberUserProfile(new ImUserProfile(userId, imListItem.Title, imListItem.AvatarUrl));
       }
     }
 
@@ -3423,15 +3385,15 @@ namespace Rennofen.WinUI.ViewModels
     {
       if (string.IsNullOrWhiteSpace(profile.UserId))
         return;
-      ImUserProfile imUserProfile1;
-      if (!this._imUserProfiles.TryGetValue(profile.UserId, out imUserProfile1))
+      ImUserProfile existing;
+      if (!this._imUserProfiles.TryGetValue(profile.UserId, out existing))
       {
         this._imUserProfiles[profile.UserId] = profile;
       }
       else
       {
-        string displayName = MainViewModel.IsGenericUserName(profile.DisplayName) ? imUserProfile1.DisplayName : profile.DisplayName;
-        string avatarUrl = !string.IsNullOrWhiteSpace(profile.AvatarUrl) ? profile.AvatarUrl : imUserProfile1.AvatarUrl;
+        string displayName = MainViewModel.IsGenericUserName(profile.DisplayName) ? existing.DisplayName : profile.DisplayName;
+        string avatarUrl = !string.IsNullOrWhiteSpace(profile.AvatarUrl) ? profile.AvatarUrl : existing.AvatarUrl;
         this._imUserProfiles[profile.UserId] = new ImUserProfile(profile.UserId, displayName, avatarUrl);
       }
     }
@@ -3475,17 +3437,9 @@ namespace Rennofen.WinUI.ViewModels
         return message;
       PublicUser user = this._sessionService.CurrentSession.User;
       string senderName = string.IsNullOrWhiteSpace(user?.Nickname) ? message.SenderName : user.Nickname;
-      string absoluteUri = this._mediaUrlResolver.Resolve(user?.AvatarUrl)?.AbsoluteUri ?? message.SenderAvatarUrl;
-      string id = message.Id;
-      string targetId = message.TargetId;
-      var targetKind = message.TargetKind;
+      string senderAvatarUrl = this._mediaUrlResolver.Resolve(user?.AvatarUrl)?.AbsoluteUri ?? message.SenderAvatarUrl;
       string senderId = string.IsNullOrWhiteSpace(message.SenderId) ? currentOwnerId : message.SenderId;
-      string content = message.Content;
-      string previewText = message.PreviewText;
-      ImMessageKind kind = message.Kind;
-      string fileUrl = message.FileUrl;
-      DateTime sendTime = message.SendTime;
-      return new ImMessage(id, targetId, targetKind, senderId, senderName, absoluteUri, content, previewText, kind, fileUrl, sendTime, true);
+      return new ImMessage(message.Id, message.TargetId, message.TargetKind, senderId, senderName, senderAvatarUrl, message.Content, message.PreviewText, message.Kind, message.FileUrl, message.SendTime, true);
     }
 
     /// <summary>
